@@ -1,0 +1,147 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.IO;
+using System.Windows.Forms;
+using System.Xml;
+using K3ServiceReload.PublicClass;
+
+namespace K3ServiceReload
+{
+    class Program
+    {
+        static string SysVersion = string.Empty;
+
+        static string tempUpdatePath = string.Empty;
+        static readonly string exePath = AppDomain.CurrentDomain.BaseDirectory + "\\";
+        static string localXmlFile = AppDomain.CurrentDomain.BaseDirectory + "\\UpdateList.xml";
+        static XmlFiles updaterXmlFiles = null;
+        static void Main(string[] args)
+        {
+
+            KillProcess("K3ServiceUpdater");
+
+            updaterXmlFiles = new XmlFiles(localXmlFile);
+            tempUpdatePath = Environment.GetEnvironmentVariable("Temp") + "\\_" + updaterXmlFiles.FindNode("//Application").Attributes["applicationId"].Value + "_y_x_m_\\"; 
+            //复制文件
+            try
+            {
+                //获取临时升级文件版本
+                string tmpupdateXml = tempUpdatePath + "\\UpdateList.xml";
+                XmlFiles tempXmlFiles = new XmlFiles(tmpupdateXml);
+                SysVersion = tempXmlFiles.GetNodeValue("//SysVersion");
+                Thread.Sleep(100);
+                CopyFile(tempUpdatePath, AppDomain.CurrentDomain.BaseDirectory);
+                Thread.Sleep(200);
+                Directory.Delete(tempUpdatePath, true);
+                Thread.Sleep(100);
+            }
+            catch (Exception ex)
+            {
+                LogInfo.LogWriter("updatereload", "reload:" + ex.Message.ToString() + "\r\n" + (ex.InnerException != null ? ex.InnerException.ToString() : string.Empty));
+                return;
+            }
+
+            UpdateVersionXml();
+            Thread.Sleep(500);
+            Process.Start(exePath + "K3ServiceToolControler.exe");
+        }
+
+        private static void UpdateVersionXml()
+        {
+            object locker = new object();
+            lock (locker)
+            {
+                string xmlName = Application.StartupPath + "\\UpdateList.xml";
+                XmlDocument xd = new XmlDocument();
+                xd.Load(xmlName);
+                XmlNodeList list = xd.SelectSingleNode("AutoUpdater").ChildNodes;
+                foreach (XmlNode node in list)
+                {
+                    XmlElement xe = (XmlElement)node;
+                    if (xe.Name == "Updater")
+                    {
+                        XmlNodeList childList = xe.ChildNodes;
+                        foreach (XmlNode node_l  in childList)
+                        {
+                            XmlElement xe_l = (XmlElement)node_l;
+                            if (xe_l.Name == "LastUpdateTime")
+                            {
+                                xe_l.InnerText = DateTime.Now.ToShortDateString();
+                            }
+                            else if (xe_l.Name == "SysVersion")
+                            {
+                                xe_l.InnerText = SysVersion;
+                            }
+                        }
+                    }
+                }
+                xd.Save(Application.StartupPath + "\\UpdateList.xml");
+            }
+        }
+
+
+
+        private void CreateDirtory(string path)
+        {
+            if (!File.Exists(path))
+            {
+                string[] urlNew = path.Split('\\');
+                string fileNewPath = string.Empty;
+                for (int i = 0; i < urlNew.Length - 1; i++)
+                {
+                    fileNewPath += urlNew[i].Trim() + "\\";
+                    if (!Directory.Exists(fileNewPath))
+                    {
+                        Directory.CreateDirectory(fileNewPath);
+                    }
+                }
+            }
+        }
+
+
+
+        public static void CopyFile(string sourcePath, string objPath)
+        {
+            if (!Directory.Exists(objPath))
+            {
+                //没有就创建一个相同的文件夹
+                Directory.CreateDirectory(objPath);
+            }
+            string[] filefoldnames = Directory.GetFiles(sourcePath);  //获得需要复制的文件
+            for (int i = 0; i < filefoldnames.Length; i++)
+            {
+                string[] s = filefoldnames[i].Split('\\');
+                File.Copy(filefoldnames[i], objPath + "\\" + s[s.Length - 1], true);
+            }
+            string[] sunfoldname = Directory.GetDirectories(sourcePath); //获得子文件名，准备递归调用
+            for (int i = 0; i < sunfoldname.Length; i++)
+            {
+                string[] s = sunfoldname[i].Split('\\');
+                CopyFile(sunfoldname[i], objPath + "\\" + s[s.Length - 1]);
+            }
+        }
+        public static void KillProcess(string processName)
+        {
+            Process myproc = new Process();
+            try
+            {
+                // 得到所有打开的进程 
+                foreach (Process thisproc in Process.GetProcessesByName(processName))
+                {
+                    if (thisproc.ProcessName.ToLower() == processName.ToLower())
+                    {
+                        if (!thisproc.CloseMainWindow())
+                        {
+                            thisproc.Kill();
+
+                        }
+                    }
+                }
+            }
+            catch (Exception Exc)
+            {
+            } 
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+
+namespace Kingdee.DeskTool.Detector.Common
+{
+    public class FileUtils
+    {
+        /// <summary>
+        /// 创建文件目录
+        /// </summary>
+        /// <param name="path"></param>
+        public static void CreateDirtory(string path)
+        {
+            // The path is taken as a file path. The last segment is treated as the file name and
+            // is not created.
+            if (!File.Exists(path))
+            {
+                string[] strs = path.Split('\\');
+                string dir = string.Empty;
+                // Builds each parent one at a time. For "C:\a\b\f.txt" it creates "C:\", "C:\a\"
+                // and "C:\a\b\".
+                for (int i = 0; i < strs.Length - 1; i++)
+                {
+                    dir += strs[i].Trim() + "\\";
+                    if (!Directory.Exists(dir))
+                    {
+                        Directory.CreateDirectory(dir);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 拷贝文件
+        /// </summary>
+        /// <param name="sourcePath">来源目录</param>
+        /// <param name="objPath">复制目录</param>
+        public static void CopyFile(string sourcePath, string objPath)
+        {
+            // Copies the whole tree and overwrites existing files. It creates objPath if needed.
+            if (!Directory.Exists(objPath))
+            {
+                Directory.CreateDirectory(objPath);
+            }
+            string[] strFiles = Directory.GetFiles(sourcePath);
+            foreach (string str in strFiles)
+            {
+                // The file name is the last part after the last backslash.
+                string[] paths = str.Split('\\');
+                File.Copy(str, objPath + "\\" + paths[paths.Length - 1],true);
+            }
+            string[] strDirs = Directory.GetDirectories(sourcePath);
+            foreach (string str in strDirs)
+            {
+                string[] paths = str.Split('\\');
+                // Recurses into each subfolder, so deep trees are limited by stack depth.
+                CopyFile(str, objPath + "\\" + paths[paths.Length - 1]);
+            }
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System.Xml;
+
+namespace SetDirtoryRight
+{
+   public class XmlFiles : XmlDocument
+    {
+        private string _xmlFileName;
+        public string XmlFileName//仅实际应用时容易理解
+        { 
+            get
+            {
+                return _xmlFileName;
+            }
+            set
+            {
+                _xmlFileName = value;
+            }
+        }
+
+
+        public XmlFiles(string xmlFile)
+        {
+            XmlFileName = xmlFile;
+
+            this.XmlResolver = null;
+            this.Load(xmlFile);
+
+        }
+
+
+        //--------------------------
+        // 基本操作函数
+
+        public XmlNode FindNode(string xPath)
+        {
+            XmlNode node;
+            node = SelectSingleNode(xPath);
+            return node;
+        }
+        public string GetNodeValue(string xPath)
+        {
+            XmlNode node;
+            node = SelectSingleNode(xPath);
+            return node.InnerText;
+        }
+        public XmlNodeList GetNodeList(string xPath)
+        {
+            XmlNodeList nodelist;
+            XmlNode node = SelectSingleNode(xPath);
+            nodelist = node.ChildNodes;
+            return nodelist;
+        }
+    }
+}
