@@ -183,7 +183,7 @@ namespace Kingdee.DeskTool.Detector.Common
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        private static string EscapeWql(string value)
+        internal static string EscapeWql(string value)
         {
             if (value == null)
             {
