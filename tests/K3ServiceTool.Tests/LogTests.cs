@@ -13,9 +13,9 @@ namespace K3ServiceTool.Tests
             string message = "log test " + Guid.NewGuid();
             LogManager.Warn(message);
 
-            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysLoger", DateTime.Now.ToString("yyyyMMdd") + ".log");
-            Assert.Contains("Warn:", File.ReadAllText(file));
-            Assert.Contains(message, File.ReadAllText(file));
+            string text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysLoger", DateTime.Now.ToString("yyyyMMdd") + ".log"));
+            Assert.Contains("Warn:", text);
+            Assert.Contains(message, text);
         }
     }
 }

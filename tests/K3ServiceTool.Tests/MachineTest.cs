@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Xml.Linq;
+using Kingdee.DeskTool.Detector.Common;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -8,9 +11,10 @@ namespace K3ServiceTool.Tests
 {
     /// <summary>
     /// Every test runs on a machine of its own making: Mono's registry in a temporary folder (set
-    /// before the first registry use, when Mono fixes its store) and a Windows-host data file.
+    /// before the first registry use, when Mono fixes its store), emptied for each test, and a
+    /// Windows-host data file of its own.
     /// </summary>
-    public abstract class MachineTest : IDisposable
+    public abstract class MachineTest
     {
         protected static readonly string Root = Path.Combine(Path.GetTempPath(), "k3tests-" + Guid.NewGuid().ToString("N"));
 
@@ -24,10 +28,70 @@ namespace K3ServiceTool.Tests
         {
             Folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
+            DataFile = Path.Combine(Folder, "machine.xml");
+            Environment.SetEnvironmentVariable("WINDOWSHOST_DATA", DataFile);
+            Machine("");
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
+            Registry.CurrentUser.DeleteSubKeyTree("Software", false);
+            ConfigInfo.IsLocalHost = true;
+            ConfigInfo.MachineName = "";
+            ConfigInfo.ConnectString = "";
+            ConfigInfo.CanConnectToDataBase = false;
         }
 
         protected string Folder { get; private set; }
 
-        public virtual void Dispose() { }
+        protected string DataFile { get; private set; }
+
+        /// <summary>
+        /// Writes the machine data file from its sections' XML.
+        /// </summary>
+        protected void Machine(string sections)
+        {
+            File.WriteAllText(DataFile, "<Machine>" + sections + "</Machine>");
+        }
+
+        protected XDocument Data
+        {
+            get { return XDocument.Load(DataFile); }
+        }
+
+        protected static void Remote()
+        {
+            ConfigInfo.MachineName = "k3server";
+            ConfigInfo.UserName = "administrator";
+            ConfigInfo.Password = "secret";
+            ConfigInfo.IsLocalHost = false;
+        }
+
+        protected static void SetValue(RegistryKey root, string keyName, string valueName, object value)
+        {
+            using (RegistryKey key = root.CreateSubKey(keyName))
+            {
+                key.SetValue(valueName, value);
+            }
+        }
+
+        protected static object GetValue(RegistryKey root, string keyName, string valueName)
+        {
+            using (RegistryKey key = root.OpenSubKey(keyName))
+            {
+                return key == null ? null : key.GetValue(valueName);
+            }
+        }
+
+        /// <summary>
+        /// The detector as the host creates it.
+        /// </summary>
+        protected static IDetector Detector(string className)
+        {
+            return DetectorHost.Program.Create("Kingdee.DeskTool.Detector." + className);
+        }
+
+        protected static string Messages(CheckInfo checkInfo)
+        {
+            Assert.True(checkInfo.CheckStatus, checkInfo.ErrorMessage);
+            return string.Join("\n", checkInfo.Message);
+        }
     }
 }
