@@ -111,13 +111,13 @@ namespace K3ServiceReload
             string[] filefoldnames = Directory.GetFiles(sourcePath);  //获得需要复制的文件
             for (int i = 0; i < filefoldnames.Length; i++)
             {
-                string[] s = filefoldnames[i].Split('\\');
+                string[] s = filefoldnames[i].Split('\\', '/');
                 File.Copy(filefoldnames[i], objPath + "\\" + s[s.Length - 1], true);
             }
             string[] sunfoldname = Directory.GetDirectories(sourcePath); //获得子文件名，准备递归调用
             for (int i = 0; i < sunfoldname.Length; i++)
             {
-                string[] s = sunfoldname[i].Split('\\');
+                string[] s = sunfoldname[i].Split('\\', '/');
                 CopyFile(sunfoldname[i], objPath + "\\" + s[s.Length - 1]);
             }
         }

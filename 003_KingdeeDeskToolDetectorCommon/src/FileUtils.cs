@@ -15,7 +15,7 @@ namespace Kingdee.DeskTool.Detector.Common
             // is not created.
             if (!File.Exists(path))
             {
-                string[] strs = path.Split('\\');
+                string[] strs = path.Split('\\', '/');
                 string dir = string.Empty;
                 // Builds each parent one at a time. For "C:\a\b\f.txt" it creates "C:\", "C:\a\"
                 // and "C:\a\b\".
@@ -45,14 +45,14 @@ namespace Kingdee.DeskTool.Detector.Common
             string[] strFiles = Directory.GetFiles(sourcePath);
             foreach (string str in strFiles)
             {
-                // The file name is the last part after the last backslash.
-                string[] paths = str.Split('\\');
+                // The file name is the last part after the last separator, \ or /.
+                string[] paths = str.Split('\\', '/');
                 File.Copy(str, objPath + "\\" + paths[paths.Length - 1],true);
             }
             string[] strDirs = Directory.GetDirectories(sourcePath);
             foreach (string str in strDirs)
             {
-                string[] paths = str.Split('\\');
+                string[] paths = str.Split('\\', '/');
                 // Recurses into each subfolder, so deep trees are limited by stack depth.
                 CopyFile(str, objPath + "\\" + paths[paths.Length - 1]);
             }
