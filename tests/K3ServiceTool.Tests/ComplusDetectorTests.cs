@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Kingdee.DeskTool.Detector.Common;
 using Microsoft.Win32;
@@ -191,6 +193,23 @@ namespace K3ServiceTool.Tests
             Assert.Equal("Y", GetValue(Registry.LocalMachine, @"Software\Microsoft\Ole", "EnableDCOM"));
 
             Assert.Contains("已启用", Messages(detector.Check()));
+            Assert.Equal(enu_RepairMode.No, detector.RepairMode);
+        }
+
+        [Fact]
+        public void DcomEveryoneDetectorPutsEveryoneOnTheComSecurityLists()
+        {
+            string state = Path.Combine(Folder, "KDAcl.state");
+            File.WriteAllText(state, "access Everyone\nlaunch Administrators\n");
+            Environment.SetEnvironmentVariable("KDACL_STATE", state);
+            IDetector detector = Detector("Complus.DcomEveryoneDetector");
+
+            Assert.Contains("没有Everyone", Messages(detector.Check()));
+            Assert.Equal(enu_RepairMode.ResetOS, detector.RepairMode);
+            detector.Repair();
+            Assert.Contains("launch Everyone", File.ReadAllLines(state));
+
+            Assert.Contains("存在Everyone", Messages(detector.Check()));
             Assert.Equal(enu_RepairMode.No, detector.RepairMode);
         }
     }

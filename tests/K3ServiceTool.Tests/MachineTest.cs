@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Xml.Linq;
 using Kingdee.DeskTool.Detector.Common;
@@ -54,6 +55,38 @@ namespace K3ServiceTool.Tests
         protected XDocument Data
         {
             get { return XDocument.Load(DataFile); }
+        }
+
+        /// <summary>
+        /// Copies a part's build output, as its build lays it out, into the test's folder.
+        /// </summary>
+        protected string CopyBuildOutput(string part)
+        {
+            string app = Path.Combine(Folder, part);
+            FileUtils.CopyFile(AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "K3ServiceTool.Tests"), part), app);
+            return app;
+        }
+
+        /// <summary>
+        /// Starts a program under Mono as a user does, with this process's settings and the given
+        /// NAME=value ones; returns what it printed.
+        /// </summary>
+        protected static string Run(string program, params string[] environment)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + program + "\"");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            foreach (string setting in environment)
+            {
+                start.EnvironmentVariables[setting.Substring(0, setting.IndexOf('='))] = setting.Substring(setting.IndexOf('=') + 1);
+            }
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                return output;
+            }
         }
 
         protected static void Remote()

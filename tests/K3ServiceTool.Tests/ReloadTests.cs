@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Xml.Linq;
 using Kingdee.DeskTool.Detector.Common;
@@ -11,31 +10,16 @@ namespace K3ServiceTool.Tests
     {
         private const string Staged = "<AutoUpdater><Application applicationId='K3ServiceTool' /><Updater><LastUpdateTime></LastUpdateTime><SysVersion>2.0.1</SysVersion></Updater></AutoUpdater>";
 
-        private string App
-        {
-            get { return Path.Combine(Folder, "app"); }
-        }
-
         private string Staging
         {
             get { return Path.Combine(Folder, "temp", "_K3ServiceTool_y_x_m_"); }
         }
 
-        /// <summary>
-        /// Runs part 001 from a copy of its build output, as a user starts it under Mono.
-        /// </summary>
-        private void RunReload()
+        private string RunReload()
         {
-            FileUtils.CopyFile(AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "K3ServiceTool.Tests"), "001_K3ServiceReload"), App);
-            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(App, "K3ServiceReload.exe"));
-            start.UseShellExecute = false;
-            start.EnvironmentVariables["Temp"] = Path.Combine(Folder, "temp");
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process reload = Process.Start(start))
-            {
-                reload.WaitForExit();
-                Assert.Equal(0, reload.ExitCode);
-            }
+            string app = CopyBuildOutput("001_K3ServiceReload");
+            Assert.Contains("K3ServiceToolControler started", Run(Path.Combine(app, "K3ServiceReload.exe"), "Temp=" + Path.Combine(Folder, "temp")));
+            return app;
         }
 
         [Fact]
@@ -46,12 +30,12 @@ namespace K3ServiceTool.Tests
             File.WriteAllText(Path.Combine(Staging, "a.txt"), "A");
             File.WriteAllText(Path.Combine(Staging, "sub", "b.txt"), "B");
 
-            RunReload();
+            string app = RunReload();
 
-            Assert.Equal("A", File.ReadAllText(Path.Combine(App, "a.txt")));
-            Assert.Equal("B", File.ReadAllText(Path.Combine(App, "sub", "b.txt")));
+            Assert.Equal("A", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.Equal("B", File.ReadAllText(Path.Combine(app, "sub", "b.txt")));
             Assert.False(Directory.Exists(Staging));
-            XElement updater = XDocument.Load(Path.Combine(App, "UpdateList.xml")).Root.Element("Updater");
+            XElement updater = XDocument.Load(Path.Combine(app, "UpdateList.xml")).Root.Element("Updater");
             Assert.Equal(DateTime.Now.ToShortDateString(), (string)updater.Element("LastUpdateTime"));
             Assert.Equal("2.0.1", (string)updater.Element("SysVersion"));
         }
@@ -59,11 +43,13 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void ReloadWithoutAStagingFolderLogsAndLeavesUpdateListAlone()
         {
-            RunReload();
+            string app = CopyBuildOutput("001_K3ServiceReload");
+            string before = File.ReadAllText(Path.Combine(app, "UpdateList.xml"));
 
-            string before = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "K3ServiceTool.Tests"), "001_K3ServiceReload"), "UpdateList.xml"));
-            Assert.Equal(before, File.ReadAllText(Path.Combine(App, "UpdateList.xml")));
-            string log = File.ReadAllText(Path.Combine(App, "SysLoger", "updatereload" + DateTime.Now.ToString("yyyyMM") + ".log"));
+            Assert.DoesNotContain("K3ServiceToolControler started", Run(Path.Combine(app, "K3ServiceReload.exe"), "Temp=" + Path.Combine(Folder, "temp")));
+
+            Assert.Equal(before, File.ReadAllText(Path.Combine(app, "UpdateList.xml")));
+            string log = File.ReadAllText(Path.Combine(app, "SysLoger", "updatereload" + DateTime.Now.ToString("yyyyMM") + ".log"));
             Assert.Contains("reload:", log);
             Assert.Contains("_K3ServiceTool_y_x_m_", log);
         }
