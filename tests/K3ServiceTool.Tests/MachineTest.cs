@@ -62,9 +62,17 @@ namespace K3ServiceTool.Tests
         /// </summary>
         protected string CopyBuildOutput(string part)
         {
-            string app = Path.Combine(Folder, part);
-            FileUtils.CopyFile(AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "K3ServiceTool.Tests"), part), app);
+            string app = Path.Combine(Folder, Path.GetFileName(part));
+            FileUtils.CopyFile(BuildOutput(part), app);
             return app;
+        }
+
+        /// <summary>
+        /// The build output folder of a project, built beside this one.
+        /// </summary>
+        protected static string BuildOutput(string project)
+        {
+            return AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "K3ServiceTool.Tests"), project);
         }
 
         /// <summary>
