@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Kingdee.DeskTool.Detector.Common;
 using Microsoft.Win32;
@@ -35,37 +34,26 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void GetIpAsksTheLocationServiceThroughTheProxy()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
             string areas = Path.Combine(Folder, "areas.txt");
             File.WriteAllText(areas, "127.0.0.1 110000 北京市\n", Encoding.UTF8);
-            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
-
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildOutput(Path.Combine("stubs", "IpService")), "IpService.exe") + "\" " + port + " \"" + areas + "\"");
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            using (Process service = Process.Start(start))
+            int port;
+            Process service = StartServer(Path.Combine("stubs", "IpService"), "IpService.exe", out port, "\"" + areas + "\"");
+            try
             {
-                try
-                {
-                    service.StandardOutput.ReadLine();
-                    IpInfor mapped = ComputerInfo.GetIp();
-                    Assert.Equal("127.0.0.1", mapped.Cip);
-                    Assert.Equal("110000", mapped.Cid);
-                    Assert.Equal("北京市", mapped.Cname);
+                Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+                IpInfor mapped = ComputerInfo.GetIp();
+                Assert.Equal("127.0.0.1", mapped.Cip);
+                Assert.Equal("110000", mapped.Cid);
+                Assert.Equal("北京市", mapped.Cname);
 
-                    File.WriteAllText(areas, "10.1.2.3 310000 上海市\n", Encoding.UTF8);
-                    IpInfor unmapped = ComputerInfo.GetIp();
-                    Assert.Equal("127.0.0.1", unmapped.Cip);
-                    Assert.Equal("440300", unmapped.Cid);
-                }
-                finally
-                {
-                    service.Kill();
-                    service.WaitForExit();
-                }
+                File.WriteAllText(areas, "10.1.2.3 310000 上海市\n", Encoding.UTF8);
+                IpInfor unmapped = ComputerInfo.GetIp();
+                Assert.Equal("127.0.0.1", unmapped.Cip);
+                Assert.Equal("440300", unmapped.Cid);
+            }
+            finally
+            {
+                Stop(service);
             }
             Assert.Null(ComputerInfo.GetIp());
         }

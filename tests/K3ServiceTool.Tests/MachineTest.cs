@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Xml.Linq;
 using Kingdee.DeskTool.Detector.Common;
 using Microsoft.Win32;
@@ -95,6 +97,31 @@ namespace K3ServiceTool.Tests
                 Assert.Equal(0, process.ExitCode);
                 return output;
             }
+        }
+
+        /// <summary>
+        /// Starts a stand-in server from its build output on a free loopback port, once it says it
+        /// listens; the port goes before the other arguments.
+        /// </summary>
+        protected static Process StartServer(string project, string program, out int port, string arguments)
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildOutput(project), program) + "\" " + port + " " + arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            Process server = Process.Start(start);
+            server.StandardOutput.ReadLine();
+            return server;
+        }
+
+        protected static void Stop(Process server)
+        {
+            server.Kill();
+            server.WaitForExit();
+            server.Dispose();
         }
 
         protected static void Remote()
