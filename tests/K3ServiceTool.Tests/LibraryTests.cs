@@ -97,14 +97,17 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void ServiceHelperFindsAndStartsServicesByName()
         {
-            Machine("<Wmi><Win32_Service Name='KDHRHost' State='Stopped' StartMode='Disabled' /></Wmi>");
+            Machine("<Wmi><Win32_Service Name='KDHRHost' State='Stopped' StartMode='Disabled' /><Win32_Service Name='MSDTC' State='Paused' StartMode='Auto' /></Wmi>");
             Assert.True(ServiceHelper.IsServiceExists("KDHRHost"));
             Assert.False(ServiceHelper.IsServiceExists("K3'Host"));
 
             Assert.True(ServiceHelper.StartService("KDHRHost"));
-            Assert.Equal("Running", (string)Data.Descendants("Win32_Service").Single().Attribute("State"));
-            Assert.Equal("Auto", (string)Data.Descendants("Win32_Service").Single().Attribute("StartMode"));
+            Assert.Equal("Running", (string)Data.Descendants("Win32_Service").First().Attribute("State"));
+            Assert.Equal("Auto", (string)Data.Descendants("Win32_Service").First().Attribute("StartMode"));
             Assert.False(ServiceHelper.StartService("KDHRHost"));
+
+            Assert.True(ServiceHelper.StartService("MSDTC"));
+            Assert.Equal("Running", (string)Data.Descendants("Win32_Service").Last().Attribute("State"));
         }
 
         [Fact]
