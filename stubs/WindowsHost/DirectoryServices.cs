@@ -9,7 +9,7 @@ using WindowsHost;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry : IDisposable
+    public class DirectoryEntry
     {
         private readonly string m_keyPath;
         private PropertyCollection m_properties;
@@ -95,8 +95,6 @@ namespace System.DirectoryServices
             }
             return key;
         }
-
-        public void Dispose() { }
     }
 
     public class PropertyCollection

@@ -25,13 +25,14 @@ namespace System.Management
     {
         public ManagementScope(string path) : this(path, new ConnectionOptions()) { }
 
+        /// <summary>
+        /// Every machine and namespace reaches the same data file.
+        /// </summary>
         public ManagementScope(string path, ConnectionOptions options)
         {
-            Path = path;
             Options = options;
         }
 
-        public string Path { get; private set; }
         public ConnectionOptions Options { get; set; }
     }
 
