@@ -40,12 +40,20 @@ namespace K3ServiceTool.Tests
         private void StartServer(string content, string password = "K3Server!")
         {
             m_serverData = Path.Combine(Folder, "sqlserver.xml");
-            File.WriteAllText(m_serverData, "<SqlServer User='sa' Password='K3Server!'>" + content + "</SqlServer>");
+            WriteServer(content);
             int port;
             m_server = StartServer(Path.Combine("stubs", "SqlServer"), "SqlServer.exe", out port, "\"" + m_serverData + "\"");
             ConfigInfo.ConnectString = "Data Source=127.0.0.1," + port + ";User ID=sa;Password=" + password + ";Pooling=false";
             ConfigInfo.CanConnectToDataBase = DetectorHost.Program.CanConnect(ConfigInfo.ConnectString);
             ConfigInfo.FragDataBases = "";
+        }
+
+        /// <summary>
+        /// The stand-in reads its data file at each batch, so a running server sees a rewrite.
+        /// </summary>
+        private void WriteServer(string content)
+        {
+            File.WriteAllText(m_serverData, "<SqlServer User='sa' Password='K3Server!'>" + content + "</SqlServer>");
         }
 
         public void Dispose()
@@ -100,7 +108,7 @@ namespace K3ServiceTool.Tests
             Assert.Equal(enu_RepairMode.None, detector.RepairMode);
             Assert.Equal("0", Option("xp_cmdshell", "Run"));
 
-            File.WriteAllText(m_serverData, "<SqlServer User='sa' Password='K3Server!'>" + Version2005 + Options + Memory32Bit4GB + "<Drive Name='C' FreeMB='1' /></SqlServer>");
+            WriteServer(Version2005 + Options + Memory32Bit4GB + "<Drive Name='C' FreeMB='1' />");
             Assert.Equal("没有找到启动操作系统的配置文件'BOOT.ini'。", Messages(detector.Check()));
             Assert.Equal(enu_RepairMode.Manual, detector.RepairMode);
         }

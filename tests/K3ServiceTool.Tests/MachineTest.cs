@@ -83,9 +83,7 @@ namespace K3ServiceTool.Tests
         /// </summary>
         protected static string Run(string program, params string[] environment)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + program + "\"");
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
+            ProcessStartInfo start = Mono(program, "");
             foreach (string setting in environment)
             {
                 start.EnvironmentVariables[setting.Substring(0, setting.IndexOf('='))] = setting.Substring(setting.IndexOf('=') + 1);
@@ -109,12 +107,17 @@ namespace K3ServiceTool.Tests
             free.Start();
             port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildOutput(project), program) + "\" " + port + " " + arguments);
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            Process server = Process.Start(start);
+            Process server = Process.Start(Mono(Path.Combine(BuildOutput(project), program), port + " " + arguments));
             server.StandardOutput.ReadLine();
             return server;
+        }
+
+        private static ProcessStartInfo Mono(string program, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + program + "\" " + arguments);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            return start;
         }
 
         protected static void Stop(Process server)
