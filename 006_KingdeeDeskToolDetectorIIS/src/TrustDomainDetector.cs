@@ -85,7 +85,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                     int i = 1;
                     if (listKey.Count > 0)
                     {
-                        while (listKey.Contains(rangeKey))
+                        while (objUserKey.OpenSubKey(rangeKey) != null)
                         {
                             i++;
                             rangeKey = "Range" + i.ToString();

@@ -175,12 +175,13 @@ namespace K3ServiceTool.Tests
 
         [Theory]
         [InlineData("k3server", @"ZoneMap\Domains\k3server")]
-        [InlineData("192.168.10.20", @"ZoneMap\Ranges\Range1")]
+        [InlineData("192.168.10.20", @"ZoneMap\Ranges\Range2")]
         public void TrustDomainDetectorAddsTheTargetToTrustedSites(string machineName, string zoneKey)
         {
             const string settings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\";
             Registry.CurrentUser.CreateSubKey(settings + @"ZoneMap\Domains").Close();
-            Registry.CurrentUser.CreateSubKey(settings + @"ZoneMap\Ranges").Close();
+            SetValue(Registry.CurrentUser, settings + @"ZoneMap\Ranges\Range1", ":Range", "10.0.0.5");
+            SetValue(Registry.CurrentUser, settings + @"ZoneMap\Ranges\Range1", "http", 2);
             ConfigInfo.MachineName = machineName;
             IDetector detector = Detector("IIS.TrustDomainDetector");
 
@@ -191,6 +192,8 @@ namespace K3ServiceTool.Tests
 
             Assert.Equal("[" + machineName + "]是本机的可信站点。", Messages(detector.Check()));
             Assert.Equal(enu_RepairMode.NoNeedRepair, detector.RepairMode);
+            ConfigInfo.MachineName = "10.0.0.5";
+            Assert.Equal("[10.0.0.5]是本机的可信站点。", Messages(detector.Check()));
         }
     }
 }
