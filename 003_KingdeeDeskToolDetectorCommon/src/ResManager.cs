@@ -25,16 +25,9 @@ namespace Kingdee.K3
             return text;
         }
 
-        /// <summary>
-        /// The text is formatted with the arguments when any are given.
-        /// </summary>
         public static string LoadKDString(string text, string id, SubSystemType subSystem, object[] args)
         {
-            if (args == null || args.Length == 0)
-            {
-                return text;
-            }
-            return string.Format(text, args);
+            return text;
         }
     }
 }

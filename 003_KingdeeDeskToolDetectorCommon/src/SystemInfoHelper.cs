@@ -10,7 +10,7 @@ namespace Kingdee.DeskTool.Detector.Common
     /// </summary>
     public class SystemInfoHelper
     {
-        private static readonly string[] s_units = { "B", "KB", "MB", "GB", "TB" };
+        private static readonly string[] m_units = { "B", "KB", "MB", "GB", "TB" };
 
         /// <summary>
         /// 是否安装了指定版本的.NET Framework
@@ -63,12 +63,12 @@ namespace Kingdee.DeskTool.Detector.Common
         public static string ChangeDiskSizeToUnit(double size)
         {
             int unit = 0;
-            while (size >= 1024 && unit < s_units.Length - 1)
+            while (size >= 1024 && unit < m_units.Length - 1)
             {
                 size /= 1024;
                 unit++;
             }
-            return size.ToString("0.00") + " " + s_units[unit];
+            return size.ToString("0.00") + " " + m_units[unit];
         }
 
         /// <summary>

@@ -6,6 +6,9 @@ using Kingdee.DeskTool.Detector.Common;
 
 namespace DetectorHost
 {
+    /// <summary>
+    /// The host: arguments into ConfigInfo, then the named detector's Check and Repair.
+    /// </summary>
     public class Program
     {
         private const string Usage = "DetectorHost.exe <detector full class name> [--repair] [--remote] [--machine name] [--user name] [--password text] [--connection string] [--frag databases]";
@@ -39,7 +42,10 @@ namespace DetectorHost
             IDetector detector = Create(args[0]);
             CheckInfo checkInfo = detector.Check();
             Console.WriteLine("Check:");
-            checkInfo.Message.ForEach(m => Console.WriteLine("  " + m));
+            foreach (string message in checkInfo.Message)
+            {
+                Console.WriteLine("  " + message);
+            }
             Console.WriteLine("CheckStatus: " + checkInfo.CheckStatus);
             Console.WriteLine("ErrorMessage: " + checkInfo.ErrorMessage);
             Console.WriteLine("RepairMode: " + detector.RepairMode);
@@ -52,7 +58,10 @@ namespace DetectorHost
                     Console.WriteLine("  (null RepairInfo)");
                     return 0;
                 }
-                repairInfo.Message.ForEach(m => Console.WriteLine("  " + m));
+                foreach (string message in repairInfo.Message)
+                {
+                    Console.WriteLine("  " + message);
+                }
                 Console.WriteLine("RepairStatus: " + repairInfo.RepairStatus);
                 Console.WriteLine("ErrorMessage: " + repairInfo.ErrorMessage);
             }
@@ -68,6 +77,9 @@ namespace DetectorHost
             return (IDetector)Activator.CreateInstance(Type.GetType(className + ", " + assemblyName, true));
         }
 
+        /// <summary>
+        /// Whether the connection string opens a connection.
+        /// </summary>
         public static bool CanConnect(string connectionString)
         {
             if (string.IsNullOrEmpty(connectionString))

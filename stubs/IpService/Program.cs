@@ -4,13 +4,15 @@
 // that its data file gives that address (lines of "address code name"; none when unmapped).
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
 namespace IpService
 {
+    /// <summary>
+    /// The server: one request at a time, each answered and closed.
+    /// </summary>
     public class Program
     {
         public static void Main(string[] args)
@@ -48,12 +50,13 @@ namespace IpService
         private static string Area(string dataFile, string address)
         {
             string json = "\"cip\": \"" + address + "\"";
-            string[] area = File.ReadAllLines(dataFile, Encoding.UTF8)
-                .Select(line => line.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries))
-                .FirstOrDefault(parts => parts.Length == 3 && parts[0] == address);
-            if (area != null)
+            foreach (string line in File.ReadAllLines(dataFile, Encoding.UTF8))
             {
-                json += ", \"cid\": \"" + area[1] + "\", \"cname\": \"" + area[2].Trim() + "\"";
+                string[] area = line.Split(new char[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                if (area.Length == 3 && area[0] == address)
+                {
+                    return json + ", \"cid\": \"" + area[1] + "\", \"cname\": \"" + area[2].Trim() + "\"";
+                }
             }
             return json;
         }

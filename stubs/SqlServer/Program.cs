@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -15,10 +14,13 @@ using System.Xml.Linq;
 
 namespace SqlServerStandIn
 {
+    /// <summary>
+    /// The listener: one thread for each connection.
+    /// </summary>
     public class Program
     {
-        private static readonly object s_lock = new object();
-        private static string s_dataFile;
+        private static readonly object m_lock = new object();
+        private static string m_dataFile;
 
         public static void Main(string[] args)
         {
@@ -27,52 +29,50 @@ namespace SqlServerStandIn
                 Console.WriteLine("SqlServer.exe <port> [data file]");
                 return;
             }
-            s_dataFile = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.xml");
+            m_dataFile = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.xml");
             TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
             Console.WriteLine("SqlServer stand-in listening on " + listener.LocalEndpoint);
             while (true)
             {
-                TcpClient client = listener.AcceptTcpClient();
-                Thread connection = new Thread(() => Serve(client));
+                Thread connection = new Thread(new ParameterizedThreadStart(Serve));
                 connection.IsBackground = true;
-                connection.Start();
+                connection.Start(listener.AcceptTcpClient());
             }
         }
 
-        private static void Serve(TcpClient client)
+        private static void Serve(object state)
         {
-            using (client)
+            using (TcpClient client = (TcpClient)state)
             using (NetworkStream stream = client.GetStream())
             {
                 try
                 {
                     byte type;
                     byte[] message;
+                    byte[] version = null;
                     while ((message = Tds.Read(stream, out type)) != null)
                     {
                         Tds.TokenWriter reply = new Tds.TokenWriter();
                         switch (type)
                         {
                             case Tds.PreLogin:
-                                Tds.Send(stream, Tds.Reply, Tds.PreLoginReply());
+                                version = Version();
+                                Tds.Send(stream, Tds.Reply, Tds.PreLoginReply(version));
                                 continue;
                             case Tds.Login7:
                                 if (Login(message, reply))
                                 {
-                                    Tds.Send(stream, Tds.Reply, Tds.LoginAck());
+                                    Tds.Send(stream, Tds.Reply, Tds.LoginAck(version));
                                     continue;
                                 }
                                 Tds.Send(stream, Tds.Reply, reply.ToArray());
                                 return;
                             case Tds.SqlBatch:
-                                lock (s_lock)
+                                lock (m_lock)
                                 {
-                                    new Batch(s_dataFile, reply).Run(Tds.BatchText(message));
+                                    new Batch(m_dataFile, reply).Run(Tds.BatchText(message));
                                 }
-                                break;
-                            case Tds.Attention:
-                                reply.Done(0x20, 0);
                                 break;
                             default:
                                 reply.Error(16, 16, "Request type " + type + " is not supported.");
@@ -88,6 +88,25 @@ namespace SqlServerStandIn
             }
         }
 
+        private static XElement Server()
+        {
+            lock (m_lock)
+            {
+                return XDocument.Load(m_dataFile).Root;
+            }
+        }
+
+        /// <summary>
+        /// The data file's ProductVersion (major.minor.build) as TDS carries it: major, minor, and
+        /// the build in two bytes.
+        /// </summary>
+        private static byte[] Version()
+        {
+            string[] parts = ((string)Batch.Find(Server(), "Property", "Name", "ProductVersion").Attribute("Value")).Split('.');
+            int build = int.Parse(parts[2]);
+            return new byte[] { byte.Parse(parts[0]), byte.Parse(parts[1]), (byte)(build >> 8), (byte)build };
+        }
+
         /// <summary>
         /// The login is checked against the user and password in the data file.
         /// </summary>
@@ -95,11 +114,7 @@ namespace SqlServerStandIn
         {
             string user, password;
             Tds.ReadLogin(message, out user, out password);
-            XElement server;
-            lock (s_lock)
-            {
-                server = XDocument.Load(s_dataFile).Root;
-            }
+            XElement server = Server();
             if (user == (string)server.Attribute("User") && password == (string)server.Attribute("Password"))
             {
                 return true;
@@ -116,7 +131,7 @@ namespace SqlServerStandIn
     internal class Batch
     {
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-        private static readonly string[] s_configureColumns = { "name", "minimum", "maximum", "config_value", "run_value" };
+        private static readonly string[] m_configureColumns = { "name", "minimum", "maximum", "config_value", "run_value" };
 
         private readonly string m_dataFile;
         private readonly Tds.TokenWriter m_reply;
@@ -140,22 +155,24 @@ namespace SqlServerStandIn
         {
             try
             {
-                List<string> statements;
+                List<string> statements = new List<string>();
                 if (Regex.IsMatch(text, @"showcontig|DBREINDEX", Options) || Regex.IsMatch(text, @"^\s*select\b", Options))
                 {
-                    statements = new List<string> { text.Trim() };
+                    statements.Add(text.Trim());
                 }
                 else
                 {
-                    statements = text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
+                    foreach (string line in text.Split('\n'))
+                    {
+                        if (line.Trim().Length > 0)
+                        {
+                            statements.Add(line.Trim());
+                        }
+                    }
                 }
                 for (int i = 0; i < statements.Count; i++)
                 {
                     Execute(statements[i], i < statements.Count - 1);
-                }
-                if (statements.Count == 0)
-                {
-                    m_reply.Done(0, 0);
                 }
                 if (m_changed)
                 {
@@ -172,12 +189,21 @@ namespace SqlServerStandIn
         private void Execute(string statement, bool more)
         {
             Match m;
+            List<string[]> rows = new List<string[]>();
             if (Regex.IsMatch(statement, "showcontig", Options))
             {
-                List<XElement> tables = Database(UseTarget(statement)).Elements("Table").ToList();
-                int fragmented = tables.Count(t => Number((string)t.Attribute("ScanDensity")) < 80);
-                double percent = tables.Count == 0 ? 0 : fragmented * 100.0 / tables.Count;
-                m_reply.ResultSet(new[] { "" }, new[] { new[] { percent.ToString("R", CultureInfo.InvariantCulture) } }, more);
+                int tables = 0;
+                int fragmented = 0;
+                foreach (XElement table in Database(UseTarget(statement)).Elements("Table"))
+                {
+                    tables++;
+                    if (Number((string)table.Attribute("ScanDensity")) < 80)
+                    {
+                        fragmented++;
+                    }
+                }
+                double percent = tables == 0 ? 0 : fragmented * 100.0 / tables;
+                m_reply.ResultSet(new string[] { "" }, new string[][] { new string[] { percent.ToString("R", CultureInfo.InvariantCulture) } }, more);
             }
             else if (Regex.IsMatch(statement, "DBREINDEX", Options))
             {
@@ -190,26 +216,31 @@ namespace SqlServerStandIn
             }
             else if ((m = Regex.Match(statement, @"^exec\s+(master\.\.)?xp_msver\s*(.*)$", Options)).Success)
             {
-                string[] names = Literals(m.Groups[2].Value);
-                int index = 0;
-                m_reply.ResultSet(new[] { "Index", "Name", "Internal_Value", "Character_Value" },
-                    m_server.Elements("Msver")
-                        .Where(v => names.Length == 0 || names.Any(n => Same(n, (string)v.Attribute("Name"))))
-                        .Select(v => new[] { (++index).ToString(), (string)v.Attribute("Name"), (string)v.Attribute("Internal"), (string)v.Attribute("Character") })
-                        .ToList(), more);
+                foreach (string name in Literals(m.Groups[2].Value))
+                {
+                    XElement value = Find(m_server, "Msver", "Name", name);
+                    if (value != null)
+                    {
+                        rows.Add(new string[] { (rows.Count + 1).ToString(), (string)value.Attribute("Name"), (string)value.Attribute("Internal"), (string)value.Attribute("Character") });
+                    }
+                }
+                m_reply.ResultSet(new string[] { "Index", "Name", "Internal_Value", "Character_Value" }, rows, more);
             }
             else if (Regex.IsMatch(statement, @"^(exec\s+)?(master\.\.)?xp_fixeddrives$", Options))
             {
-                m_reply.ResultSet(new[] { "drive", "MB free" },
-                    m_server.Elements("Drive").Select(d => new[] { (string)d.Attribute("Name"), (string)d.Attribute("FreeMB") }).ToList(), more);
+                foreach (XElement drive in m_server.Elements("Drive"))
+                {
+                    rows.Add(new string[] { (string)drive.Attribute("Name"), (string)drive.Attribute("FreeMB") });
+                }
+                m_reply.ResultSet(new string[] { "drive", "MB free" }, rows, more);
             }
             else if ((m = Regex.Match(statement, @"^exec\s+(master\.\.)?xp_cmdshell\s+N?'((?:[^']|'')*)'$", Options)).Success)
             {
                 CommandShell(m.Groups[2].Value.Replace("''", "'"), more);
             }
-            else if ((m = Regex.Match(statement, @"^(exec\s+)?sp_configure(\s+N?'((?:[^']|'')*)'(\s*,\s*(\d+))?)?$", Options)).Success)
+            else if ((m = Regex.Match(statement, @"^(exec\s+)?sp_configure\s+N?'((?:[^']|'')*)'(\s*,\s*(\d+))?$", Options)).Success)
             {
-                Configure(m.Groups[3].Success ? m.Groups[3].Value.Replace("''", "'") : null, m.Groups[5].Success ? m.Groups[5].Value : null, more);
+                Configure(m.Groups[2].Value.Replace("''", "'"), m.Groups[4].Success ? m.Groups[4].Value : null, more);
             }
             else if (Regex.IsMatch(statement, @"^reconfigure(\s+with\s+override)?$", Options))
             {
@@ -222,8 +253,11 @@ namespace SqlServerStandIn
             }
             else if (Regex.IsMatch(statement, @"^(exec\s+)?sp_helpdb$", Options))
             {
-                m_reply.ResultSet(new[] { "name", "db_size" },
-                    m_server.Elements("Database").Select(d => new[] { (string)d.Attribute("Name"), Number((string)d.Attribute("SizeMB")).ToString("0.00", CultureInfo.InvariantCulture) + " MB" }).ToList(), more);
+                foreach (XElement database in m_server.Elements("Database"))
+                {
+                    rows.Add(new string[] { (string)database.Attribute("Name"), Number((string)database.Attribute("SizeMB")).ToString("0.00", CultureInfo.InvariantCulture) + " MB" });
+                }
+                m_reply.ResultSet(new string[] { "name", "db_size" }, rows, more);
             }
             else if ((m = Regex.Match(statement, @"^alter\s+database\s+\[((?:[^\]]|\]\])*)\]\s+set\s+(\w+)\s+(\w+)$", Options)).Success)
             {
@@ -246,33 +280,40 @@ namespace SqlServerStandIn
             Match databaseProperty = Regex.Match(statement, @"DATABASEPROPERTYEX\(N'((?:[^']|'')*)',\s*N'(\w+)'\)\s+as\s+(\w+)", Options);
             if (properties.Count > 0)
             {
-                m_reply.ResultSet(properties.Cast<Match>().Select(p => p.Groups[2].Value).ToArray(),
-                    new[] { properties.Cast<Match>().Select(p => (string)m_server.Elements("Property").Where(e => Same((string)e.Attribute("Name"), p.Groups[1].Value)).Select(e => e.Attribute("Value")).FirstOrDefault()).ToArray() }, more);
+                string[] columns = new string[properties.Count];
+                string[] values = new string[properties.Count];
+                for (int i = 0; i < properties.Count; i++)
+                {
+                    columns[i] = properties[i].Groups[2].Value;
+                    XElement property = Find(m_server, "Property", "Name", properties[i].Groups[1].Value);
+                    values[i] = property == null ? null : (string)property.Attribute("Value");
+                }
+                m_reply.ResultSet(columns, new string[][] { values }, more);
             }
             else if (databaseProperty.Success)
             {
-                XElement database = FindDatabase(databaseProperty.Groups[1].Value.Replace("''", "'"));
+                XElement database = Find(m_server, "Database", "Name", databaseProperty.Groups[1].Value.Replace("''", "'"));
                 string name = databaseProperty.Groups[2].Value;
-                string attribute = Same(name, "RECOVERY") ? "Recovery" : Same(name, "IsAutoShrink") ? "AutoShrink" : Same(name, "IsAutoUpdateStatistics") ? "AutoUpdateStatistics" : null;
-                m_reply.ResultSet(new[] { databaseProperty.Groups[3].Value }, new[] { new[] { database == null || attribute == null ? null : (string)database.Attribute(attribute) } }, more);
+                string attribute = Same(name, "RECOVERY") ? "Recovery" : Same(name, "IsAutoShrink") ? "AutoShrink" : "AutoUpdateStatistics";
+                m_reply.ResultSet(new string[] { databaseProperty.Groups[3].Value }, new string[][] { new string[] { database == null ? null : (string)database.Attribute(attribute) } }, more);
             }
             else if (Regex.IsMatch(statement, @"\bfrom\s+sysdatabases\b", Options))
             {
                 bool withDrive = Regex.IsMatch(statement, @"substring\(filename,\s*1,\s*1\)\s+as\s+drive", Options);
                 Match notIn = Regex.Match(statement, @"where\s+name\s+not\s+in\s*\(([^)]*)\)", Options);
                 Match equals = Regex.Match(statement, @"where\s+name\s*=\s*'((?:[^']|'')*)'", Options);
-                IEnumerable<XElement> databases = m_server.Elements("Database");
-                if (notIn.Success)
+                List<string> excluded = Literals(notIn.Groups[1].Value);
+                List<string[]> rows = new List<string[]>();
+                foreach (XElement database in m_server.Elements("Database"))
                 {
-                    string[] excluded = Literals(notIn.Groups[1].Value);
-                    databases = databases.Where(d => !excluded.Any(x => Same(x, (string)d.Attribute("Name"))));
+                    string name = (string)database.Attribute("Name");
+                    if (Listed(excluded, name) || (equals.Success && !Same(name, equals.Groups[1].Value.Replace("''", "'"))))
+                    {
+                        continue;
+                    }
+                    rows.Add(withDrive ? new string[] { name, (string)database.Attribute("Drive") } : new string[] { name });
                 }
-                if (equals.Success)
-                {
-                    databases = databases.Where(d => Same((string)d.Attribute("Name"), equals.Groups[1].Value.Replace("''", "'")));
-                }
-                m_reply.ResultSet(withDrive ? new[] { "name", "drive" } : new[] { "name" },
-                    databases.Select(d => withDrive ? new[] { (string)d.Attribute("Name"), (string)d.Attribute("Drive") } : new[] { (string)d.Attribute("Name") }).ToList(), more);
+                m_reply.ResultSet(withDrive ? new string[] { "name", "drive" } : new string[] { "name" }, rows, more);
             }
             else
             {
@@ -281,28 +322,30 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// sp_configure: without a value, the option's row (all shown options without a name); with
-        /// one, sets its config value. Advanced options need 'show advanced options' running at 1.
+        /// sp_configure: without a value, the option's row; with one, sets its config value.
+        /// Advanced options need 'show advanced options' running at 1.
         /// </summary>
         private void Configure(string name, string value, bool more)
         {
-            bool showAdvanced = m_server.Elements("Option").Any(o => (string)o.Attribute("Name") == "show advanced options" && (string)o.Attribute("Run") == "1");
-            List<XElement> options = m_server.Elements("Option")
-                .Where(o => (name == null || Same((string)o.Attribute("Name"), name)) && (showAdvanced || (string)o.Attribute("Advanced") != "1"))
-                .ToList();
-            if (name != null && options.Count == 0)
+            XElement option = Find(m_server, "Option", "Name", name);
+            if (option == null || ((string)option.Attribute("Advanced") == "1" && RunValue("show advanced options") != "1"))
             {
                 throw new SqlError(15123, "The configuration option '" + name + "' does not exist, or it may be an advanced option.");
             }
             if (value != null)
             {
-                options[0].SetAttributeValue("Config", value);
+                option.SetAttributeValue("Config", value);
                 m_changed = true;
                 m_reply.Done((ushort)(more ? 1 : 0), 0);
                 return;
             }
-            m_reply.ResultSet(s_configureColumns,
-                options.Select(o => new[] { (string)o.Attribute("Name"), (string)o.Attribute("Minimum"), (string)o.Attribute("Maximum"), (string)o.Attribute("Config"), (string)o.Attribute("Run") }).ToList(), more);
+            m_reply.ResultSet(m_configureColumns, new string[][] { new string[] { (string)option.Attribute("Name"), (string)option.Attribute("Minimum"), (string)option.Attribute("Maximum"), (string)option.Attribute("Config"), (string)option.Attribute("Run") } }, more);
+        }
+
+        private string RunValue(string optionName)
+        {
+            XElement option = Find(m_server, "Option", "Name", optionName);
+            return option == null ? null : (string)option.Attribute("Run");
         }
 
         /// <summary>
@@ -311,39 +354,36 @@ namespace SqlServerStandIn
         /// </summary>
         private void CommandShell(string command, bool more)
         {
-            XElement option = m_server.Elements("Option").FirstOrDefault(o => (string)o.Attribute("Name") == "xp_cmdshell");
-            if (option != null && (string)option.Attribute("Run") == "0")
+            if (RunValue("xp_cmdshell") == "0")
             {
                 throw new SqlError(15281, "SQL Server blocked access to procedure 'sys.xp_cmdshell' of component 'xp_cmdshell' because this component is turned off as part of the security configuration for this server.");
             }
             List<string[]> output = new List<string[]>();
             Match exist = Regex.Match(command, @"^if\s+exist\s+""?([^""]+?)""?\s+@?echo\s+(.*)$", Options);
-            Match type = Regex.Match(command, @"^type\s+""?([^""]+?)""?$", Options);
             if (exist.Success)
             {
                 if (FindFile(exist.Groups[1].Value) != null)
                 {
-                    output.Add(new[] { exist.Groups[2].Value.Trim() });
-                }
-            }
-            else if (type.Success)
-            {
-                XElement file = FindFile(type.Groups[1].Value);
-                if (file == null)
-                {
-                    output.Add(new[] { "The system cannot find the file specified." });
-                }
-                else
-                {
-                    output.AddRange(file.Value.Replace("\r\n", "\n").Trim('\n').Split('\n').Select(line => new[] { line }));
+                    output.Add(new string[] { exist.Groups[2].Value.Trim() });
                 }
             }
             else
             {
-                output.Add(new[] { "'" + command.Split(' ')[0] + "' is not recognized as an internal or external command," });
+                XElement file = FindFile(Regex.Match(command, @"^type\s+""?([^""]+?)""?$", Options).Groups[1].Value);
+                if (file == null)
+                {
+                    output.Add(new string[] { "The system cannot find the file specified." });
+                }
+                else
+                {
+                    foreach (string line in file.Value.Replace("\r\n", "\n").Trim('\n').Split('\n'))
+                    {
+                        output.Add(new string[] { line });
+                    }
+                }
             }
             output.Add(new string[] { null });
-            m_reply.ResultSet(new[] { "output" }, output, more);
+            m_reply.ResultSet(new string[] { "output" }, output, more);
         }
 
         private void AlterDatabase(string name, string option, string value)
@@ -376,14 +416,24 @@ namespace SqlServerStandIn
             return use.Groups[1].Value.Replace("]]", "]");
         }
 
-        private XElement FindDatabase(string name)
+        /// <summary>
+        /// The first element of that name whose attribute holds the value, in any case; null when none does.
+        /// </summary>
+        internal static XElement Find(XElement server, string elementName, string attributeName, string value)
         {
-            return m_server.Elements("Database").FirstOrDefault(d => Same((string)d.Attribute("Name"), name));
+            foreach (XElement element in server.Elements(elementName))
+            {
+                if (Same((string)element.Attribute(attributeName), value))
+                {
+                    return element;
+                }
+            }
+            return null;
         }
 
         private XElement Database(string name)
         {
-            XElement database = FindDatabase(name);
+            XElement database = Find(m_server, "Database", "Name", name);
             if (database == null)
             {
                 throw new SqlError(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
@@ -393,12 +443,29 @@ namespace SqlServerStandIn
 
         private XElement FindFile(string path)
         {
-            return m_server.Elements("File").FirstOrDefault(f => Same((string)f.Attribute("Path"), path.Trim()));
+            return Find(m_server, "File", "Path", path.Trim());
         }
 
-        private static string[] Literals(string list)
+        private static List<string> Literals(string list)
         {
-            return Regex.Matches(list, @"N?'((?:[^']|'')*)'").Cast<Match>().Select(l => l.Groups[1].Value.Replace("''", "'")).ToArray();
+            List<string> literals = new List<string>();
+            foreach (Match literal in Regex.Matches(list, @"N?'((?:[^']|'')*)'"))
+            {
+                literals.Add(literal.Groups[1].Value.Replace("''", "'"));
+            }
+            return literals;
+        }
+
+        private static bool Listed(List<string> names, string name)
+        {
+            foreach (string listed in names)
+            {
+                if (Same(listed, name))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private static double Number(string text)
@@ -412,13 +479,21 @@ namespace SqlServerStandIn
         }
     }
 
+    /// <summary>
+    /// An error that SQL Server reports with its number.
+    /// </summary>
     internal class SqlError : Exception
     {
+        private readonly int m_number;
+
         internal SqlError(int number, string message) : base(message)
         {
-            Number = number;
+            m_number = number;
         }
 
-        internal int Number { get; private set; }
+        internal int Number
+        {
+            get { return m_number; }
+        }
     }
 }

@@ -8,16 +8,18 @@ using System.Text;
 
 namespace SqlServerStandIn
 {
+    /// <summary>
+    /// The TDS messages the stand-in reads and sends.
+    /// </summary>
     internal static class Tds
     {
         internal const byte SqlBatch = 0x01;
-        internal const byte Attention = 0x06;
         internal const byte Reply = 0x04;
         internal const byte Login7 = 0x10;
         internal const byte PreLogin = 0x12;
 
         private const int PacketSize = 4096;
-        private static readonly byte[] s_collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        private static readonly byte[] m_collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         /// <summary>
         /// One whole client message (its packets up to end-of-message); null when the client is gone.
@@ -88,11 +90,11 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Pre-login answer: version, encryption not supported, no instance, no MARS.
+        /// Pre-login answer: the server's version, encryption not supported, no instance, no MARS.
         /// </summary>
-        internal static byte[] PreLoginReply()
+        internal static byte[] PreLoginReply(byte[] version)
         {
-            byte[][] options = { new byte[] { 9, 0, 0x13, 0x88, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
+            byte[][] options = { new byte[] { version[0], version[1], version[2], version[3], 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
             TokenWriter w = new TokenWriter();
             int offset = options.Length * 5 + 1;
             for (int i = 0; i < options.Length; i++)
@@ -142,7 +144,10 @@ namespace SqlServerStandIn
             return Encoding.Unicode.GetString(batch, headers, batch.Length - headers);
         }
 
-        internal static byte[] LoginAck()
+        /// <summary>
+        /// The login acknowledgement with the server's version.
+        /// </summary>
+        internal static byte[] LoginAck(byte[] version)
         {
             TokenWriter w = new TokenWriter();
             w.EnvChange(1, "master", "master");
@@ -150,7 +155,7 @@ namespace SqlServerStandIn
             w.UShort(8);
             w.Byte(7);
             w.Byte(5);
-            w.Bytes(s_collation);
+            w.Bytes(m_collation);
             w.Byte(0);
             w.EnvChange(4, "4096", "4096");
             string program = "Microsoft SQL Server";
@@ -159,11 +164,14 @@ namespace SqlServerStandIn
             w.Byte(1);
             w.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
             w.BVarChar(program);
-            w.Bytes(new byte[] { 9, 0, 0x13, 0x88 });
+            w.Bytes(version);
             w.Done(0, 0);
             return w.ToArray();
         }
 
+        /// <summary>
+        /// The tokens of one reply, in order.
+        /// </summary>
         internal class TokenWriter
         {
             private readonly MemoryStream m_stream = new MemoryStream();
@@ -199,7 +207,7 @@ namespace SqlServerStandIn
             }
 
             /// <summary>
-            /// DONE: status bits 0x01 more, 0x02 error, 0x10 count given, 0x20 attention.
+            /// DONE: status bits 0x01 more, 0x02 error, 0x10 count given.
             /// </summary>
             internal void Done(ushort status, long rowCount)
             {
@@ -234,7 +242,7 @@ namespace SqlServerStandIn
                 foreach (string column in columns)
                 {
                     Bytes(new byte[] { 0, 0, 0, 0, 0x01, 0x00, 0xE7, 0x40, 0x1F });
-                    Bytes(s_collation);
+                    Bytes(m_collation);
                     BVarChar(column);
                 }
                 long count = 0;

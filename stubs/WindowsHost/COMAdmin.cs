@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml.Linq;
 using WindowsHost;
 
@@ -31,6 +30,9 @@ namespace COMAdmin
         void set_Value(string propertyName, object value);
     }
 
+    /// <summary>
+    /// The catalog: every collection is the machine's applications.
+    /// </summary>
     public class COMAdminCatalogClass
     {
         /// <summary>
@@ -47,15 +49,28 @@ namespace COMAdmin
         }
     }
 
+    /// <summary>
+    /// The applications as Populate read them.
+    /// </summary>
     public class COMAdminCatalogCollection : IEnumerable
     {
         private List<CatalogObject> m_items = new List<CatalogObject>();
 
+        /// <summary>
+        /// Reads the applications and their values from the data file.
+        /// </summary>
         public void Populate()
         {
-            m_items = MachineData.Section(MachineData.Load(), "ComPlus").Elements("Application")
-                .Select(a => new CatalogObject(a.Attributes().ToDictionary(x => x.Name.LocalName, x => x.Value)))
-                .ToList();
+            m_items = new List<CatalogObject>();
+            foreach (XElement application in MachineData.Section(MachineData.Load(), "ComPlus").Elements("Application"))
+            {
+                Dictionary<string, string> values = new Dictionary<string, string>();
+                foreach (XAttribute value in application.Attributes())
+                {
+                    values[value.Name.LocalName] = value.Value;
+                }
+                m_items.Add(new CatalogObject(values));
+            }
         }
 
         /// <summary>
@@ -67,15 +82,17 @@ namespace COMAdmin
             int changed = 0;
             foreach (XElement application in MachineData.Section(doc, "ComPlus").Elements("Application"))
             {
-                CatalogObject item = m_items.FirstOrDefault(i => i.Values["Name"] == (string)application.Attribute("Name"));
-                if (item != null && item.Changed)
+                foreach (CatalogObject item in m_items)
                 {
-                    foreach (KeyValuePair<string, string> value in item.Values)
+                    if (item.m_changed && item.m_values["Name"] == (string)application.Attribute("Name"))
                     {
-                        application.SetAttributeValue(value.Key, value.Value);
+                        foreach (KeyValuePair<string, string> value in item.m_values)
+                        {
+                            application.SetAttributeValue(value.Key, value.Value);
+                        }
+                        item.m_changed = false;
+                        changed++;
                     }
-                    item.Changed = false;
-                    changed++;
                 }
             }
             MachineData.Save(doc);
@@ -87,25 +104,28 @@ namespace COMAdmin
             return m_items.GetEnumerator();
         }
 
+        /// <summary>
+        /// One application's values, by name, as the data file holds them.
+        /// </summary>
         private class CatalogObject : ICatalogObject
         {
-            internal readonly Dictionary<string, string> Values;
-            internal bool Changed;
+            internal readonly Dictionary<string, string> m_values;
+            internal bool m_changed;
 
             internal CatalogObject(Dictionary<string, string> values)
             {
-                Values = values;
+                m_values = values;
             }
 
             public object Name
             {
-                get { return Values["Name"]; }
+                get { return m_values["Name"]; }
             }
 
             public object get_Value(string propertyName)
             {
                 string text;
-                return Values.TryGetValue(propertyName, out text) ? MachineData.Typed(text) : null;
+                return m_values.TryGetValue(propertyName, out text) ? MachineData.Typed(text) : null;
             }
 
             /// <summary>
@@ -113,8 +133,8 @@ namespace COMAdmin
             /// </summary>
             public void set_Value(string propertyName, object value)
             {
-                Values[propertyName] = MachineData.Text(value);
-                Changed = true;
+                m_values[propertyName] = MachineData.Text(value);
+                m_changed = true;
             }
         }
     }

@@ -2,17 +2,21 @@
 // kept in the <Iis> section of the machine data file (MachineData) as keys with their properties.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using WindowsHost;
 
 namespace System.DirectoryServices
 {
+    /// <summary>
+    /// One key of the metabase; its properties are read once and written back on commit.
+    /// </summary>
     public class DirectoryEntry
     {
         private readonly string m_keyPath;
         private PropertyCollection m_properties;
+        private string m_username;
+        private string m_password;
 
         /// <summary>
         /// IIS://machine/W3SVC/...: every machine name reaches the same metabase.
@@ -28,8 +32,20 @@ namespace System.DirectoryServices
             m_keyPath = slash < 0 ? "" : rest.Substring(slash + 1).Trim('/');
         }
 
-        public string Username { get; set; }
-        public string Password { get; set; }
+        /// <summary>
+        /// The credentials of a remote metabase, which is the same one here.
+        /// </summary>
+        public string Username
+        {
+            get { return m_username; }
+            set { m_username = value; }
+        }
+
+        public string Password
+        {
+            get { return m_password; }
+            set { m_password = value; }
+        }
 
         /// <summary>
         /// The key's own name; reading it binds, so a key the metabase lacks throws.
@@ -64,10 +80,14 @@ namespace System.DirectoryServices
             XDocument doc = MachineData.Load();
             XElement key = Key(doc);
             key.RemoveNodes();
-            foreach (KeyValuePair<string, PropertyValueCollection> property in m_properties.Items)
+            foreach (KeyValuePair<string, PropertyValueCollection> property in m_properties.m_items)
             {
-                key.Add(new XElement("Property", new XAttribute("Name", property.Key),
-                    property.Value.Values.Select(v => new XElement("Value", MachineData.Text(v)))));
+                XElement element = new XElement("Property", new XAttribute("Name", property.Key));
+                foreach (object value in property.Value.m_values)
+                {
+                    element.Add(new XElement("Value", MachineData.Text(value)));
+                }
+                key.Add(element);
             }
             MachineData.Save(doc);
         }
@@ -87,27 +107,35 @@ namespace System.DirectoryServices
 
         private XElement Key(XDocument doc)
         {
-            XElement key = MachineData.Section(doc, "Iis").Elements("Key")
-                .FirstOrDefault(k => MachineData.SameName(((string)k.Attribute("Path") ?? "").Trim('/'), m_keyPath));
-            if (key == null)
+            foreach (XElement key in MachineData.Section(doc, "Iis").Elements("Key"))
             {
-                throw new COMException("The system cannot find the path specified.", unchecked((int)0x80070003));
+                if (MachineData.SameName(((string)key.Attribute("Path") ?? "").Trim('/'), m_keyPath))
+                {
+                    return key;
+                }
             }
-            return key;
+            throw new COMException("The system cannot find the path specified.", unchecked((int)0x80070003));
         }
     }
 
+    /// <summary>
+    /// A key's properties by name, in any case.
+    /// </summary>
     public class PropertyCollection
     {
-        internal readonly Dictionary<string, PropertyValueCollection> Items =
+        internal readonly Dictionary<string, PropertyValueCollection> m_items =
             new Dictionary<string, PropertyValueCollection>(StringComparer.OrdinalIgnoreCase);
 
         internal PropertyCollection(XElement key)
         {
             foreach (XElement property in key.Elements("Property"))
             {
-                Items[(string)property.Attribute("Name")] =
-                    new PropertyValueCollection(property.Elements("Value").Select(v => MachineData.Typed(v.Value)));
+                PropertyValueCollection values = new PropertyValueCollection();
+                foreach (XElement value in property.Elements("Value"))
+                {
+                    values.Add(MachineData.Typed(value.Value));
+                }
+                m_items[(string)property.Attribute("Name")] = values;
             }
         }
 
@@ -116,10 +144,10 @@ namespace System.DirectoryServices
             get
             {
                 PropertyValueCollection values;
-                if (!Items.TryGetValue(propertyName, out values))
+                if (!m_items.TryGetValue(propertyName, out values))
                 {
-                    values = new PropertyValueCollection(new object[0]);
-                    Items[propertyName] = values;
+                    values = new PropertyValueCollection();
+                    m_items[propertyName] = values;
                 }
                 return values;
             }
@@ -127,18 +155,16 @@ namespace System.DirectoryServices
 
         public bool Contains(string propertyName)
         {
-            return Items.ContainsKey(propertyName) && Items[propertyName].Values.Count > 0;
+            return m_items.ContainsKey(propertyName) && m_items[propertyName].m_values.Count > 0;
         }
     }
 
+    /// <summary>
+    /// The values of one property.
+    /// </summary>
     public class PropertyValueCollection
     {
-        internal readonly List<object> Values;
-
-        internal PropertyValueCollection(IEnumerable<object> values)
-        {
-            Values = new List<object>(values);
-        }
+        internal readonly List<object> m_values = new List<object>();
 
         /// <summary>
         /// As ADSI gives it: null, the single value, or object[] for several.
@@ -147,36 +173,24 @@ namespace System.DirectoryServices
         {
             get
             {
-                if (Values.Count == 0)
+                if (m_values.Count == 0)
                 {
                     return null;
                 }
-                return Values.Count == 1 ? Values[0] : Values.ToArray();
-            }
-            set
-            {
-                Values.Clear();
-                if (value is object[])
-                {
-                    Values.AddRange((object[])value);
-                }
-                else if (value != null)
-                {
-                    Values.Add(value);
-                }
+                return m_values.Count == 1 ? m_values[0] : m_values.ToArray();
             }
         }
 
         public object this[int index]
         {
-            get { return Values[index]; }
-            set { Values[index] = value; }
+            get { return m_values[index]; }
+            set { m_values[index] = value; }
         }
 
         public int Add(object value)
         {
-            Values.Add(value);
-            return Values.Count - 1;
+            m_values.Add(value);
+            return m_values.Count - 1;
         }
     }
 }

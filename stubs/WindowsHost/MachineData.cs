@@ -3,11 +3,13 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Xml.Linq;
 
 namespace WindowsHost
 {
+    /// <summary>
+    /// The machine data file and the conversions its values go through.
+    /// </summary>
     internal static class MachineData
     {
         /// <summary>
@@ -51,9 +53,19 @@ namespace WindowsHost
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// The element's attribute of that name in any case; null when it has none.
+        /// </summary>
         internal static XAttribute Attribute(XElement element, string name)
         {
-            return element.Attributes().FirstOrDefault(a => SameName(a.Name.LocalName, name));
+            foreach (XAttribute attribute in element.Attributes())
+            {
+                if (SameName(attribute.Name.LocalName, name))
+                {
+                    return attribute;
+                }
+            }
+            return null;
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Microsoft.Win32;
@@ -14,54 +13,111 @@ using WindowsHost;
 
 namespace System.Management
 {
+    /// <summary>
+    /// The credentials of a remote machine, which reaches the same data file here.
+    /// </summary>
     public class ConnectionOptions
     {
-        public string Username { get; set; }
-        public string Password { get; set; }
-        public bool EnablePrivileges { get; set; }
-    }
+        private string m_username;
+        private string m_password;
+        private bool m_enablePrivileges;
 
-    public class ManagementScope
-    {
-        public ManagementScope(string path) : this(path, new ConnectionOptions()) { }
-
-        /// <summary>
-        /// Every machine and namespace reaches the same data file.
-        /// </summary>
-        public ManagementScope(string path, ConnectionOptions options)
+        public string Username
         {
-            Options = options;
+            get { return m_username; }
+            set { m_username = value; }
         }
 
-        public ConnectionOptions Options { get; set; }
+        public string Password
+        {
+            get { return m_password; }
+            set { m_password = value; }
+        }
+
+        public bool EnablePrivileges
+        {
+            get { return m_enablePrivileges; }
+            set { m_enablePrivileges = value; }
+        }
     }
 
+    /// <summary>
+    /// Every machine and namespace reaches the same data file.
+    /// </summary>
+    public class ManagementScope
+    {
+        private ConnectionOptions m_options;
+
+        public ManagementScope(string path) : this(path, new ConnectionOptions()) { }
+
+        public ManagementScope(string path, ConnectionOptions options)
+        {
+            m_options = options;
+        }
+
+        public ConnectionOptions Options
+        {
+            get { return m_options; }
+            set { m_options = value; }
+        }
+    }
+
+    /// <summary>
+    /// A WMI path; only its relative part (Class or Class.Key='value') is read.
+    /// </summary>
     public class ManagementPath
     {
+        private string m_server;
+        private string m_namespacePath;
+        private string m_relativePath;
+
         public ManagementPath() { }
 
         public ManagementPath(string path)
         {
-            RelativePath = path;
+            m_relativePath = path;
         }
 
-        public string Server { get; set; }
-        public string NamespacePath { get; set; }
-        public string RelativePath { get; set; }
+        public string Server
+        {
+            get { return m_server; }
+            set { m_server = value; }
+        }
+
+        public string NamespacePath
+        {
+            get { return m_namespacePath; }
+            set { m_namespacePath = value; }
+        }
+
+        public string RelativePath
+        {
+            get { return m_relativePath; }
+            set { m_relativePath = value; }
+        }
     }
 
     public class ObjectGetOptions { }
 
     public class InvokeMethodOptions { }
 
+    /// <summary>
+    /// A WQL query or a bare class name.
+    /// </summary>
     public class ObjectQuery
     {
+        private string m_queryString;
+
         public ObjectQuery(string query)
         {
-            QueryString = query;
+            m_queryString = query;
         }
 
-        public string QueryString { get; set; }
+        public string QueryString
+        {
+            get { return m_queryString; }
+            set { m_queryString = value; }
+        }
     }
 
     public class SelectQuery : ObjectQuery
@@ -69,19 +125,26 @@ namespace System.Management
         public SelectQuery(string queryOrClassName) : base(queryOrClassName) { }
     }
 
+    /// <summary>
+    /// One named value of an object.
+    /// </summary>
     public class PropertyData
     {
         private readonly PropertyDataCollection m_owner;
+        private readonly string m_name;
         private object m_value;
 
         internal PropertyData(PropertyDataCollection owner, string name, object value)
         {
             m_owner = owner;
-            Name = name;
+            m_name = name;
             m_value = value;
         }
 
-        public string Name { get; private set; }
+        public string Name
+        {
+            get { return m_name; }
+        }
 
         /// <summary>
         /// Setting a property the object did not hold yet adds it (method parameters, new instances).
@@ -97,24 +160,43 @@ namespace System.Management
         }
     }
 
+    /// <summary>
+    /// An object's properties by name, in any case.
+    /// </summary>
     public class PropertyDataCollection : IEnumerable
     {
         private readonly List<PropertyData> m_items = new List<PropertyData>();
 
+        /// <summary>
+        /// A property the object lacks comes back empty, and is added once it is set.
+        /// </summary>
         public PropertyData this[string propertyName]
         {
             get
             {
-                PropertyData data = m_items.FirstOrDefault(p => MachineData.SameName(p.Name, propertyName));
+                PropertyData data = Find(propertyName);
                 return data ?? new PropertyData(this, propertyName, null);
             }
         }
 
+        private PropertyData Find(string propertyName)
+        {
+            foreach (PropertyData data in m_items)
+            {
+                if (MachineData.SameName(data.Name, propertyName))
+                {
+                    return data;
+                }
+            }
+            return null;
+        }
+
         internal void Attach(PropertyData data)
         {
-            if (!m_items.Contains(data))
+            PropertyData held = Find(data.Name);
+            if (held != data)
             {
-                m_items.RemoveAll(p => MachineData.SameName(p.Name, data.Name));
+                m_items.Remove(held);
                 m_items.Add(data);
             }
         }
@@ -125,17 +207,23 @@ namespace System.Management
         }
     }
 
+    /// <summary>
+    /// A WMI object of a class: an instance, an embedded object or method parameters.
+    /// </summary>
     public class ManagementBaseObject : ICloneable
     {
+        internal string m_className;
+        private readonly PropertyDataCollection m_properties = new PropertyDataCollection();
+
         internal ManagementBaseObject(string className)
         {
-            ClassName = className;
-            Properties = new PropertyDataCollection();
+            m_className = className;
         }
 
-        internal string ClassName { get; set; }
-
-        public PropertyDataCollection Properties { get; private set; }
+        public PropertyDataCollection Properties
+        {
+            get { return m_properties; }
+        }
 
         public object this[string propertyName]
         {
@@ -148,7 +236,7 @@ namespace System.Management
         /// </summary>
         public virtual object Clone()
         {
-            ManagementBaseObject copy = new ManagementBaseObject(ClassName);
+            ManagementBaseObject copy = new ManagementBaseObject(m_className);
             foreach (PropertyData data in Properties)
             {
                 copy[data.Name] = CloneValue(data.Value);
@@ -166,42 +254,54 @@ namespace System.Management
             ManagementBaseObject[] embeddedArray = value as ManagementBaseObject[];
             if (embeddedArray != null)
             {
-                return embeddedArray.Select(o => (ManagementBaseObject)o.Clone()).ToArray();
+                ManagementBaseObject[] copies = new ManagementBaseObject[embeddedArray.Length];
+                for (int i = 0; i < embeddedArray.Length; i++)
+                {
+                    copies[i] = (ManagementBaseObject)embeddedArray[i].Clone();
+                }
+                return copies;
             }
             Array array = value as Array;
             return array != null ? array.Clone() : value;
         }
     }
 
+    /// <summary>
+    /// An instance of the data file, or a class whose methods and instances are asked for.
+    /// </summary>
     public class ManagementObject : ManagementBaseObject, IDisposable
     {
-        private static readonly Regex s_relativePath = new Regex(@"^(?<cls>\w+)(\.(?<key>\w+)='(?<val>(?:[^'\\]|\\.)*)')?$");
-
-        internal ManagementObject(string className, string keyName, string keyValue) : base(className)
-        {
-            KeyName = keyName;
-            KeyValue = keyValue;
-            Scope = new ManagementScope(@"\\.\root\cimv2");
-        }
-
-        public ManagementObject(ManagementPath path) : this(null, null, null)
-        {
-            Match match = s_relativePath.Match(path.RelativePath);
-            ClassName = match.Groups["cls"].Value;
-            if (match.Groups["key"].Success)
-            {
-                KeyName = match.Groups["key"].Value;
-                KeyValue = WmiHost.Unescape(match.Groups["val"].Value);
-            }
-        }
+        private static readonly Regex m_relativePath = new Regex(@"^(?<cls>\w+)(\.(?<key>\w+)='(?<val>(?:[^'\\]|\\.)*)')?$");
 
         /// <summary>
         /// The instance this object stands for in the data file, found again at each method call.
         /// </summary>
-        internal string KeyName { get; set; }
-        internal string KeyValue { get; set; }
+        internal string m_keyName;
+        internal string m_keyValue;
+        private ManagementScope m_scope = new ManagementScope(@"\\.\root\cimv2");
 
-        public ManagementScope Scope { get; set; }
+        internal ManagementObject(string className, string keyName, string keyValue) : base(className)
+        {
+            m_keyName = keyName;
+            m_keyValue = keyValue;
+        }
+
+        public ManagementObject(ManagementPath path) : this(null, null, null)
+        {
+            Match match = m_relativePath.Match(path.RelativePath);
+            m_className = match.Groups["cls"].Value;
+            if (match.Groups["key"].Success)
+            {
+                m_keyName = match.Groups["key"].Value;
+                m_keyValue = WmiHost.Unescape(match.Groups["val"].Value);
+            }
+        }
+
+        public ManagementScope Scope
+        {
+            get { return m_scope; }
+            set { m_scope = value; }
+        }
 
         public ManagementBaseObject GetMethodParameters(string methodName)
         {
@@ -242,6 +342,9 @@ namespace System.Management
         public void Dispose() { }
     }
 
+    /// <summary>
+    /// A WMI class: its instances, and new instances of it.
+    /// </summary>
     public class ManagementClass : ManagementObject
     {
         public ManagementClass(string path) : base(ClassOf(path), null, null) { }
@@ -258,15 +361,18 @@ namespace System.Management
 
         public ManagementObjectCollection GetInstances()
         {
-            return new ManagementObjectCollection(WmiHost.Query(ClassName));
+            return new ManagementObjectCollection(WmiHost.Query(m_className));
         }
 
         public ManagementObject CreateInstance()
         {
-            return new ManagementObject(ClassName, null, null);
+            return new ManagementObject(m_className, null, null);
         }
     }
 
+    /// <summary>
+    /// The objects a query found.
+    /// </summary>
     public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> m_items;
@@ -287,6 +393,9 @@ namespace System.Management
         }
     }
 
+    /// <summary>
+    /// Runs a query against the data file.
+    /// </summary>
     public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery m_query;
@@ -316,42 +425,26 @@ namespace WindowsHost
     /// </summary>
     internal static class WmiHost
     {
-        private static readonly Regex s_query = new Regex(
+        private static readonly Regex m_query = new Regex(
             @"^\s*(?:select\s+(?<props>.+?)\s+from\s+)?(?<cls>\w+)(?:\s+where\s+(?<key>\w+)\s*=\s*'(?<val>(?:[^'\\]|\\.)*)')?\s*$",
             RegexOptions.IgnoreCase);
 
-        private static readonly string[] s_keys = { "Name", "Path", "Handle" };
-
         /// <summary>
-        /// Properties that WMI gives as other types than text.
+        /// The parameter names, in order, of the methods that are called with an argument array:
+        /// StdRegProv's Get and Set methods of a value, and Win32_Process.Create.
         /// </summary>
-        private static readonly Dictionary<string, Type> s_types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "IPEnabled", typeof(bool) }, { "AddressWidth", typeof(ushort) }, { "Size", typeof(ulong) },
-            { "FreeSpace", typeof(ulong) }, { "AccessMask", typeof(uint) }, { "AceFlags", typeof(uint) },
-            { "AceType", typeof(uint) }, { "SidLength", typeof(uint) }, { "ProcessId", typeof(uint) },
-        };
-
-        private static readonly Dictionary<string, string[]> s_parameters = new Dictionary<string, string[]>
-        {
-            { "GetStringValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "sValue" } },
-            { "GetExpandedStringValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "sValue" } },
-            { "GetMultiStringValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "sValue" } },
-            { "GetDWORDValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "uValue" } },
-            { "GetBinaryValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "uValue" } },
-            { "SetStringValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "sValue" } },
-            { "SetExpandedStringValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "sValue" } },
-            { "SetMultiStringValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "sValue" } },
-            { "SetDWORDValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "uValue" } },
-            { "SetBinaryValue", new[] { "hDefKey", "sSubKeyName", "sValueName", "uValue" } },
-            { "EnumKey", new[] { "hDefKey", "sSubKeyName", "sNames" } },
-            { "Create", new[] { "CommandLine", "CurrentDirectory", "ProcessStartupInformation", "ProcessId" } },
-        };
-
         internal static string[] Parameters(string methodName)
         {
-            string[] names;
-            return s_parameters.TryGetValue(methodName, out names) ? names : new string[0];
+            if (methodName == "Create")
+            {
+                return new string[] { "CommandLine", "CurrentDirectory", "ProcessStartupInformation" };
+            }
+            if (methodName.EndsWith("Value"))
+            {
+                bool number = methodName.EndsWith("DWORDValue") || methodName.EndsWith("BinaryValue");
+                return new string[] { "hDefKey", "sSubKeyName", "sValueName", number ? "uValue" : "sValue" };
+            }
+            return new string[0];
         }
 
         internal static string Unescape(string literal)
@@ -361,15 +454,21 @@ namespace WindowsHost
 
         internal static List<ManagementObject> Query(string wql)
         {
-            Match match = s_query.Match(wql);
+            Match match = m_query.Match(wql);
             if (!match.Success)
             {
                 throw new ArgumentException("Invalid query: " + wql);
             }
             string className = match.Groups["cls"].Value;
-            string[] selected = match.Groups["props"].Success && match.Groups["props"].Value.Trim() != "*"
-                ? match.Groups["props"].Value.Split(',').Select(p => p.Trim()).ToArray()
-                : null;
+            string[] selected = null;
+            if (match.Groups["props"].Success && match.Groups["props"].Value.Trim() != "*")
+            {
+                selected = match.Groups["props"].Value.Split(',');
+                for (int i = 0; i < selected.Length; i++)
+                {
+                    selected[i] = selected[i].Trim();
+                }
+            }
             string whereValue = Unescape(match.Groups["val"].Value);
 
             List<ManagementObject> result = new List<ManagementObject>();
@@ -383,7 +482,7 @@ namespace WindowsHost
                         continue;
                     }
                 }
-                XAttribute key = s_keys.Select(k => MachineData.Attribute(element, k)).FirstOrDefault(a => a != null);
+                XAttribute key = MachineData.Attribute(element, "Name") ?? MachineData.Attribute(element, "Path");
                 ManagementObject mo = new ManagementObject(element.Name.LocalName, key == null ? null : key.Name.LocalName, key == null ? null : key.Value);
                 if (selected == null)
                 {
@@ -405,40 +504,60 @@ namespace WindowsHost
             return result;
         }
 
-        private static IEnumerable<XElement> Instances(XDocument doc, string className)
+        private static List<XElement> Instances(XDocument doc, string className)
         {
-            return MachineData.Section(doc, "Wmi").Elements().Where(e => MachineData.SameName(e.Name.LocalName, className)).ToList();
+            List<XElement> instances = new List<XElement>();
+            foreach (XElement element in MachineData.Section(doc, "Wmi").Elements())
+            {
+                if (MachineData.SameName(element.Name.LocalName, className))
+                {
+                    instances.Add(element);
+                }
+            }
+            return instances;
         }
 
+        /// <summary>
+        /// The value as WMI types it: the properties the parts read as other types than text.
+        /// </summary>
         private static object Typed(XAttribute attribute)
         {
-            Type type;
-            if (s_types.TryGetValue(attribute.Name.LocalName, out type))
+            switch (attribute.Name.LocalName.ToLowerInvariant())
             {
-                return Convert.ChangeType(attribute.Value, type, CultureInfo.InvariantCulture);
+                case "ipenabled":
+                    return Convert.ToBoolean(attribute.Value, CultureInfo.InvariantCulture);
+                case "addresswidth":
+                    return Convert.ToUInt16(attribute.Value, CultureInfo.InvariantCulture);
+                case "size":
+                case "freespace":
+                    return Convert.ToUInt64(attribute.Value, CultureInfo.InvariantCulture);
+                case "accessmask":
+                case "aceflags":
+                case "acetype":
+                    return Convert.ToUInt32(attribute.Value, CultureInfo.InvariantCulture);
+                default:
+                    return attribute.Value;
             }
-            return attribute.Value;
         }
 
         private static XElement Instance(XDocument doc, ManagementObject target)
         {
-            XElement element = Instances(doc, target.ClassName).FirstOrDefault(e =>
+            foreach (XElement element in Instances(doc, target.m_className))
             {
-                XAttribute key = MachineData.Attribute(e, target.KeyName ?? "");
-                return key != null && MachineData.SameName(key.Value, target.KeyValue);
-            });
-            if (element == null)
-            {
-                throw new InvalidOperationException("Not found: " + target.ClassName + "." + target.KeyName + "='" + target.KeyValue + "'");
+                XAttribute key = MachineData.Attribute(element, target.m_keyName ?? "");
+                if (key != null && MachineData.SameName(key.Value, target.m_keyValue))
+                {
+                    return element;
+                }
             }
-            return element;
+            throw new InvalidOperationException("Not found: " + target.m_className + "." + target.m_keyName + "='" + target.m_keyValue + "'");
         }
 
         internal static ManagementBaseObject Invoke(ManagementObject target, string methodName, ManagementBaseObject inParameters)
         {
             ManagementBaseObject outParameters = new ManagementBaseObject("__PARAMETERS");
             uint returnValue;
-            switch (target.ClassName.ToLowerInvariant())
+            switch (target.m_className.ToLowerInvariant())
             {
                 case "stdregprov":
                     returnValue = Registry(methodName, inParameters, outParameters);
@@ -450,10 +569,10 @@ namespace WindowsHost
                     returnValue = Security(target, methodName, inParameters, outParameters);
                     break;
                 case "win32_process":
-                    returnValue = Process(methodName, inParameters, outParameters);
+                    returnValue = Process(methodName, inParameters);
                     break;
                 default:
-                    throw new NotSupportedException(target.ClassName + "." + methodName);
+                    throw new NotSupportedException(target.m_className + "." + methodName);
             }
             outParameters["ReturnValue"] = returnValue;
             return outParameters;
@@ -565,23 +684,28 @@ namespace WindowsHost
             XElement setting = Instance(doc, target);
             if (methodName == "GetSecurityDescriptor")
             {
-                ManagementBaseObject descriptor = new ManagementBaseObject("Win32_SecurityDescriptor");
-                descriptor["Dacl"] = setting.Elements("Ace").Select(ace =>
+                List<ManagementBaseObject> dacl = new List<ManagementBaseObject>();
+                foreach (XElement ace in setting.Elements("Ace"))
                 {
                     ManagementBaseObject trustee = new ManagementBaseObject("Win32_Trustee");
                     trustee["Name"] = (string)ace.Attribute("Name");
                     trustee["Domain"] = (string)ace.Attribute("Domain");
-                    string sid = (string)ace.Attribute("SID") ?? "";
-                    trustee["SID"] = Enumerable.Range(0, sid.Length / 2).Select(i => Convert.ToByte(sid.Substring(i * 2, 2), 16)).ToArray();
-                    trustee["SidLength"] = (uint)(sid.Length / 2);
+                    string sidText = (string)ace.Attribute("SID") ?? "";
+                    byte[] sid = new byte[sidText.Length / 2];
+                    for (int i = 0; i < sid.Length; i++)
+                    {
+                        sid[i] = Convert.ToByte(sidText.Substring(i * 2, 2), 16);
+                    }
+                    trustee["SID"] = sid;
                     ManagementBaseObject entry = new ManagementBaseObject("Win32_ACE");
                     entry["Trustee"] = trustee;
-                    foreach (string name in new[] { "AccessMask", "AceFlags", "AceType" })
-                    {
-                        entry[name] = Typed(ace.Attribute(name));
-                    }
-                    return entry;
-                }).ToArray();
+                    entry["AccessMask"] = Typed(ace.Attribute("AccessMask"));
+                    entry["AceFlags"] = Typed(ace.Attribute("AceFlags"));
+                    entry["AceType"] = Typed(ace.Attribute("AceType"));
+                    dacl.Add(entry);
+                }
+                ManagementBaseObject descriptor = new ManagementBaseObject("Win32_SecurityDescriptor");
+                descriptor["Dacl"] = dacl.ToArray();
                 outParameters["Descriptor"] = descriptor;
                 return 0;
             }
@@ -610,21 +734,15 @@ namespace WindowsHost
         /// <summary>
         /// Win32_Process.Create records the command line as a new Win32_Process instance.
         /// </summary>
-        private static uint Process(string methodName, ManagementBaseObject inParameters, ManagementBaseObject outParameters)
+        private static uint Process(string methodName, ManagementBaseObject inParameters)
         {
             if (methodName != "Create")
             {
                 throw new NotSupportedException("Win32_Process." + methodName);
             }
             XDocument doc = MachineData.Load();
-            XElement wmi = MachineData.Section(doc, "Wmi");
-            uint processId = (uint)(1000 + wmi.Elements("Win32_Process").Count());
-            wmi.Add(new XElement("Win32_Process",
-                new XAttribute("Handle", processId),
-                new XAttribute("ProcessId", processId),
-                new XAttribute("CommandLine", inParameters["CommandLine"] ?? "")));
+            MachineData.Section(doc, "Wmi").Add(new XElement("Win32_Process", new XAttribute("CommandLine", inParameters["CommandLine"] ?? "")));
             MachineData.Save(doc);
-            outParameters["ProcessId"] = processId;
             return 0;
         }
     }

@@ -116,7 +116,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void AutoShrinkDetectorTurnsAutoShrinkOff()
         {
-            StartServer(Databases);
+            StartServer(Version2005 + Databases);
             IDetector detector = Detector("DataBase.AutoShrinkDetector");
 
             Assert.Equal("数据库 [AIS2010] 的自动收缩属性已启用，建议取消。\n数据库 [AIS2011] 未启用自动收缩属性。", Messages(detector.Check()));
@@ -131,7 +131,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void AutoUpdateStatisticsDetectorTurnsItOn()
         {
-            StartServer(Databases);
+            StartServer(Version2005 + Databases);
             IDetector detector = Detector("DataBase.AutoUpdateStatisticsDetector");
 
             Assert.Contains("数据库 [AIS2010] 未启用自动更新统计信息属性", Messages(detector.Check()));
@@ -160,7 +160,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void K3DBDiskDetectorReportsDatabaseAndDiskSizes()
         {
-            StartServer(Databases);
+            StartServer(Version2005 + Databases);
 
             Assert.Equal("数据库[AIS2010]所占空间为1.00 GB，所在磁盘剩余空间为50.00 GB。\n数据库[AIS2011]所占空间为512.00 MB，所在磁盘剩余空间为50.00 GB。",
                 Messages(Detector("DataBase.K3DBDiskDetector").Check()));
@@ -169,7 +169,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void ParallelismDetectorTurnsParallelismOff()
         {
-            StartServer(Options + "<Msver Name='ProcessorCount' Internal='4' Character='4' />");
+            StartServer(Version2005 + Options + "<Msver Name='ProcessorCount' Internal='4' Character='4' />");
             IDetector detector = Detector("DataBase.ParallelismDetector");
 
             Assert.Equal("SQL Server的CPU个数为4，建议取消并行。", Messages(detector.Check()));
@@ -185,7 +185,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void RecoveryDetectorSetsFullAndBulkLoggedDatabasesSimple()
         {
-            StartServer(Databases);
+            StartServer(Version2005 + Databases);
             IDetector detector = Detector("DataBase.RecoveryDetector");
 
             string messages = Messages(detector.Check());
@@ -218,7 +218,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void TempdbSpaceDetectorWarnsOfALowDisk()
         {
-            StartServer(Databases);
+            StartServer(Version2005 + Databases);
 
             Assert.Equal("Tempdb数据库所在磁盘(C:)剩余空间大小为1.46 GB，建议调整到空间更大的磁盘上。", Messages(Detector("DataBase.TempdbSpaceDetector").Check()));
         }
