@@ -85,18 +85,18 @@ namespace K3ServiceTool.Tests
         }
 
         [Theory]
-        [InlineData("Complus.AccessCheckDetector")]
-        [InlineData("Complus.AppAccessDetector")]
-        [InlineData("Complus.AuthLevelDetector")]
-        [InlineData("Complus.EnabledDCOMDetector")]
-        public void LocalOnlyDetectorsLeaveARemoteTargetAlone(string className)
+        [InlineData("Complus.AccessCheckDetector", enu_RepairMode.NoRapair)]
+        [InlineData("Complus.AppAccessDetector", enu_RepairMode.NoRapair)]
+        [InlineData("Complus.AuthLevelDetector", enu_RepairMode.NoRapair)]
+        [InlineData("Complus.EnabledDCOMDetector", enu_RepairMode.No)]
+        public void LocalOnlyDetectorsLeaveARemoteTargetAlone(string className, enu_RepairMode repairMode)
         {
             Machine(Applications);
             Remote();
             IDetector detector = Detector(className);
 
             Assert.Equal("该项只支持本机检测。", Messages(detector.Check()));
-            Assert.Contains(detector.RepairMode, new[] { enu_RepairMode.NoRapair, enu_RepairMode.No });
+            Assert.Equal(repairMode, detector.RepairMode);
         }
 
         [Fact]

@@ -128,22 +128,22 @@ namespace K3ServiceTool.Tests
         }
 
         [Theory]
-        [InlineData("IIS.HrJobProcessServiceDetector", "HrJobProcess")]
-        [InlineData("IIS.KDHRHostServiceDetector", "KDHRHost")]
-        [InlineData("IIS.KDSvrMgrServiceDetector", "KDSvrMgrService")]
-        [InlineData("IIS.K3NetServiceDetector", "KDSvrMgr")]
-        public void ServiceDetectorsStartTheirStoppedService(string className, string serviceName)
+        [InlineData("IIS.HrJobProcessServiceDetector", "HrJobProcess", enu_RepairMode.NeedRepair, enu_RepairMode.NoNeedRepair)]
+        [InlineData("IIS.KDHRHostServiceDetector", "KDHRHost", enu_RepairMode.RepairModeAfter, enu_RepairMode.NoRepair)]
+        [InlineData("IIS.KDSvrMgrServiceDetector", "KDSvrMgrService", enu_RepairMode.RepairModeAfter, enu_RepairMode.NoRepair)]
+        [InlineData("IIS.K3NetServiceDetector", "KDSvrMgr", enu_RepairMode.NeedRepair, enu_RepairMode.NoNeedRepair)]
+        public void ServiceDetectorsStartTheirStoppedService(string className, string serviceName, enu_RepairMode stopped, enu_RepairMode running)
         {
             Machine("<Wmi><Win32_Service Name='" + serviceName + "' State='Stopped' StartMode='Disabled' /></Wmi>");
             IDetector detector = Detector(className);
 
             detector.Check();
-            Assert.Contains(detector.RepairMode, new[] { enu_RepairMode.NeedRepair, enu_RepairMode.RepairModeAfter });
+            Assert.Equal(stopped, detector.RepairMode);
             Assert.True(detector.Repair().RepairStatus);
             Assert.Equal("Running", (string)Data.Descendants("Win32_Service").Single().Attribute("State"));
 
             Assert.Contains("已正常启动", Messages(detector.Check()));
-            Assert.Contains(detector.RepairMode, new[] { enu_RepairMode.NoNeedRepair, enu_RepairMode.NoRepair });
+            Assert.Equal(running, detector.RepairMode);
         }
 
         [Fact]

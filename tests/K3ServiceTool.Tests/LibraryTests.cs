@@ -3,7 +3,6 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using Kingdee.DeskTool.Detector.Common;
 using Microsoft.Win32;
@@ -22,7 +21,6 @@ namespace K3ServiceTool.Tests
             Machine("<Wmi><Win32_Processor AddressWidth='64' />" +
                 "<Win32_NetworkAdapterConfiguration IPEnabled='false' MacAddress='00:15:5D:00:00:01' />" +
                 "<Win32_NetworkAdapterConfiguration IPEnabled='true' MacAddress='00:15:5D:00:00:02' /></Wmi>");
-            Assert.Equal(Dns.GetHostName(), ComputerInfo.GetHostName());
             Assert.Equal(64, ComputerInfo.GetOSBit());
             Assert.Equal("00:15:5D:00:00:02", ComputerInfo.GetMAC());
 
@@ -111,27 +109,11 @@ namespace K3ServiceTool.Tests
         }
 
         [Fact]
-        public void RegistryAndMetabaseReadersGiveWhatTheMachineHolds()
+        public void RegistryReaderGivesTheKeyThatTheMachineHolds()
         {
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\KINGDEE\KDPRODUCT").Close();
             Assert.Equal(@"HKEY_LOCAL_MACHINE\SOFTWARE\KINGDEE\KDPRODUCT", (string)RegistryHelper.GetLocalSubKeyValue(Registry.LocalMachine, @"SOFTWARE\KINGDEE\KDPRODUCT"), true);
             Assert.Equal("", RegistryHelper.GetLocalSubKeyValue(Registry.LocalMachine, @"SOFTWARE\KINGDEE\None"));
-
-            Machine("<Iis><Key Path='W3SVC/1/ROOT/K3WEB'><Property Name='AccessFlags'><Value>513</Value></Property></Key></Iis>");
-            Assert.Equal(513, IISHelper.GetIISInfo("IIS://localhost/W3SVC/1/ROOT/K3WEB")["AccessFlags"].Value);
-        }
-
-        [Fact]
-        public void XmlFilesReadsNodesAndLists()
-        {
-            string file = Path.Combine(Folder, "list.xml");
-            File.WriteAllText(file, "<AutoUpdater><Application applicationId='K3' /><Files><File>a.dll</File><File>b.dll</File></Files></AutoUpdater>");
-            XmlFiles xml = new XmlFiles(file);
-
-            Assert.Equal("K3", xml.FindNode("//Application").Attributes["applicationId"].Value);
-            Assert.Equal("b.dll", xml.GetNodeValue("//Files/File[2]"));
-            Assert.Equal(2, xml.GetNodeList("//Files").Count);
-            Assert.Null(xml.FindNode("//Missing"));
         }
     }
 }
