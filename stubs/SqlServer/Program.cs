@@ -50,20 +50,20 @@ namespace SqlServerStandIn
                 {
                     byte type;
                     byte[] message;
-                    byte[] version = null;
+                    XElement server = null;
                     while ((message = Tds.Read(stream, out type)) != null)
                     {
                         Tds.TokenWriter reply = new Tds.TokenWriter();
                         switch (type)
                         {
                             case Tds.PreLogin:
-                                version = Version();
-                                Tds.Send(stream, Tds.Reply, Tds.PreLoginReply(version));
+                                server = Server();
+                                Tds.Send(stream, Tds.Reply, Tds.PreLoginReply(Version(server)));
                                 continue;
                             case Tds.Login7:
-                                if (Login(message, reply))
+                                if (Login(server, message, reply))
                                 {
-                                    Tds.Send(stream, Tds.Reply, Tds.LoginAck(version));
+                                    Tds.Send(stream, Tds.Reply, Tds.LoginAck(Version(server)));
                                     continue;
                                 }
                                 Tds.Send(stream, Tds.Reply, reply.ToArray());
@@ -100,21 +100,20 @@ namespace SqlServerStandIn
         /// The data file's ProductVersion (major.minor.build) as TDS carries it: major, minor, and
         /// the build in two bytes.
         /// </summary>
-        private static byte[] Version()
+        private static byte[] Version(XElement server)
         {
-            string[] parts = ((string)Batch.Find(Server(), "Property", "Name", "ProductVersion").Attribute("Value")).Split('.');
+            string[] parts = ((string)Batch.Find(server, "Property", "Name", "ProductVersion").Attribute("Value")).Split('.');
             int build = int.Parse(parts[2]);
             return new byte[] { byte.Parse(parts[0]), byte.Parse(parts[1]), (byte)(build >> 8), (byte)build };
         }
 
         /// <summary>
-        /// The login is checked against the user and password in the data file.
+        /// The login is checked against the user and password in the data file, as read at pre-login.
         /// </summary>
-        private static bool Login(byte[] message, Tds.TokenWriter reply)
+        private static bool Login(XElement server, byte[] message, Tds.TokenWriter reply)
         {
             string user, password;
             Tds.ReadLogin(message, out user, out password);
-            XElement server = Server();
             if (user == (string)server.Attribute("User") && password == (string)server.Attribute("Password"))
             {
                 return true;
