@@ -18,6 +18,11 @@ namespace Kingdee.DeskTool.Detector.DataBase
         /// only in that case and leaves an administrator's own setting alone.
         /// </summary>
         private bool m_cmdShellEnabled = false;
+        /// <summary>
+        /// Whether 'show advanced options' was already on before the check, so that the check and
+        /// the repair leave it on and hide advanced options again only when they were hidden.
+        /// </summary>
+        private bool m_advancedShown = false;
 		/// <summary>
 		/// 检测是否开启了/3GB、/PAE、AWE
 		/// </summary> 
@@ -80,11 +85,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         }
                     }
 
-                    // Converts MB to whole GB using 1000 rather than 1024, rounding half away from
-                    // zero is not applied (banker's rounding). For example, 3584 MB gives 3.584,
-                    // which rounds to 4 and is treated as needing /PAE, while 3072 MB gives 3 and
-                    // needs /3GB.
-                    int objMemory = (int)Math.Round((double)memory / 1000, 0);
+                    // Whole GB, rounded down: 3584 MB gives 3 and needs /3GB, 4096 MB gives 4 and
+                    // needs /PAE, 2560 MB gives 2 and needs neither.
+                    int objMemory = (int)(memory / 1024);
 
                     //如果是x86并且内存大于等于3GB，检查/3GB,/PAE,AWE
                     if (platform == "32-bit" && objMemory >= 3)
@@ -97,6 +100,8 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         {
                             infoBS = "/PAE";
                         }
+
+                        this.m_advancedShown = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, "exec sp_configure N'show advanced options'").Tables[0].Rows[0]["run_value"].ToString() == "1";
 
                         // boot.ini is read on the server through xp_cmdshell, so the procedure has
                         // to be available before IsFileExists or type can run.
@@ -152,9 +157,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
                                             // first or the option is not listed.
                                             string sqlAWE = @"exec sp_configure 'show advanced options', 1 
                                                                         reconfigure
-                                                                        exec sp_configure N'awe enabled'
+                                                                        exec sp_configure N'awe enabled'" + (this.m_advancedShown ? "" : @"
                                                                         exec sp_configure 'show advanced options', 0 
-                                                                        reconfigure";
+                                                                        reconfigure");
                                             DataTable dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, sqlAWE).Tables[0];
                                             if (dt != null && dt.Rows.Count > 0)
                                             {
@@ -208,19 +213,6 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         this.m_repairMode = enu_RepairMode.NoToDo;
                     }
                 }
-                // Restores xp_cmdshell to off only if this check enabled it. This step runs only
-                // when the body completes without throwing.
-                if (this.m_cmdShellEnabled)
-                {
-                    string sql = @"exec sp_configure 'show advanced options', 1 
-                            reconfigure
-                            exec sp_configure N'xp_cmdshell', 0
-                            reconfigure
-                            exec sp_configure 'show advanced options', 0 
-                            reconfigure";
-                    SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sql);
-                }
-
                 info.CheckStatus = true;
             }
             catch (Exception ex)
@@ -230,6 +222,31 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 info.CheckStatus = false;
                 // After a failed check no repair is offered.
                 this.m_repairMode = enu_RepairMode.NoToDo;
+            }
+            finally
+            {
+                // Restores xp_cmdshell to off only if this check enabled it, also after a failure.
+                if (this.m_cmdShellEnabled)
+                {
+                    this.m_cmdShellEnabled = false;
+                    string sql = @"exec sp_configure 'show advanced options', 1 
+                            reconfigure
+                            exec sp_configure N'xp_cmdshell', 0
+                            reconfigure" + (this.m_advancedShown ? "" : @"
+                            exec sp_configure 'show advanced options', 0 
+                            reconfigure");
+                    try
+                    {
+                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sql);
+                    }
+                    catch (Exception ex)
+                    {
+                        info.Message.Add(ResManager.LoadKDString("检测SQL Server的操作系统是否开启了/3GB和/PAE以及AWE失败。", "013003051032", SubSystemType.SYS, new object[0]));
+                        info.ErrorMessage = ex.Message;
+                        info.CheckStatus = false;
+                        this.m_repairMode = enu_RepairMode.NoToDo;
+                    }
+                }
             }
             return info;
 		}
@@ -243,7 +260,8 @@ namespace Kingdee.DeskTool.Detector.DataBase
             {
                 string sqlCmdShell = @"select serverproperty(N'ProductVersion') as ProductVersion";
                 string sqlServerVersion = SqlHelper.ExecuteScalar(ConfigInfo.ConnectString, CommandType.Text, sqlCmdShell).ToString().Substring(0, 4);
-                if (sqlServerVersion == "9.00")
+                // SQL Server 2000 has no xp_cmdshell option; from 2005 on it is off by default.
+                if (sqlServerVersion != "8.00")
                 {
                     sqlCmdShell = @"exec sp_configure 'show advanced options', 1 
                             reconfigure
@@ -256,10 +274,14 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sqlCmdShell);
                         this.m_cmdShellEnabled = true;
                     }
-                    // Hides advanced options again whether or not xp_cmdshell needed changing.
-                    sqlCmdShell = @"exec sp_configure 'show advanced options', 0 
+                    // Hides advanced options again, unless they were shown before the check,
+                    // whether or not xp_cmdshell needed changing.
+                    if (!this.m_advancedShown)
+                    {
+                        sqlCmdShell = @"exec sp_configure 'show advanced options', 0 
                             reconfigure";
-                    SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sqlCmdShell);
+                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sqlCmdShell);
+                    }
                 }
             }
             catch (Exception e)
@@ -314,8 +336,8 @@ namespace Kingdee.DeskTool.Detector.DataBase
             {
                 string sql = @"exec sp_configure 'show advanced options', 1 
                     reconfigure
-                    exec sp_configure N'awe enabled', 1
-                    exec sp_configure 'show advanced options', 0
+                    exec sp_configure N'awe enabled', 1" + (this.m_advancedShown ? "" : @"
+                    exec sp_configure 'show advanced options', 0") + @"
                     reconfigure";
                 SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sql);
 

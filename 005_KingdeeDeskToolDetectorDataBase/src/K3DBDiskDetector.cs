@@ -64,8 +64,10 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                         disk = dbRow["drive"].ToString();
 
-                        // dbSize and valueDisk keep their value from the previous database when no
-                        // row matches, so a missing match repeats the earlier figure.
+                        // A database with no size row or no drive row shows 0 there, not the
+                        // previous database's figure.
+                        dbSize = 0;
+                        valueDisk = 0;
                         rows = dt_db.Select("name = '" + dbName + "'");
 
                         if (rows.Length > 0)

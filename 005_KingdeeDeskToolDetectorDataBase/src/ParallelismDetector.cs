@@ -30,13 +30,16 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 // xp_msver returns its value in the Internal_Value column, which is read below.
                 string strSql = @"exec master..xp_msver N'ProcessorCount'";
 
+                m_advancedShown = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, "exec sp_configure N'show advanced options'").Tables[0].Rows[0]["run_value"].ToString() == "1";
+
                 // 'max degree of parallelism' is an advanced option, so it is shown, read, then
-                // hidden again. The first result set is the sp_configure output read below.
+                // hidden again unless it was shown before. The first result set is the
+                // sp_configure output read below.
                 string sql = @"exec sp_configure 'show advanced options', 1 
                     reconfigure
-                    exec sp_configure N'max degree of parallelism'
+                    exec sp_configure N'max degree of parallelism'" + (m_advancedShown ? "" : @"
                     exec sp_configure 'show advanced options', 0 
-                    reconfigure";
+                    reconfigure");
 
                 System.Data.DataTable dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql).Tables[0];
 
@@ -98,8 +101,8 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 // to change server configuration.
                 string strSql = @"exec sp_configure 'show advanced options', 1 
                     reconfigure
-                    exec sp_configure N'max degree of parallelism', 1
-                    exec sp_configure 'show advanced options', 0
+                    exec sp_configure N'max degree of parallelism', 1" + (m_advancedShown ? "" : @"
+                    exec sp_configure 'show advanced options', 0") + @"
                     RECONFIGURE WITH OVERRIDE";
 
                 SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql);
@@ -127,6 +130,12 @@ namespace Kingdee.DeskTool.Detector.DataBase
         }
 
         private enu_RepairMode m_repairMode;
+
+        /// <summary>
+        /// Whether 'show advanced options' was on before the check; then the check and the repair
+        /// leave it on.
+        /// </summary>
+        private bool m_advancedShown;
 
         #endregion
 

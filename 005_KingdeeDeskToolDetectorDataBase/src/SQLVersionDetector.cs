@@ -29,7 +29,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 string sql = "select serverproperty(N'ProductVersion') as ProductVersion, serverproperty(N'Edition') as Edition, serverproperty(N'ProductLevel') as ProductLevel";
 
                 string checkResult = ResManager.LoadKDString("SQL Server的版本为 {0}，您安装的补丁版本为{1}。", "013003151532", SubSystemType.SYS, new object[0]);
-                string checkResult1 = ResManager.LoadKDString("SQL Server的版本为 {0}，您没有安装最新的补丁。为了使得数据库获得更好的安全性和稳定性，建议您安装SQL Server最新的SP版本。。", "013003151532", SubSystemType.SYS, new object[0]);
+                string checkResult1 = ResManager.LoadKDString("SQL Server的版本为 {0}，您没有安装最新的补丁。为了使得数据库获得更好的安全性和稳定性，建议您安装SQL Server最新的SP版本。。", "013003151533", SubSystemType.SYS, new object[0]);
                 DataTable dataTable = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, sql).Tables[0];
                 if (dataTable != null && dataTable.Rows.Count > 0)
                 {
@@ -51,7 +51,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                             }
                             else
                             {
-                                info.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的版本为2000 {0}，您安装的补丁版本为{1}。", "013003151534", SubSystemType.SYS, new object[0]), edition, PProductLevel));
+                                info.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的版本为2000 {0}，您安装的补丁版本为{1}。", "013003151536", SubSystemType.SYS, new object[0]), edition, PProductLevel));
                             }
                                 // SQL Server 2000 is flagged as not repairable whatever its
                                 // service pack level.
@@ -70,12 +70,12 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                     if (version == "9.00" || version == "10.0")
                     {
-                        // Only the editions listed below produce a message; any other edition name
-                        // yields none. The extra numeric arguments are not referenced by the
+                        // Only the editions listed below produce a message, with or without the
+                        // " (64-bit)" suffix; any other edition name yields none. The extra numeric arguments are not referenced by the
                         // format strings, so string.Format ignores them.
                         if (PProductLevel != "RTM")
                         {
-                            switch (edition.ToLower())
+                            switch (edition.ToLower().Replace(" (64-bit)", ""))
                             {
                                 case "enterprise edition":
                                 case "standard edition":
@@ -91,7 +91,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         }
                         else
                         {
-                            switch (edition.ToLower())
+                            switch (edition.ToLower().Replace(" (64-bit)", ""))
                             {
                                 case "enterprise edition":
                                 case "standard edition":

@@ -75,9 +75,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
                     // skip the edition table below.
                     if (typeTip.Length > 0)
                     {
-                        // Matches whole lowercase edition names only; variants such as "enterprise
-                        // edition (64-bit)" fall to the default case and add no message.
-                        switch (type.ToLower())
+                        // Matches whole lowercase edition names, with or without the " (64-bit)"
+                        // suffix, as in "enterprise edition (64-bit)".
+                        switch (type.ToLower().Replace(" (64-bit)", ""))
                         {
                             case "enterprise edition":
                             case "standard edition":

@@ -62,7 +62,7 @@ namespace Kingdee.DeskTool.Detector.System
             // The runtime cannot be installed by this tool, so repair always fails and tells the
             // user to install it by hand.
             repairInfo.RepairStatus = false;
-            repairInfo.ErrorMessage = K3ResManager.LoadKDString("不支持自动修复，请下载Microsoft .NET Framework v2.0.50727并安装。", "013002051554", SubSystemType.FORM); 
+            repairInfo.ErrorMessage = K3ResManager.LoadKDString("不支持自动修复，请下载Microsoft .NET Framework v2.0.50727并安装。", "013002050859", SubSystemType.FORM); 
             return repairInfo;
 
         }

@@ -71,7 +71,7 @@ namespace Kingdee.DeskTool.Detector.System
         {
             RepairInfo repairInfo = new RepairInfo();
             repairInfo.RepairStatus = false;
-            repairInfo.ErrorMessage = K3ResManager.LoadKDString("不支持自动修复，请检查网络连接。", "013002051554", SubSystemType.FORM); 
+            repairInfo.ErrorMessage = K3ResManager.LoadKDString("不支持自动修复，请检查网络连接。", "013002051517", SubSystemType.FORM); 
             return repairInfo;
 
         }
@@ -106,7 +106,11 @@ namespace Kingdee.DeskTool.Detector.System
             PingOptions options = new PingOptions(64, true); // Use a Ttl value of 64, and create options that don't allow the packet to be fragmented:
 
             // The method returns the reply as received. Callers interpret only its Status.
-            reply = pingSender.Send(hostName, timeout, data, options);
+            // The Ping is disposed once its reply is in, or when Send throws.
+            using (pingSender)
+            {
+                reply = pingSender.Send(hostName, timeout, data, options);
+            }
             return reply;
         }
 

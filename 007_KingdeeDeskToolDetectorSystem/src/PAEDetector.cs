@@ -22,6 +22,11 @@ namespace Kingdee.DeskTool.Detector.System
         private bool m_cmdShellEnabled;
 
         /// <summary>
+        /// 'show advanced options' was on before the check, so the check leaves it on
+        /// </summary>
+        private bool m_advancedShown;
+
+        /// <summary>
         /// 检测
         /// </summary>
         /// <returns></returns>
@@ -81,11 +86,9 @@ namespace Kingdee.DeskTool.Detector.System
                                 break;
                         }
                     }
-                    // Converts MB to approximate GB by dividing by 1000, not 1024, and rounding.
-                    // For example, 3400 MB gives 3.4, which rounds to 3 and selects /3GB; 3583 MB
-                    // gives 3.583, which rounds to 4 and selects /PAE. Math.Round rounds halves to
-                    // even, so 2500 MB becomes 2 and gets no switch.
-                    int memorySize = (int)Math.Round((physicalMemory / 1000.00), 0);
+                    // Whole GB, rounded down: 3584 MB gives 3 and selects /3GB, 4096 MB gives 4
+                    // and selects /PAE, 2560 MB gives 2 and gets no switch.
+                    int memorySize = physicalMemory / 1024;
                     if (arch == "32-bit" && memorySize >= 3)
                     {
                         if (memorySize >= 3 && memorySize < 4)
@@ -182,17 +185,6 @@ namespace Kingdee.DeskTool.Detector.System
 
                 }
 
-                //判断'Shell命令是否已启用'原始状态,如果不是启用则恢复原始状态
-                if (m_cmdShellEnabled)
-                {
-                    string resumeSql = @"exec sp_configure 'show advanced options', 1 
-                            reconfigure
-                            exec sp_configure N'xp_cmdshell', 0
-                            reconfigure
-                            exec sp_configure 'show advanced options', 0 
-                            reconfigure";
-                    SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, resumeSql);
-                }
                 checkInfo.CheckStatus = true;
             }
             catch (Exception ex)
@@ -200,6 +192,30 @@ namespace Kingdee.DeskTool.Detector.System
                 checkInfo.Message.Add(K3ResManager.LoadKDString("检测SQL Server的操作系统是否开启了/3GB和/PAE失败。", "013002051554", SubSystemType.FORM)); 
                 checkInfo.ErrorMessage = ex.Message;
                 checkInfo.CheckStatus = false;
+            }
+            finally
+            {
+                //判断'Shell命令是否已启用'原始状态,如果不是启用则恢复原始状态（检测失败时也恢复）
+                if (m_cmdShellEnabled)
+                {
+                    m_cmdShellEnabled = false;
+                    string resumeSql = @"exec sp_configure 'show advanced options', 1 
+                            reconfigure
+                            exec sp_configure N'xp_cmdshell', 0
+                            reconfigure" + (m_advancedShown ? "" : @"
+                            exec sp_configure 'show advanced options', 0 
+                            reconfigure");
+                    try
+                    {
+                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, resumeSql);
+                    }
+                    catch (Exception ex)
+                    {
+                        checkInfo.Message.Add(K3ResManager.LoadKDString("检测SQL Server的操作系统是否开启了/3GB和/PAE失败。", "013002051554", SubSystemType.FORM));
+                        checkInfo.ErrorMessage = ex.Message;
+                        checkInfo.CheckStatus = false;
+                    }
+                }
             }
             return checkInfo;
 
@@ -215,7 +231,7 @@ namespace Kingdee.DeskTool.Detector.System
             // reports failure and points to the manual steps.
             RepairInfo repairInfo = new RepairInfo();
             repairInfo.RepairStatus = false;
-            repairInfo.ErrorMessage = K3ResManager.LoadKDString("不支持自动修复，请按说明操作。", "013002051554", SubSystemType.FORM);  
+            repairInfo.ErrorMessage = K3ResManager.LoadKDString("不支持自动修复，请按说明操作。", "013002051555", SubSystemType.FORM);  
             return repairInfo;
 
         }
@@ -279,9 +295,10 @@ namespace Kingdee.DeskTool.Detector.System
                 // The first four characters of the product version pick the branch. A version
                 // string shorter than four characters throws here, and Check reports the failure.
                 string dbVer =SqlHelper.ExecuteScalar(ConfigInfo.ConnectString, CommandType.Text, sqlText).ToString().Substring(0,4);
-                //SQL 2005
-                if (dbVer == "9.00")
+                //SQL 2005及以后的版本（SQL 2000没有此选项）
+                if (dbVer != "8.00")
                 {
+                    m_advancedShown = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, "exec sp_configure N'show advanced options'").Tables[0].Rows[0]["run_value"].ToString() == "1";
                     // xp_cmdshell is an advanced option, so 'show advanced options' must be on
                     // before it can be read or changed.
                     sqlText = @"exec sp_configure 'show advanced options', 1 
@@ -298,10 +315,14 @@ namespace Kingdee.DeskTool.Detector.System
                         SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sqlText);
                         m_cmdShellEnabled = true;
                     }
-                    // Advanced options are hidden again whether or not xp_cmdshell was changed.
-                    sqlText = @"exec sp_configure 'show advanced options', 0 
+                    // Advanced options are hidden again, unless they were shown before the
+                    // check, whether or not xp_cmdshell was changed.
+                    if (!m_advancedShown)
+                    {
+                        sqlText = @"exec sp_configure 'show advanced options', 0 
                             reconfigure";
-                    SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sqlText);
+                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, sqlText);
+                    }
                 }
             }
             catch (Exception ex)

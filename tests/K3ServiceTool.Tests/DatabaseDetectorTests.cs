@@ -99,6 +99,35 @@ namespace K3ServiceTool.Tests
         }
 
         [Fact]
+        public void AWEDetectorCountsWholeGigabytesOfMemory()
+        {
+            StartServer(Version2005 + Options + Memory32Bit4GB.Replace("4096", "3584") + string.Format(BootIni, " /3GB"));
+            IDetector detector = Detector("DataBase.AWEDetector");
+
+            Assert.Equal("SQL Server的操作系统架构为32-bit，内存大小为3584MB，已开启了 /3GB。", Messages(detector.Check()));
+
+            WriteServer(Version2005 + Options + Memory32Bit4GB.Replace("4096", "2560"));
+            Assert.Equal("SQL Server的操作系统架构为32-bit，内存大小为2560MB，不需要开启/3GB、/PAE、/AWE。", Messages(detector.Check()));
+        }
+
+        [Fact]
+        public void AWEDetectorTurnsOffOnlyTheCmdShellItTurnedOn()
+        {
+            StartServer(Version2005 + Options.Replace("<Option Name='awe enabled' Minimum='0' Maximum='1' Config='0' Run='0' Advanced='1' />", "") + Memory32Bit4GB + string.Format(BootIni, ""));
+            IDetector detector = Detector("DataBase.AWEDetector");
+
+            Assert.False(detector.Check().CheckStatus);
+            Assert.Equal("0", Option("xp_cmdshell", "Run"));
+
+            string shown = Options.Replace("Name='xp_cmdshell' Minimum='0' Maximum='1' Config='0' Run='0'", "Name='xp_cmdshell' Minimum='0' Maximum='1' Config='1' Run='1'")
+                .Replace("Name='show advanced options' Minimum='0' Maximum='1' Config='0' Run='0'", "Name='show advanced options' Minimum='0' Maximum='1' Config='1' Run='1'");
+            WriteServer(Version2005 + shown + Memory32Bit4GB + string.Format(BootIni, ""));
+            Assert.True(detector.Check().CheckStatus);
+            Assert.Equal("1", Option("xp_cmdshell", "Run"));
+            Assert.Equal("1", Option("show advanced options", "Run"));
+        }
+
+        [Fact]
         public void PAEDetectorFindsThePaeSwitchInBootIni()
         {
             StartServer(Version2005 + Options + Memory32Bit4GB + string.Format(BootIni, " /PAE"));
@@ -111,6 +140,10 @@ namespace K3ServiceTool.Tests
             WriteServer(Version2005 + Options + Memory32Bit4GB + "<Drive Name='C' FreeMB='1' />");
             Assert.Equal("没有找到启动操作系统的配置文件'BOOT.ini'。", Messages(detector.Check()));
             Assert.Equal(enu_RepairMode.Manual, detector.RepairMode);
+
+            WriteServer(Version2005.Replace("9.00.5000.00", "10.50.1600.1") + Options + Memory32Bit4GB + string.Format(BootIni, " /PAE"));
+            Assert.Equal("SQL Server的操作系统架构为32-bit，内存大小为4096MB，已开启了 /PAE。", Messages(detector.Check()));
+            Assert.Equal("0", Option("xp_cmdshell", "Run"));
         }
 
         [Fact]
