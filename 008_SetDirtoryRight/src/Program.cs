@@ -80,7 +80,9 @@ namespace SetDirtoryRight
 
             for (int j = 0; j < dacl.Length; j++)
             {
-                keys.Add(((ManagementBaseObject)dacl[j].Properties["Trustee"].Value).Properties["Name"].Value);          
+                //只有允许（AceType为0）且包含完全控制权限的项才算数
+                if (Convert.ToUInt32(dacl[j].Properties["AceType"].Value) == 0 && (Convert.ToUInt32(dacl[j].Properties["AccessMask"].Value) & 2032127) == 2032127)
+                    keys.Add(((ManagementBaseObject)dacl[j].Properties["Trustee"].Value).Properties["Name"].Value);          
             }
             if (keys.Contains(userName))
             {
@@ -97,7 +99,7 @@ namespace SetDirtoryRight
         public static void SetDACL(string filePath, string userName)
         {
             //声明参数
-            int cchSid = 100;
+            int cchSid = 28;
             byte[] sid = new byte[28];
             StringBuilder referencedDomainName = new StringBuilder(255);
             int cchReferencedDomainName = 255;
@@ -109,6 +111,8 @@ namespace SetDirtoryRight
             if(!down){
                 return;
             }
+            //LookupAccountName返回SID的实际长度，Trustee只带这些字节
+            Array.Resize(ref sid, cchSid);
                                   
             //创建管理路径
             ManagementPath path = new ManagementPath();
@@ -136,7 +140,7 @@ namespace SetDirtoryRight
             trustee.Properties["Domain"].Value = referencedDomainName.ToString();
             trustee.Properties["Name"].Value = userName;
             trustee.Properties["SID"].Value = sid;
-            trustee.Properties["SidLength"].Value = 28;
+            trustee.Properties["SidLength"].Value = cchSid;
 
             everyone.Properties["Trustee"].Value = trustee;
             everyone.Properties["AccessMask"].Value = 2032127;
@@ -162,6 +166,9 @@ namespace SetDirtoryRight
             ManagementBaseObject inParams = share.GetMethodParameters("SetSecurityDescriptor");
             inParams["Descriptor"] = Descriptor;
             outParams = share.InvokeMethod("SetSecurityDescriptor", inParams, null);
+            // 检查返回值
+            if ((uint)(outParams.Properties["ReturnValue"].Value) != 0)
+                throw new Exception("设置文件描述符失败");
         }
     }
 }

@@ -30,6 +30,11 @@ namespace K3ServiceTool.Tests
             string granted = File.ReadAllText(DataFile);
             Assert.DoesNotContain("系统设置完成", Run(program));
             Assert.Equal(granted, File.ReadAllText(DataFile));
+
+            // Everyone with read and execute only still gains full control.
+            Machine("<Wmi><Win32_LogicalDisk Name='" + app.Substring(0, 1) + ":' FileSystem='NTFS' />" + folder.Replace("</Win32", "<Ace Name='Everyone' Domain='' SID='010100000000000100000000' AccessMask='1179817' AceFlags='3' AceType='0' /></Win32") + "</Wmi>");
+            Assert.Contains("系统设置完成", Run(program));
+            Assert.Equal("2032127", (string)Data.Descendants("Ace").Last().Attribute("AccessMask"));
         }
     }
 }
