@@ -97,6 +97,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                         if (objWebSite != null)
                         {
                             lifoScriptMaps = (object[])objWebSite.Properties["ScriptMaps"].Value;
+                            objWebSite.Dispose();
                             #region
                             // The BaseSite, EISSite, KDSERVICESite and McSite entries must stay on
                             // 1.1, and every other site must be on 2.0. Unlisted keys fall back to
@@ -176,6 +177,13 @@ namespace Kingdee.DeskTool.Detector.IIS
                 if (sbdNoVal.Length > 0)
                 {
                     objCheckInfo.Message.Add(string.Format(strNotExistMsg, sbdNoVal.Remove(sbdNoVal.Length - 2, 2).ToString()));
+                }
+
+                // On the local machine a configured site that IIS does not hold is reported as
+                // missing.
+                if (sbdNotExist.Length > 0 && ConfigInfo.IsLocalHost)
+                {
+                    objCheckInfo.Message.Add(string.Format(strNotExistMsg, sbdNotExist.ToString(0, sbdNotExist.Length - 2)));
                 }
 
                 if (sbdV1.Length > 0)

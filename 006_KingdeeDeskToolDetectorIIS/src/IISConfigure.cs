@@ -730,9 +730,12 @@ namespace Kingdee.DeskTool.Detector.IIS
                         }
                     }
 
-                    // This success message is added even when some folders failed above.
-                    // RepairStatus is never set true in this method.
-                    repairInfo.Message.Add(ResManager.LoadKDString("已成功设置Users用户对KDHR站点目录的写入权限。", "013004050827", SubSystemType.WEB));
+                    // Success only when every folder was set.
+                    if (repairInfo.Message.Count == 0)
+                    {
+                        repairInfo.Message.Add(ResManager.LoadKDString("已成功设置Users用户对KDHR站点目录的写入权限。", "013004050827", SubSystemType.WEB));
+                        repairInfo.RepairStatus = true;
+                    }
                 }
             }
             catch (Exception e)

@@ -165,7 +165,6 @@ namespace Kingdee.DeskTool.Detector.IIS
                         else
                         {
                             // The site is set in the registry but IIS returned no object for it.
-                            // This only produces a message when the target is remote.
                             noneK3SiteB.Append(k3Site + ", ");
                         }
 
@@ -175,6 +174,10 @@ namespace Kingdee.DeskTool.Detector.IIS
                             // The entry here is never null, because isError is only set inside the
                             // branch where the site object was found.
                             m_lstRepair.Add(currentDir);
+                        }
+                        else if (currentDir != null)
+                        {
+                            currentDir.Dispose();
                         }
                     }
                     else
@@ -192,16 +195,22 @@ namespace Kingdee.DeskTool.Detector.IIS
                     checkInfo.Message.Add(string.Format(noneK3siteErrDesc, noneK3SiteA.Remove(noneK3SiteA.Length - 2, 2).ToString()));
                 }
 
+                //报告本机上IIS中不存在的站点
+                if (noneK3SiteB.Length > 0 && ConfigInfo.IsLocalHost)
+                {
+                    checkInfo.Message.Add(string.Format(noneK3siteErrDesc, noneK3SiteB.ToString(0, noneK3SiteB.Length - 2)));
+                }
+
                 //判断修复选项
                 if (m_lstRepair.Count > 0)
                 {
-                    m_repairMode = enu_RepairMode.SELECT_TO_REPAIR;
+                    // Repair takes no selection: it sets every flagged site at once.
+                    m_repairMode = enu_RepairMode.ONE_TO_REPAIR;
                 }
                 else
                 {
-                    // This is also reached when nothing was flagged. Repair then walks an empty
-                    // list and adds no message.
-                    m_repairMode = enu_RepairMode.ONE_TO_REPAIR;
+                    // Nothing was flagged, so no one-click repair is offered.
+                    m_repairMode = enu_RepairMode.SELECT_TO_REPAIR;
                 }
 
                 //在本机和目标机器不同的情况下，如果有获取不到的站点对象
@@ -296,14 +305,13 @@ namespace Kingdee.DeskTool.Detector.IIS
                     }
 
                     repairInfo.Message.Add(ResManager.LoadKDString("已成功修复K/3站点的设置。", "013004050810", SubSystemType.ADVANCE));
+                    repairInfo.RepairStatus = true;
                 }
             }
             catch (Exception ex)
             {
                 repairInfo.Message.Add(ResManager.LoadKDString("K/3站点的设置修复失败。", "013004050811", SubSystemType.ADVANCE));
                 repairInfo.ErrorMessage = ex.Message;
-                // RepairStatus is assigned only on failure. On success it keeps the value
-                // RepairInfo starts with.
                 repairInfo.RepairStatus = false;
             }
 

@@ -185,6 +185,12 @@ namespace Kingdee.DeskTool.Detector.IIS
                             break;
                         }
                     }
+                    objSubKey.Close();
+                }
+                // The subkey that ended the loop with break is still open.
+                if (objSubKey != null)
+                {
+                    objSubKey.Close();
                 }
                 objUserKey.Close();
                 objUserKey = null;
@@ -221,6 +227,10 @@ namespace Kingdee.DeskTool.Detector.IIS
                             break;
                         }
                     }
+                }
+                if (objSubKey != null)
+                {
+                    objSubKey.Close();
                 }
                 objUserKey.Close();
                 objUserKey = null;

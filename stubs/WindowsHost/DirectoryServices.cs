@@ -11,7 +11,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// One key of the metabase; its properties are read once and written back on commit.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private readonly string m_keyPath;
         private PropertyCollection m_properties;
@@ -58,6 +58,11 @@ namespace System.DirectoryServices
                 return m_keyPath.Substring(m_keyPath.LastIndexOf('/') + 1);
             }
         }
+
+        /// <summary>
+        /// Nothing is held between calls: the data file is read at each one.
+        /// </summary>
+        public void Dispose() { }
 
         public PropertyCollection Properties
         {

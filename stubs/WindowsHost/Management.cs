@@ -373,7 +373,7 @@ namespace System.Management
     /// <summary>
     /// The objects a query found.
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> m_items;
 
@@ -391,6 +391,8 @@ namespace System.Management
         {
             return m_items.GetEnumerator();
         }
+
+        public void Dispose() { }
     }
 
     /// <summary>

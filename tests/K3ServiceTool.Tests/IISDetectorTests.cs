@@ -64,6 +64,7 @@ namespace K3ServiceTool.Tests
             InstallIisAndFramework();
             SetValue(Registry.LocalMachine, @"SOFTWARE\KINGDEE\WebConfig", "K3NETSite", "K3WEB");
             SetValue(Registry.LocalMachine, @"SOFTWARE\KINGDEE\WebConfig", "BaseSite", "K3BASE");
+            SetValue(Registry.LocalMachine, @"SOFTWARE\KINGDEE\WebConfig", "K3PortalSite", "K3PORTAL");
             Machine("<Iis><Key Path='W3SVC/1/ROOT/K3WEB'><Property Name='ScriptMaps'>" +
                 Values(".asp,C:\\WINDOWS\\system32\\inetsrv\\asp.dll,5", ".aspx," + Framework + "v1.1.4322\\aspnet_isapi.dll,1") + "</Property></Key>" +
                 "<Key Path='W3SVC/1/ROOT/K3BASE'><Property Name='ScriptMaps'>" +
@@ -73,6 +74,7 @@ namespace K3ServiceTool.Tests
             string messages = Messages(detector.Check());
             Assert.Contains("站点 [K3WEB] 的ASP.NET版本没有设置为 [v2.0.50727]", messages);
             Assert.DoesNotContain("K3BASE", messages);
+            Assert.Contains("K/3站点 [K3PORTAL] 不存在。", messages);
             Assert.Equal(enu_RepairMode.NeedRepair, detector.RepairMode);
             Assert.True(detector.Repair().RepairStatus);
 
@@ -95,13 +97,13 @@ namespace K3ServiceTool.Tests
             Assert.Contains("[K3WEB]站点的[应用程序池]没有设置为[KingdeeK3Net]", messages);
             Assert.DoesNotContain("[纯脚本]", messages);
             Assert.Contains("K/3站点 [BaseSite, EISSite,", messages);
-            Assert.Equal(enu_RepairMode.SELECT_TO_REPAIR, detector.RepairMode);
-            detector.Repair();
+            Assert.Equal(enu_RepairMode.ONE_TO_REPAIR, detector.RepairMode);
+            Assert.True(detector.Repair().RepairStatus);
             Assert.Equal(new[] { "5" }, Property("W3SVC/1/ROOT/K3WEB", "AuthFlags"));
             Assert.Equal(new[] { "KingdeeK3Net" }, Property("W3SVC/1/ROOT/K3WEB", "AppPoolId"));
 
             Assert.DoesNotContain("[K3WEB]", Messages(detector.Check()));
-            Assert.Equal(enu_RepairMode.ONE_TO_REPAIR, detector.RepairMode);
+            Assert.Equal(enu_RepairMode.SELECT_TO_REPAIR, detector.RepairMode);
         }
 
         [Fact]
@@ -166,7 +168,7 @@ namespace K3ServiceTool.Tests
 
             Assert.Equal(3, detector.Check().Message.Count(m => m.StartsWith("Users用户对目录[")));
             Assert.Equal(enu_RepairMode.RepairModeAfter, detector.RepairMode);
-            detector.Repair();
+            Assert.True(detector.Repair().RepairStatus);
             Assert.All(folders, f => Assert.Equal("131519", (string)Aces(f).Last().Attribute("AccessMask")));
 
             Assert.Equal("Users用户对KDHR站点的目录有写入权限。", Messages(detector.Check()));
