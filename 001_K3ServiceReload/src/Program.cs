@@ -131,11 +131,13 @@ namespace K3ServiceReload
                 {
                     if (thisproc.ProcessName.ToLower() == processName.ToLower())
                     {
-                        if (!thisproc.CloseMainWindow())
+                        // 关闭请求5秒内未退出则结束进程；等它退出后才复制它的文件
+                        if (!thisproc.CloseMainWindow() || !thisproc.WaitForExit(5000))
                         {
                             thisproc.Kill();
 
                         }
+                        thisproc.WaitForExit();
                     }
                 }
             }
