@@ -274,6 +274,7 @@ RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMac
                 if (rk != null)
                 {
                     keyNames = rk.GetSubKeyNames();
+                    rk.Close();
                 }
             }
             else

@@ -43,6 +43,8 @@ namespace Kingdee.DeskTool.Detector.Common
                 {
                     hostName = m["AddressWidth"].ToString();
                 }
+                collection.Dispose();
+                searcher.Dispose();
                 return int.Parse(hostName);
             }
             catch (Exception e)

@@ -18,7 +18,10 @@ namespace Kingdee.DeskTool.Detector.Common
             {
                 // Passing -1 for both sizes asks Windows to trim the working set. Pages come back
                 // on next use.
-                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
+                using (System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess())
+                {
+                    SetProcessWorkingSetSize(process.Handle, -1, -1);
+                }
             }
         }
     }

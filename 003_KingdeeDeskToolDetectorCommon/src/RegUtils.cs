@@ -73,6 +73,13 @@ namespace Kingdee.DeskTool.Detector.Common
             {
 
             }
+            finally
+            {
+                if (key != null)
+                {
+                    key.Close();
+                }
+            }
         }
     }
 }

@@ -24,7 +24,9 @@ namespace Kingdee.DeskTool.Detector.Common
                 {
                     // Returns the full key path, such as "HKEY_LOCAL_MACHINE\SOFTWARE\...", not
                     // its values.
-                    return di.Name;
+                    string name = di.Name;
+                    di.Close();
+                    return name;
                 }
                 else
                 {
@@ -53,7 +55,9 @@ namespace Kingdee.DeskTool.Detector.Common
                 {
                     // Both a missing subkey and a missing value give "", so callers cannot tell
                     // them apart.
-                    return di.GetValue(key, "");
+                    object value = di.GetValue(key, "");
+                    di.Close();
+                    return value;
                 }
                 else
                 {
@@ -83,6 +87,7 @@ namespace Kingdee.DeskTool.Detector.Common
                 if (di != null)
                 {
                     di.SetValue(keyName, keyValue, valueKind);
+                    di.Close();
                 }
             }
             catch (Exception ex)

@@ -44,12 +44,15 @@ namespace Kingdee.DeskTool.Detector.Common
                 //init managmentObject searchear                
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
                 {
-                    System.Collections.IEnumerator enumerator = searcher.Get().GetEnumerator();
-                    // Only the first match is kept. Service names are unique, so there is at most
-                    // one.
-                    if (enumerator.MoveNext())
-                    {                        
-                        moService = enumerator.Current as ManagementObject;
+                    using (ManagementObjectCollection collection = searcher.Get())
+                    {
+                        System.Collections.IEnumerator enumerator = collection.GetEnumerator();
+                        // Only the first match is kept. Service names are unique, so there is at
+                        // most one.
+                        if (enumerator.MoveNext())
+                        {                        
+                            moService = enumerator.Current as ManagementObject;
+                        }
                     }
                 }
             }
@@ -164,9 +167,12 @@ namespace Kingdee.DeskTool.Detector.Common
                 ObjectQuery query = new ObjectQuery("select name from Win32_Service where name = '" + EscapeWql(serviceName) + "'");
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
                 {
-                    if (searcher.Get().Count > 0)
+                    using (ManagementObjectCollection collection = searcher.Get())
                     {
-                        result = true;
+                        if (collection.Count > 0)
+                        {
+                            result = true;
+                        }
                     }
                 }
                 return result;

@@ -18,6 +18,11 @@ namespace Kingdee.DeskTool.Detector.Common.Log
         /// </summary>
         private static string LogPath = string.Empty;
 
+        /// <summary>
+        /// One lock for every logger, so two threads never write the day's file at once.
+        /// </summary>
+        private static readonly object m_lock = new object();
+
         private void LogWriter(string sMsg)
         {   
             try
@@ -32,7 +37,7 @@ namespace Kingdee.DeskTool.Detector.Common.Log
                     if (!objFile.Exists)
                     {
                         //如果此文件不存在则创建
-                        lock (objFile)
+                        lock (m_lock)
                         {
                             using (StreamWriter sw = objFile.CreateText())
                             {
@@ -44,7 +49,7 @@ namespace Kingdee.DeskTool.Detector.Common.Log
 
                     else //如果存在了则直接追加内容
                     {
-                        lock (objFile)
+                        lock (m_lock)
                         {
                             using (StreamWriter sw = objFile.AppendText())
                             {
