@@ -67,11 +67,11 @@ namespace Kingdee.DeskTool.Detector.Complus
 
             try
             {
-                repairInfo.Message.Add(ResManager.LoadKDString("Windows Server 2003具备优于Windows Server 2000的特性，建议操作系统升级到Windows2003企业版。<br>1、组件多进程池设置为每个COM+包的组件开辟多个进程池，这样就可以将该组件的线程分散到不同的进程池中，有利于系统调度，减少进程的阻塞，提高系统服务性能。而Windows 2000系统则不具备。<br>2、应用程序回收时间限制Windows Server 2003操作系统还可以为每个COM+组件包合理设置Lifetime Limit的值，这对解决数据库的死锁也有一定帮助。", "013001050873", SubSystemType.CLOUD));
+                repairInfo.Message.Add(ResManager.LoadKDString("Windows Server 2003具备优于Windows Server 2000的特性，建议操作系统升级到Windows2003企业版。<br>1、组件多进程池设置为每个COM+包的组件开辟多个进程池，这样就可以将该组件的线程分散到不同的进程池中，有利于系统调度，减少进程的阻塞，提高系统服务性能。而Windows 2000系统则不具备。<br>2、应用程序回收时间限制Windows Server 2003操作系统还可以为每个COM+组件包合理设置Lifetime Limit的值，这对解决数据库的死锁也有一定帮助。", "013001051865", SubSystemType.CLOUD));
             }
             catch (Exception ex)
             {
-                repairInfo.Message.Add(ResManager.LoadKDString("修复操作系统版本失败。", "013001050870", SubSystemType.CLOUD));
+                repairInfo.Message.Add(ResManager.LoadKDString("修复操作系统版本失败。", "013001051866", SubSystemType.CLOUD));
                 repairInfo.ErrorMessage = ex.Message;
                 repairInfo.RepairStatus = false;
             }
