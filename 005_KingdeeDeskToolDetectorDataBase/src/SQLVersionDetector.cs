@@ -71,8 +71,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
                     if (version == "9.00" || version == "10.0")
                     {
                         // Only the editions listed below produce a message, with or without the
-                        // " (64-bit)" suffix; any other edition name yields none. The extra numeric arguments are not referenced by the
-                        // format strings, so string.Format ignores them.
+                        // " (64-bit)" suffix; any other edition name yields none. The extra numeric
+                        // arguments are not referenced by the format strings, so string.Format
+                        // ignores them.
                         if (PProductLevel != "RTM")
                         {
                             switch (edition.ToLower().Replace(" (64-bit)", ""))
