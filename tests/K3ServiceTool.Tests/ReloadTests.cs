@@ -17,7 +17,7 @@ namespace K3ServiceTool.Tests
 
         private string RunReload()
         {
-            string app = CopyBuildOutput("001_K3ServiceReload");
+            string app = CopyBuildOutput("K3ServiceReload");
             Assert.Contains("K3ServiceToolControler started", Run(Path.Combine(app, "K3ServiceReload.exe"), "Temp=" + Path.Combine(Folder, "temp")));
             return app;
         }
@@ -43,7 +43,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void ReloadWithoutAStagingFolderLogsAndLeavesUpdateListAlone()
         {
-            string app = CopyBuildOutput("001_K3ServiceReload");
+            string app = CopyBuildOutput("K3ServiceReload");
             string before = File.ReadAllText(Path.Combine(app, "UpdateList.xml"));
 
             Assert.DoesNotContain("K3ServiceToolControler started", Run(Path.Combine(app, "K3ServiceReload.exe"), "Temp=" + Path.Combine(Folder, "temp")));
