@@ -38,7 +38,7 @@ namespace K3ServiceReload
             }
             catch (Exception ex)
             {
-                LogInfo.LogWriter("updatereload", "reload:" + ex.Message.ToString() + "\r\n" + (ex.InnerException != null ? ex.InnerException.ToString() : string.Empty));
+                LogInfo.LogWriter("updatereload", "reload:" + ex.Message + "\r\n" + (ex.InnerException != null ? ex.InnerException.ToString() : string.Empty));
                 return;
             }
 
@@ -62,16 +62,16 @@ namespace K3ServiceReload
                     if (xe.Name == "Updater")
                     {
                         XmlNodeList childList = xe.ChildNodes;
-                        foreach (XmlNode node_l  in childList)
+                        foreach (XmlNode childNode in childList)
                         {
-                            XmlElement xe_l = (XmlElement)node_l;
-                            if (xe_l.Name == "LastUpdateTime")
+                            XmlElement childElement = (XmlElement)childNode;
+                            if (childElement.Name == "LastUpdateTime")
                             {
-                                xe_l.InnerText = DateTime.Now.ToShortDateString();
+                                childElement.InnerText = DateTime.Now.ToShortDateString();
                             }
-                            else if (xe_l.Name == "SysVersion")
+                            else if (childElement.Name == "SysVersion")
                             {
-                                xe_l.InnerText = SysVersion;
+                                childElement.InnerText = SysVersion;
                             }
                         }
                     }
@@ -108,22 +108,21 @@ namespace K3ServiceReload
                 //没有就创建一个相同的文件夹
                 Directory.CreateDirectory(objPath);
             }
-            string[] filefoldnames = Directory.GetFiles(sourcePath);  //获得需要复制的文件
-            for (int i = 0; i < filefoldnames.Length; i++)
+            string[] fileNames = Directory.GetFiles(sourcePath);  //获得需要复制的文件
+            for (int i = 0; i < fileNames.Length; i++)
             {
-                string[] s = filefoldnames[i].Split('\\', '/');
-                File.Copy(filefoldnames[i], objPath + "\\" + s[s.Length - 1], true);
+                string[] s = fileNames[i].Split('\\', '/');
+                File.Copy(fileNames[i], objPath + "\\" + s[s.Length - 1], true);
             }
-            string[] sunfoldname = Directory.GetDirectories(sourcePath); //获得子文件名，准备递归调用
-            for (int i = 0; i < sunfoldname.Length; i++)
+            string[] subFolderNames = Directory.GetDirectories(sourcePath); //获得子文件名，准备递归调用
+            for (int i = 0; i < subFolderNames.Length; i++)
             {
-                string[] s = sunfoldname[i].Split('\\', '/');
-                CopyFile(sunfoldname[i], objPath + "\\" + s[s.Length - 1]);
+                string[] s = subFolderNames[i].Split('\\', '/');
+                CopyFile(subFolderNames[i], objPath + "\\" + s[s.Length - 1]);
             }
         }
         public static void KillProcess(string processName)
         {
-            Process myproc = new Process();
             try
             {
                 // 得到所有打开的进程 
@@ -141,7 +140,7 @@ namespace K3ServiceReload
                     }
                 }
             }
-            catch (Exception Exc)
+            catch (Exception)
             {
             } 
         }

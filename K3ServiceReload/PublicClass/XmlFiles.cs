@@ -29,9 +29,9 @@ namespace K3ServiceReload.PublicClass
         }
         public XmlNodeList GetNodeList(string xPath)
         {
-            XmlNodeList xNodelIST = SelectSingleNode(xPath).ChildNodes;
+            XmlNodeList xNodeList = SelectSingleNode(xPath).ChildNodes;
 
-            return xNodelIST;
+            return xNodeList;
         }
     }
 }
