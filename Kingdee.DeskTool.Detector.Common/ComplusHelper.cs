@@ -43,9 +43,9 @@ namespace Kingdee.DeskTool.Detector.Common
             bool result = false;
 
             // Any nonzero native code is reported only as false.
-            uint jj = AddEveryoneRight();
+            uint returnCode = AddEveryoneRight();
             //C++对应的DLL接口中返回0表示配置everyone权限成功
-            if (jj == 0)
+            if (returnCode == 0)
             {
                 result = true;
             }
@@ -633,15 +633,15 @@ RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMac
         /// <returns></returns>
         private static COMAdmin.COMAdminCatalogCollection GetCatalogCollection()
         {
-            COMAdmin.COMAdminCatalogClass catlaog = new COMAdmin.COMAdminCatalogClass();
+            COMAdmin.COMAdminCatalogClass catalog = new COMAdmin.COMAdminCatalogClass();
 
             if (!ConfigInfo.IsLocalHost)
             {
                 string machineName = ConfigInfo.MachineName;
-                catlaog.Connect(machineName);
+                catalog.Connect(machineName);
             }
 
-            COMAdmin.COMAdminCatalogCollection appCollection = (COMAdmin.COMAdminCatalogCollection)catlaog.GetCollection("Applications");
+            COMAdmin.COMAdminCatalogCollection appCollection = (COMAdmin.COMAdminCatalogCollection)catalog.GetCollection("Applications");
 
             return appCollection;
         }

@@ -24,7 +24,7 @@ namespace Kingdee.DeskTool.Detector.Common
         /// </summary>
         public static int GetOSBit()
         {
-            string hostName;
+            string addressWidth;
             ConnectionOptions conn;
             ManagementScope scope;
             ObjectQuery query;
@@ -32,7 +32,7 @@ namespace Kingdee.DeskTool.Detector.Common
             ManagementObjectCollection collection;
             try
             {
-                hostName = string.Empty;
+                addressWidth = string.Empty;
                 conn = new ConnectionOptions();
                 scope = new ManagementScope(@"\\localhost", conn);
                 query = new ObjectQuery(@"select AddressWidth from Win32_Processor");
@@ -41,11 +41,11 @@ namespace Kingdee.DeskTool.Detector.Common
 
                 foreach (ManagementObject m in collection)
                 {
-                    hostName = m["AddressWidth"].ToString();
+                    addressWidth = m["AddressWidth"].ToString();
                 }
                 collection.Dispose();
                 searcher.Dispose();
-                return int.Parse(hostName);
+                return int.Parse(addressWidth);
             }
             catch (Exception e)
             {

@@ -19,13 +19,13 @@ namespace Kingdee.DeskTool.Detector.Common
             try
             {
                 // Opens read-only. A missing subkey gives "", not null.
-                RegistryKey di = rootKey.OpenSubKey(subKeyName);
-                if (di != null)
+                RegistryKey subKey = rootKey.OpenSubKey(subKeyName);
+                if (subKey != null)
                 {
                     // Returns the full key path, such as "HKEY_LOCAL_MACHINE\SOFTWARE\...", not
                     // its values.
-                    string name = di.Name;
-                    di.Close();
+                    string name = subKey.Name;
+                    subKey.Close();
                     return name;
                 }
                 else
@@ -50,13 +50,13 @@ namespace Kingdee.DeskTool.Detector.Common
         {
             try
             {
-                RegistryKey di = rootKey.OpenSubKey(subKeyName);
-                if (di != null)
+                RegistryKey subKey = rootKey.OpenSubKey(subKeyName);
+                if (subKey != null)
                 {
                     // Both a missing subkey and a missing value give "", so callers cannot tell
                     // them apart.
-                    object value = di.GetValue(key, "");
-                    di.Close();
+                    object value = subKey.GetValue(key, "");
+                    subKey.Close();
                     return value;
                 }
                 else
@@ -83,11 +83,11 @@ namespace Kingdee.DeskTool.Detector.Common
             try
             {
                 // Needs write access. A missing subkey is silently skipped and never created.
-                RegistryKey di = rootKey.OpenSubKey(subKeyName, true);
-                if (di != null)
+                RegistryKey subKey = rootKey.OpenSubKey(subKeyName, true);
+                if (subKey != null)
                 {
-                    di.SetValue(keyName, keyValue, valueKind);
-                    di.Close();
+                    subKey.SetValue(keyName, keyValue, valueKind);
+                    subKey.Close();
                 }
             }
             catch (Exception ex)
@@ -119,29 +119,29 @@ namespace Kingdee.DeskTool.Detector.Common
                 ManagementClass mc = new ManagementClass(msc, new ManagementPath("StdRegProv"), null);
                 // The hive is given to StdRegProv as a uint handle value. LocalMachine is the
                 // fallback when the hive matches no case.
-                object registryKey = (uint)2147483650u;
+                object registryKey = 2147483650u;
                 switch (rootKey)
                 {
                     case Microsoft.Win32.RegistryHive.ClassesRoot:
-                        registryKey = (uint)2147483648;
+                        registryKey = 2147483648;
                         break;
                     case Microsoft.Win32.RegistryHive.CurrentConfig:
-                        registryKey = (uint)2147483653;
+                        registryKey = 2147483653;
                         break;
                     case Microsoft.Win32.RegistryHive.CurrentUser:
-                        registryKey = (uint)2147483649;
+                        registryKey = 2147483649;
                         break;
                     case Microsoft.Win32.RegistryHive.DynData:
-                        registryKey = (uint)2147483654;
+                        registryKey = 2147483654;
                         break;
                     case Microsoft.Win32.RegistryHive.LocalMachine:
-                        registryKey = (uint)2147483650;
+                        registryKey = 2147483650;
                         break;
                     case Microsoft.Win32.RegistryHive.PerformanceData:
-                        registryKey = (uint)2147483652;
+                        registryKey = 2147483652;
                         break;
                     case Microsoft.Win32.RegistryHive.Users:
-                        registryKey = (uint)2147483651;
+                        registryKey = 2147483651;
                         break;
                 }
                 string methodName = "";
@@ -169,12 +169,12 @@ namespace Kingdee.DeskTool.Detector.Common
                 }
                 // The fourth slot is the out parameter that StdRegProv fills. It stays null when
                 // the value or key is missing.
-                object[] paramters = new object[4] { registryKey, subKeyName, keyName, null };
-                mc.InvokeMethod(methodName, paramters);
+                object[] parameters = new object[4] { registryKey, subKeyName, keyName, null };
+                mc.InvokeMethod(methodName, parameters);
                 // A missing value gives "", the same as the local reader.
-                if (paramters[3] != null)
+                if (parameters[3] != null)
                 {
-                    result = paramters[3];
+                    result = parameters[3];
                 }
                 else
                 {
@@ -208,29 +208,29 @@ namespace Kingdee.DeskTool.Detector.Common
                 ManagementClass mc = new ManagementClass(msc, new ManagementPath("StdRegProv"), null);
 
                 // Same hive mapping as GetRemoteRegistryValue. The two must stay in step.
-                object registryKey = (uint)2147483650u;
+                object registryKey = 2147483650u;
                 switch (rootKey)
                 {
                     case Microsoft.Win32.RegistryHive.ClassesRoot:
-                        registryKey = (uint)2147483648;
+                        registryKey = 2147483648;
                         break;
                     case Microsoft.Win32.RegistryHive.CurrentConfig:
-                        registryKey = (uint)2147483653;
+                        registryKey = 2147483653;
                         break;
                     case Microsoft.Win32.RegistryHive.CurrentUser:
-                        registryKey = (uint)2147483649;
+                        registryKey = 2147483649;
                         break;
                     case Microsoft.Win32.RegistryHive.DynData:
-                        registryKey = (uint)2147483654;
+                        registryKey = 2147483654;
                         break;
                     case Microsoft.Win32.RegistryHive.LocalMachine:
-                        registryKey = (uint)2147483650;
+                        registryKey = 2147483650;
                         break;
                     case Microsoft.Win32.RegistryHive.PerformanceData:
-                        registryKey = (uint)2147483652;
+                        registryKey = 2147483652;
                         break;
                     case Microsoft.Win32.RegistryHive.Users:
-                        registryKey = (uint)2147483651;
+                        registryKey = 2147483651;
                         break;
                 }
                 string methodName = "";
