@@ -14,10 +14,5 @@ namespace Kingdee.DeskTool.Detector.Common
         AccessTransactions,
         DomainControllerState,
         XaTransactions,
-        Outbound = AccessOutbound,
-        RemoteClients = AccessClients,
-        RemoteAdministration = AccessAdmin,
-        Inbound = AccessInbound,
-        Transactions = AccessTransactions,
     }
 }

@@ -37,11 +37,11 @@ namespace Kingdee.DeskTool.Detector.Complus
                     return checkInfo;
                 }
 
-                bool bOutbound = ComplusHelper.AllowDtcAccess(NetworkDtc.Outbound);
-                bool bRemoteClients = ComplusHelper.AllowDtcAccess(NetworkDtc.RemoteClients);
-                bool bRemoteAdministration = ComplusHelper.AllowDtcAccess(NetworkDtc.RemoteAdministration);
-                bool bInbound = ComplusHelper.AllowDtcAccess(NetworkDtc.Inbound);
-                bool bTransaction = ComplusHelper.AllowDtcAccess(NetworkDtc.Transactions);
+                bool bOutbound = ComplusHelper.AllowDtcAccess(NetworkDtc.AccessOutbound);
+                bool bRemoteClients = ComplusHelper.AllowDtcAccess(NetworkDtc.AccessClients);
+                bool bRemoteAdministration = ComplusHelper.AllowDtcAccess(NetworkDtc.AccessAdmin);
+                bool bInbound = ComplusHelper.AllowDtcAccess(NetworkDtc.AccessInbound);
+                bool bTransaction = ComplusHelper.AllowDtcAccess(NetworkDtc.AccessTransactions);
                 bool bXa = ComplusHelper.AllowDtcAccess(NetworkDtc.XaTransactions);
 
                 // Each reported option combines several flags. Remote clients counts as enabled
@@ -129,11 +129,11 @@ namespace Kingdee.DeskTool.Detector.Complus
 
             try
             {
-                ComplusHelper.EnableDtcAccess(NetworkDtc.Outbound, true);
-                ComplusHelper.EnableDtcAccess(NetworkDtc.RemoteClients, true);
-                ComplusHelper.EnableDtcAccess(NetworkDtc.RemoteAdministration, true);
-                ComplusHelper.EnableDtcAccess(NetworkDtc.Inbound, true);
-                ComplusHelper.EnableDtcAccess(NetworkDtc.Transactions, true);
+                ComplusHelper.EnableDtcAccess(NetworkDtc.AccessOutbound, true);
+                ComplusHelper.EnableDtcAccess(NetworkDtc.AccessClients, true);
+                ComplusHelper.EnableDtcAccess(NetworkDtc.AccessAdmin, true);
+                ComplusHelper.EnableDtcAccess(NetworkDtc.AccessInbound, true);
+                ComplusHelper.EnableDtcAccess(NetworkDtc.AccessTransactions, true);
                 ComplusHelper.EnableDtcAccess(NetworkDtc.XaTransactions, true);
                 // MSDTC is stopped if it is not already stopped and is then started, so the
                 // service restarts after the new settings are written. If the service is not

@@ -147,11 +147,11 @@ namespace Kingdee.DeskTool.Detector.IIS
                     return checkInfo;
                 }
 
-                if (!SystemInfoHelper.IsDotNetFxInstalled(FrameworkVersion.Version_20))
+                if (!SystemInfoHelper.IsDotNetFxInstalled(FrameworkVersion.V20))
                 {
                     checkInfo.Message.Add(ResManager.LoadKDString("没有安装Microsoft .NET Framework v2.0.50727，请先手工安装后再进行Web服务扩展的检测。", "013004050891", SubSystemType.WEB));
                 }
-                if (!SystemInfoHelper.IsDotNetFxInstalled(FrameworkVersion.Version_11))
+                if (!SystemInfoHelper.IsDotNetFxInstalled(FrameworkVersion.V11))
                 {
                     checkInfo.Message.Add(ResManager.LoadKDString("没有安装Microsoft .NET Framework v1.1.4322，请先手工安装后再进行Web服务扩展的检测。", "013004050892", SubSystemType.WEB));
                 }

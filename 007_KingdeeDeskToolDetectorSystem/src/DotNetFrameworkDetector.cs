@@ -28,7 +28,7 @@ namespace Kingdee.DeskTool.Detector.System
             {
                 // Only the exact v2.0.50727 runtime is checked. Newer framework versions do not
                 // satisfy this check.
-                if (SystemInfoHelper.IsDotNetFxInstalled(FrameworkVersion.v2_0_50727))
+                if (SystemInfoHelper.IsDotNetFxInstalled(FrameworkVersion.V20))
                 {
                     checkInfo.Message.Add(K3ResManager.LoadKDString("Microsoft .NET Framework v2.0.50727已安装。", "013002050856", SubSystemType.FORM)); 
                     m_repairMode = enu_RepairMode.None;
