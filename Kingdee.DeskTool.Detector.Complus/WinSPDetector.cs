@@ -39,15 +39,15 @@ namespace Kingdee.DeskTool.Detector.Complus
                 {
                     checkInfo.Message.Add(String.Format(ResManager.LoadKDString("目标机器的操作系统为 {0}，鉴于目前中间层服务器的操作系统没有安装最新的SP补丁，为了获得更好的安全性和稳定性，建议您安装Windows最新的SP补丁。", "013001051022", SubSystemType.CLOUD), osName));
                 }
-                int versionNumber = 0;
-                int versionNumber2 = 0;
+                int majorVersion = 0;
+                int minorVersion = 0;
                 // A part that cannot be parsed leaves 0, which counts as too old.
-                int.TryParse(strNumber[0], out versionNumber);
-                int.TryParse(strNumber[1], out versionNumber2);
+                int.TryParse(strNumber[0], out majorVersion);
+                int.TryParse(strNumber[1], out minorVersion);
 
                 // "5.2" gives 5 and 2, so NoRapair. "6.1" gives NoRapair. "5.1" or "5.0" gives
                 // RemoteHelper, so the repair is left to outside help.
-                if (versionNumber > 5 || (versionNumber == 5 && versionNumber2 >= 2))
+                if (majorVersion > 5 || (majorVersion == 5 && minorVersion >= 2))
                 {
                     m_repairMode = enu_RepairMode.NoRapair;
                 }

@@ -46,7 +46,7 @@ namespace Kingdee.DeskTool.Detector.Complus
 
                 // Each reported option combines several flags. Remote clients counts as enabled
                 // only when outbound access and remote clients are both allowed.
-                if(bOutbound && bRemoteClients != false)
+                if(bOutbound && bRemoteClients)
                 {
                     checkInfo.Message.Add(ResManager.LoadKDString("[允许远程客户端]已启用。", "013001050924",SubSystemType.CLOUD));
                 }
@@ -58,7 +58,7 @@ namespace Kingdee.DeskTool.Detector.Complus
 
                 // Inbound is reported as enabled only when outbound access, remote administration
                 // and inbound access are all allowed.
-                if(bOutbound && bRemoteAdministration != false && bInbound != false)
+                if(bOutbound && bRemoteAdministration && bInbound)
                 {
                     checkInfo.Message.Add(ResManager.LoadKDString("[允许入站]已启用。", "013001050926",SubSystemType.CLOUD));
                 }
@@ -70,7 +70,7 @@ namespace Kingdee.DeskTool.Detector.Complus
 
                 // Outbound is reported as enabled only when outbound access, remote administration
                 // and transactions are all allowed.
-                if(bOutbound && bRemoteAdministration != false && bTransaction != false)
+                if(bOutbound && bRemoteAdministration && bTransaction)
                 {
                     checkInfo.Message.Add(ResManager.LoadKDString("[允许出站]已启用。", "013001050928",SubSystemType.CLOUD));
                 }
