@@ -41,22 +41,22 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                 // xp_msver returns one row per requested property; PhysicalMemory's Internal_Value
                 // is in MB and Platform's Character_Value names the architecture.
-                string sqlState = "exec master..xp_msver N'PhysicalMemory',N'Platform'";
+                string sqlMsVer = "exec master..xp_msver N'PhysicalMemory',N'Platform'";
 
                 string checkResultAWE = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB，不需要开启/3GB、/PAE、/AWE。", "013003051031", SubSystemType.SYS, new object[0]);
                 // The resource text holds escaped backslashes, so they are collapsed to get a
                 // literal path such as c:\boot.ini in the message.
-                string checkResultAWE_25600 = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB。{2}请检查BOOT.INI文件（通常路径为c:\\boot.ini）中的配置，内存大于等于3GB小于4GB时，增加/3GB参数，内存大于等于4GB时，增加/PAE参数。{2}示例：{3}，设置完成后重启数据库服务器后生效。{2}注：如果是64-bit系统不需要设置。", "013002051551", SubSystemType.SYS, new object[0]).Replace(@"\\", @"\");
-                string checkResultAWE_25601 = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB，已开启了 {2}。", "013002051552", SubSystemType.SYS, new object[0]);
+                string checkResultBootIni = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB。{2}请检查BOOT.INI文件（通常路径为c:\\boot.ini）中的配置，内存大于等于3GB小于4GB时，增加/3GB参数，内存大于等于4GB时，增加/PAE参数。{2}示例：{3}，设置完成后重启数据库服务器后生效。{2}注：如果是64-bit系统不需要设置。", "013002051551", SubSystemType.SYS, new object[0]).Replace(@"\\", @"\");
+                string checkResultSwitchOn = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB，已开启了 {2}。", "013002051552", SubSystemType.SYS, new object[0]);
                     
                 // Same text as the previous resource with an extra {4} slot, which carries the
                 // current AWE state.
-                string checkResultAWE_25602 = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB。{2}请检查BOOT.INI文件（通常路径为c:\\boot.ini）中的配置，内存大于等于3GB小于4GB时，增加/3GB参数，内存大于等于4GB时，增加/PAE参数。{2}示例：{3}，设置完成后重启数据库服务器后生效。{2}注：如果是64-bit系统不需要设置。{4}", "013002051551", SubSystemType.SYS, new object[0]).Replace(@"\\", @"\");
+                string checkResultBootIniAWE = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB。{2}请检查BOOT.INI文件（通常路径为c:\\boot.ini）中的配置，内存大于等于3GB小于4GB时，增加/3GB参数，内存大于等于4GB时，增加/PAE参数。{2}示例：{3}，设置完成后重启数据库服务器后生效。{2}注：如果是64-bit系统不需要设置。{4}", "013002051551", SubSystemType.SYS, new object[0]).Replace(@"\\", @"\");
 
-                string infoBS = "";
+                string bootSwitch = "";
                 DataTable dataTable = null;
 
-				dataTable = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, sqlState).Tables[0];
+				dataTable = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, sqlMsVer).Tables[0];
                 if (dataTable != null && dataTable.Rows.Count > 0)
                 {
                     long memory = 0;
@@ -87,18 +87,18 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                     // Whole GB, rounded down: 3584 MB gives 3 and needs /3GB, 4096 MB gives 4 and
                     // needs /PAE, 2560 MB gives 2 and needs neither.
-                    int objMemory = (int)(memory / 1024);
+                    int memoryGB = (int)(memory / 1024);
 
                     //如果是x86并且内存大于等于3GB，检查/3GB,/PAE,AWE
-                    if (platform == "32-bit" && objMemory >= 3)
+                    if (platform == "32-bit" && memoryGB >= 3)
                     {
-                        if (objMemory >= 3 && objMemory < 4)
+                        if (memoryGB >= 3 && memoryGB < 4)
                         {
-                            infoBS = "/3GB";
+                            bootSwitch = "/3GB";
                         }
-                        else if (objMemory >= 4)
+                        else if (memoryGB >= 4)
                         {
-                            infoBS = "/PAE";
+                            bootSwitch = "/PAE";
                         }
 
                         this.m_advancedShown = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, "exec sp_configure N'show advanced options'").Tables[0].Rows[0]["run_value"].ToString() == "1";
@@ -148,9 +148,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
                                     {
                                         startChecking = true;
                                     }
-                                    else if (startChecking && rowContent.Contains("PARTITION") && !rowContent.Contains(infoBS))
+                                    else if (startChecking && rowContent.Contains("PARTITION") && !rowContent.Contains(bootSwitch))
                                     {
-                                        if (objMemory >= 4)
+                                        if (memoryGB >= 4)
                                         {
                                             // sp_configure without a value returns the current row
                                             // for 'awe enabled'; advanced options must be shown
@@ -169,19 +169,19 @@ namespace Kingdee.DeskTool.Detector.DataBase
                                                 // offered.
                                                 if (row["config_value"].ToString() == "1" && row["run_value"].ToString() == "1")
                                                 {
-                                                    info.Message.Add(string.Format(checkResultAWE_25602, platform, memory, Environment.NewLine, @"multi(0)disk(0)rdisk(0)partition(1)\WINDOWS=""Windows Server 2003, Standard"" /PAE", "已开启了AWE。"));
+                                                    info.Message.Add(string.Format(checkResultBootIniAWE, platform, memory, Environment.NewLine, @"multi(0)disk(0)rdisk(0)partition(1)\WINDOWS=""Windows Server 2003, Standard"" /PAE", "已开启了AWE。"));
                                                     this.m_repairMode = enu_RepairMode.CanNotToDo;
                                                 }
                                                 else
                                                 {
-                                                    info.Message.Add(string.Format(checkResultAWE_25602, platform, memory, Environment.NewLine, @"multi(0)disk(0)rdisk(0)partition(1)\WINDOWS=""Windows Server 2003, Standard"" /PAE", "没有开启AWE"));
+                                                    info.Message.Add(string.Format(checkResultBootIniAWE, platform, memory, Environment.NewLine, @"multi(0)disk(0)rdisk(0)partition(1)\WINDOWS=""Windows Server 2003, Standard"" /PAE", "没有开启AWE"));
                                                     this.m_repairMode = enu_RepairMode.ToDo;
                                                 }
                                             }
                                         }
                                         else
                                         {
-                                            info.Message.Add(string.Format(checkResultAWE_25600, platform, memory, Environment.NewLine, @"multi(0)disk(0)rdisk(0)partition(1)\WINDOWS=""Windows Server 2003, Standard"" /PAE"));
+                                            info.Message.Add(string.Format(checkResultBootIni, platform, memory, Environment.NewLine, @"multi(0)disk(0)rdisk(0)partition(1)\WINDOWS=""Windows Server 2003, Standard"" /PAE"));
                                             this.m_repairMode = enu_RepairMode.CanNotToDo;
                                             // In the /3GB case one missing entry is enough to
                                             // report, so the rest of boot.ini is skipped. In the
@@ -196,7 +196,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                                 // configuration is reported as already enabled.
                                 if (info.Message.Count == 0)
                                 {
-                                    info.Message.Add(string.Format(checkResultAWE_25601, platform, memory, infoBS));
+                                    info.Message.Add(string.Format(checkResultSwitchOn, platform, memory, bootSwitch));
                                     this.m_repairMode = enu_RepairMode.NoToDo;
                                 }
                             }

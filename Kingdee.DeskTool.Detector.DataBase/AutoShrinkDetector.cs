@@ -120,11 +120,11 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 if (this.m_lstRepair.Count > 0)
                 {
                     string sql = @"ALTER DATABASE [{0}] SET AUTO_SHRINK OFF";
-                    foreach (string m_lstRepair in this.m_lstRepair)
+                    foreach (string dataBaseName in this.m_lstRepair)
                     {
                         // Closing brackets are doubled so a name containing ] stays inside the
                         // [..] identifier.
-                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, string.Format(sql, m_lstRepair.Replace("]", "]]")));
+                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, string.Format(sql, dataBaseName.Replace("]", "]]")));
                     }
                     info.Message.Add(ResManager.LoadKDString("已取消数据库的自动收缩属性。", "013003051520", SubSystemType.SYS, new object[0]));
                 }

@@ -10,7 +10,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
     /// </summary>
     public class AutoUpdateStatisticsDetector : IDetector
     {
-        #region IDectectorPlugin 成员
+        #region IDetector 成员
 
         /// <summary>
         /// 检测

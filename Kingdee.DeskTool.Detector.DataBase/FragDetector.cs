@@ -11,7 +11,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
     /// </summary>
     public class FragDetector : IDetector
     {
-        #region IDectectorPlugin 成员
+        #region IDetector 成员
 
         /// <summary>
         /// 检测
@@ -124,8 +124,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                         foreach (string dbName in dbList)
                         {
-                            string tempDBName = dbName;
-                            myCommand.CommandText = string.Format(detectorSql, tempDBName.Replace("]", "]]"));
+                            myCommand.CommandText = string.Format(detectorSql, dbName.Replace("]", "]]"));
 
                             // Rounded to two decimals for the message, then compared strictly
                             // against 30, so exactly 30 means no rebuild.
@@ -135,12 +134,12 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                             if (value > 30)
                             {
-                                checkInfo.Message.Add(string.Format(error, tempDBName, value));
-                                m_lstRepair.Add(tempDBName);
+                                checkInfo.Message.Add(string.Format(error, dbName, value));
+                                m_lstRepair.Add(dbName);
                             }
                             else
                             {
-                                enabledDB.Append(tempDBName + ", ");
+                                enabledDB.Append(dbName + ", ");
                             }
                         }
                         if (sqlconn.State != System.Data.ConnectionState.Closed)

@@ -8,7 +8,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
     /// </summary>
     public class K3DBDiskDetector : IDetector
     {
-        #region IDectectorPlugin 成员
+        #region IDetector 成员
 
         /// <summary>
         /// 检测
@@ -40,9 +40,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                 System.Data.DataTable dtDB = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql).Tables[0];
 
-                System.Data.DataTable dt_db = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
+                System.Data.DataTable dtDBSize = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
 
-                System.Data.DataTable dt_disk = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, diskSql).Tables[0];
+                System.Data.DataTable dtDisk = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, diskSql).Tables[0];
 
                 System.Data.DataRow[] rows = null;
 
@@ -68,7 +68,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         // previous database's figure.
                         dbSize = 0;
                         valueDisk = 0;
-                        rows = dt_db.Select("name = '" + dbName + "'");
+                        rows = dtDBSize.Select("name = '" + dbName + "'");
 
                         if (rows.Length > 0)
                         {
@@ -79,7 +79,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                             dbSize = double.Parse(valueDB.Split(new string[] { " " }, System.StringSplitOptions.RemoveEmptyEntries)[0]);
                         }
 
-                        rows = dt_disk.Select("drive = '" + disk + "'");
+                        rows = dtDisk.Select("drive = '" + disk + "'");
 
                         if (rows.Length > 0)
                         {

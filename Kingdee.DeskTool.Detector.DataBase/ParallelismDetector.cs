@@ -8,7 +8,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
     /// </summary>
     public class ParallelismDetector : IDetector
     {
-        #region IDectectorPlugin 成员
+        #region IDetector 成员
 
         /// <summary>
         /// 检测
@@ -45,9 +45,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                 if (dt != null && dt.Rows.Count > 0)
                 {
-                    int processCount = System.Convert.ToInt32(dt.Rows[0]["Internal_Value"]);
+                    int processorCount = System.Convert.ToInt32(dt.Rows[0]["Internal_Value"]);
 
-                    if (processCount > 1)
+                    if (processorCount > 1)
                     {
                         dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
 
@@ -59,12 +59,12 @@ namespace Kingdee.DeskTool.Detector.DataBase
                             // including 0 (use all CPUs), leads to a repair.
                             if (System.Convert.ToInt32(row["run_value"]) != 1)
                             {
-                                checkInfo.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的CPU个数为{0}，建议取消并行。", "013003051023", Kingdee.K3.SubSystemType.BOS), processCount));
+                                checkInfo.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的CPU个数为{0}，建议取消并行。", "013003051023", Kingdee.K3.SubSystemType.BOS), processorCount));
                                 m_repairMode = enu_RepairMode.Server;
                             }
                             else
                             {
-                                checkInfo.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的CPU个数为{0}，没有启用并行。", "013003051024", Kingdee.K3.SubSystemType.BOS), processCount));
+                                checkInfo.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的CPU个数为{0}，没有启用并行。", "013003051024", Kingdee.K3.SubSystemType.BOS), processorCount));
                                 m_repairMode = enu_RepairMode.No;
                             }
                         }

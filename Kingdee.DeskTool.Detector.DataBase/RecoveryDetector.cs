@@ -39,7 +39,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                 StringBuilder sbRecoverySucceed = new StringBuilder();
                 StringBuilder sbRecoveryFalseFull = new StringBuilder();
-                StringBuilder sbRecoveryFalseBJ = new StringBuilder();
+                StringBuilder sbRecoveryFalseBulkLogged = new StringBuilder();
 
                 string sqlDataBase = @"select name
                     from sysdatabases
@@ -73,7 +73,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                                     this.m_lstRepair.Add(dataBaseName);
                                     break;
                                 case "BULK_LOGGED":
-                                    sbRecoveryFalseBJ.Append(dataBaseName + ", ");
+                                    sbRecoveryFalseBulkLogged.Append(dataBaseName + ", ");
                                     this.m_lstRepair.Add(dataBaseName);
                                     break;
                                 default:
@@ -90,10 +90,10 @@ namespace Kingdee.DeskTool.Detector.DataBase
                     info.Message.Add(string.Format(checkResultFalse,
                         sbRecoveryFalseFull.Remove(sbRecoveryFalseFull.Length - 2, 2).ToString(), "FULL"));
                 }
-                if (sbRecoveryFalseBJ.Length > 0)
+                if (sbRecoveryFalseBulkLogged.Length > 0)
                 {
                     info.Message.Add(string.Format(checkResultFalse,
-                        sbRecoveryFalseBJ.Remove(sbRecoveryFalseBJ.Length - 2, 2).ToString(), "BULK_LOGGED"));
+                        sbRecoveryFalseBulkLogged.Remove(sbRecoveryFalseBulkLogged.Length - 2, 2).ToString(), "BULK_LOGGED"));
                 }
                 if (sbRecoverySucceed.Length > 0)
                 {
@@ -132,11 +132,11 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 if (this.m_lstRepair.Count > 0)
                 {
                     string sql = @"ALTER DATABASE [{0}] SET RECOVERY SIMPLE";
-                    foreach (string m_lstRepair in this.m_lstRepair)
+                    foreach (string dataBaseName in this.m_lstRepair)
                     {
                         // Doubling ] keeps names that contain a closing bracket inside the
                         // bracketed identifier.
-                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, string.Format(sql, m_lstRepair.Replace("]", "]]")));
+                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, CommandType.Text, string.Format(sql, dataBaseName.Replace("]", "]]")));
                     }
                     info.Message.Add(ResManager.LoadKDString("已修复数据库的故障还原模式为简单模式。", "013003051530", SubSystemType.SYS, new object[0]));
                 }

@@ -29,7 +29,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 string sql = "select serverproperty(N'ProductVersion') as ProductVersion, serverproperty(N'Edition') as Edition, serverproperty(N'ProductLevel') as ProductLevel";
 
                 string checkResult = ResManager.LoadKDString("SQL Server的版本为 {0}，您安装的补丁版本为{1}。", "013003151532", SubSystemType.SYS, new object[0]);
-                string checkResult1 = ResManager.LoadKDString("SQL Server的版本为 {0}，您没有安装最新的补丁。为了使得数据库获得更好的安全性和稳定性，建议您安装SQL Server最新的SP版本。。", "013003151533", SubSystemType.SYS, new object[0]);
+                string checkResultNoPatch = ResManager.LoadKDString("SQL Server的版本为 {0}，您没有安装最新的补丁。为了使得数据库获得更好的安全性和稳定性，建议您安装SQL Server最新的SP版本。。", "013003151533", SubSystemType.SYS, new object[0]);
                 DataTable dataTable = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, sql).Tables[0];
                 if (dataTable != null && dataTable.Rows.Count > 0)
                 {
@@ -39,19 +39,19 @@ namespace Kingdee.DeskTool.Detector.DataBase
                     string version = dataTable.Rows[0]["ProductVersion"].ToString().Substring(0, 4);
                     string edition = dataTable.Rows[0]["Edition"].ToString();
                     string typeName = "";
-                    string PProductLevel = dataTable.Rows[0]["ProductLevel"].ToString();
+                    string productLevel = dataTable.Rows[0]["ProductLevel"].ToString();
                     switch (version)
                     {
                         case "8.00":
                             // Level "RTM" means no service pack is installed; any other level,
                             // such as "SP4", is shown as the installed pack.
-                            if (PProductLevel == "RTM")
+                            if (productLevel == "RTM")
                             {
                                 info.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的版本为2000 {0}，您没有安装最新的补丁。为了使得数据库获得更好的安全性和稳定性，建议您安装SQL Server最新的SP版本。", "013003151534", SubSystemType.SYS, new object[0]), edition));
                             }
                             else
                             {
-                                info.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的版本为2000 {0}，您安装的补丁版本为{1}。", "013003151536", SubSystemType.SYS, new object[0]), edition, PProductLevel));
+                                info.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的版本为2000 {0}，您安装的补丁版本为{1}。", "013003151536", SubSystemType.SYS, new object[0]), edition, productLevel));
                             }
                                 // SQL Server 2000 is flagged as not repairable whatever its
                                 // service pack level.
@@ -74,19 +74,19 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         // " (64-bit)" suffix; any other edition name yields none. The extra numeric
                         // arguments are not referenced by the format strings, so string.Format
                         // ignores them.
-                        if (PProductLevel != "RTM")
+                        if (productLevel != "RTM")
                         {
                             switch (edition.ToLower().Replace(" (64-bit)", ""))
                             {
                                 case "enterprise edition":
                                 case "standard edition":
-                                    info.Message.Add(string.Format(checkResult, typeName + edition, PProductLevel));
+                                    info.Message.Add(string.Format(checkResult, typeName + edition, productLevel));
                                     break;
                                 case "workgroup edition":
-                                    info.Message.Add(string.Format(checkResult, typeName + edition, PProductLevel, 3));
+                                    info.Message.Add(string.Format(checkResult, typeName + edition, productLevel, 3));
                                     break;
                                 case "express edition":
-                                    info.Message.Add(string.Format(checkResult, typeName + edition, PProductLevel, 1));
+                                    info.Message.Add(string.Format(checkResult, typeName + edition, productLevel, 1));
                                     break;
                             }
                         }
@@ -96,13 +96,13 @@ namespace Kingdee.DeskTool.Detector.DataBase
                             {
                                 case "enterprise edition":
                                 case "standard edition":
-                                    info.Message.Add(string.Format(checkResult1, typeName + edition));
+                                    info.Message.Add(string.Format(checkResultNoPatch, typeName + edition));
                                     break;
                                 case "workgroup edition":
-                                    info.Message.Add(string.Format(checkResult1, typeName + edition, 3));
+                                    info.Message.Add(string.Format(checkResultNoPatch, typeName + edition, 3));
                                     break;
                                 case "express edition":
-                                    info.Message.Add(string.Format(checkResult1, typeName + edition, 1));
+                                    info.Message.Add(string.Format(checkResultNoPatch, typeName + edition, 1));
                                     break;
                             }
                         }

@@ -8,7 +8,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
     /// </summary>
     public class SupportMemoryDetector : IDetector
     {
-        #region IDectectorPlugin 成员
+        #region IDetector 成员
 
         /// <summary>
         /// 检测
@@ -42,56 +42,56 @@ namespace Kingdee.DeskTool.Detector.DataBase
                     // characters.
                     string version = dt.Rows[0]["ProductVersion"].ToString().Substring(0, 4);
 
-                    string type = dt.Rows[0]["Edition"].ToString();
+                    string edition = dt.Rows[0]["Edition"].ToString();
 
-                    string typeTip = "";
+                    string typeName = "";
 
                     switch (version)
                     {
                         // For 2000, an Enterprise edition relies on the OS for its limit; any
                         // other edition gets a hint that more than 2 GB needs Enterprise.
                         case "8.00":
-                            if (type.ToLower().Contains("enterprise"))
+                            if (edition.ToLower().Contains("enterprise"))
                             {
-                                checkInfo.Message.Add(string.Format(doubtError, "2000 " + type));
+                                checkInfo.Message.Add(string.Format(doubtError, "2000 " + edition));
                             }
                             else
                             {
-                                checkInfo.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的版本为2000 {0}，如果需要支持超过2GB内存,请安装企业版。", "013003051534", Kingdee.K3.SubSystemType.BOS), type));
+                                checkInfo.Message.Add(string.Format(ResManager.LoadKDString("SQL Server的版本为2000 {0}，如果需要支持超过2GB内存,请安装企业版。", "013003051534", Kingdee.K3.SubSystemType.BOS), edition));
                             }
                             break;
 
                         case "9.00":
-                            typeTip = "2005 "; break;
+                            typeName = "2005 "; break;
 
                         case "10.0":
-                            typeTip = "2008 "; break;
+                            typeName = "2008 "; break;
 
                         default:
                             break;
                     }
 
-                    // typeTip stays empty for 2000 and for unknown versions, so those versions
+                    // typeName stays empty for 2000 and for unknown versions, so those versions
                     // skip the edition table below.
-                    if (typeTip.Length > 0)
+                    if (typeName.Length > 0)
                     {
                         // Matches whole lowercase edition names, with or without the " (64-bit)"
                         // suffix, as in "enterprise edition (64-bit)".
-                        switch (type.ToLower().Replace(" (64-bit)", ""))
+                        switch (edition.ToLower().Replace(" (64-bit)", ""))
                         {
                             case "enterprise edition":
                             case "standard edition":
-                                checkInfo.Message.Add(string.Format(doubtError, typeTip + type));
+                                checkInfo.Message.Add(string.Format(doubtError, typeName + edition));
                                 break;
 
                             case "workgroup edition":
                                 // The numbers 3 and 1 are the GB limits shown for Workgroup and
                                 // Express.
-                                checkInfo.Message.Add(string.Format(error, typeTip + type, 3));
+                                checkInfo.Message.Add(string.Format(error, typeName + edition, 3));
                                 break;
 
                             case "express edition":
-                                checkInfo.Message.Add(string.Format(error, typeTip + type, 1));
+                                checkInfo.Message.Add(string.Format(error, typeName + edition, 1));
                                 break;
 
                             default:

@@ -8,7 +8,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
     /// </summary>
     public class TempdbSpaceDetector : IDetector
     {
-        #region IDectectorPlugin 成员
+        #region IDetector 成员
 
         /// <summary>
         /// 检测
@@ -38,19 +38,19 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 // column.
                 string sql = "exec xp_fixeddrives";
 
-                System.Data.DataTable dt_tempdb = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql).Tables[0];
+                System.Data.DataTable dtTempdb = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql).Tables[0];
 
-                if (dt_tempdb.Rows.Count > 0)
+                if (dtTempdb.Rows.Count > 0)
                 {
-                    System.Data.DataTable dt_disk = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
+                    System.Data.DataTable dtDisk = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
 
-                    if (dt_disk.Rows.Count > 0)
+                    if (dtDisk.Rows.Count > 0)
                     {
-                        string diskName = dt_tempdb.Rows[0]["drive"].ToString();
+                        string diskName = dtTempdb.Rows[0]["drive"].ToString();
 
                         // The drive letter comes from the server's own catalog and is pasted into
                         // a DataTable filter expression.
-                        System.Data.DataRow[] rows = dt_disk.Select("drive = '" + diskName + "'");
+                        System.Data.DataRow[] rows = dtDisk.Select("drive = '" + diskName + "'");
 
                         if (rows.Length > 0)
                         {
