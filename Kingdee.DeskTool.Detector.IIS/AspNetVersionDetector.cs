@@ -53,14 +53,14 @@ namespace Kingdee.DeskTool.Detector.IIS
 
             bool blnNeedRepair=false;
             DirectoryEntry objWebSite = null;
-            Object[] lifoScriptMaps = new Object[0];
+            Object[] scriptMaps = new Object[0];
             string strMessage       = ResManager.LoadKDString("站点 [{0}] 的ASP.NET版本没有设置为 [{1}]，需要修复。", "013004050789", SubSystemType.SETUP);
             string strNotExistMsg   = ResManager.LoadKDString("K/3站点 [{0}] 不存在。", "013004050790", SubSystemType.SETUP);
             StringBuilder sbdNoVal  = new StringBuilder();
             StringBuilder sbdV2     = new StringBuilder();
             StringBuilder sbdV1     = new StringBuilder();
             StringBuilder sbdNotExist=new StringBuilder();
-            List<string>  lstNL     = new List<string>();
+            List<string>  lstSiteKeys = new List<string>();
 
             Dictionary<string, string> dicSite = new Dictionary<string, string>();
             try
@@ -77,8 +77,8 @@ namespace Kingdee.DeskTool.Detector.IIS
 
                 // These are registry value names. Each value holds the IIS site name used for that
                 // K/3 component, and an empty value means the component is not configured.
-                lstNL.AddRange(new String[]{"BaseSite","EISSite","HrmsSite","K3CRMSite","K3EBOSSite","K3HRClientSite","K3HRServerSite", "K3HRWebServiceSite","K3NETSite","K3PortalSite","KDSERVICESite","McSite"});
-                foreach (string sName in lstNL)
+                lstSiteKeys.AddRange(new String[]{"BaseSite","EISSite","HrmsSite","K3CRMSite","K3EBOSSite","K3HRClientSite","K3HRServerSite", "K3HRWebServiceSite","K3NETSite","K3PortalSite","KDSERVICESite","McSite"});
+                foreach (string sName in lstSiteKeys)
                 {
                     dicSite.Add(sName, RegistryHelper.GetKDWebConfigValue(sName));
                 }
@@ -96,7 +96,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                         string strVersion = "";
                         if (objWebSite != null)
                         {
-                            lifoScriptMaps = (object[])objWebSite.Properties["ScriptMaps"].Value;
+                            scriptMaps = (object[])objWebSite.Properties["ScriptMaps"].Value;
                             objWebSite.Dispose();
                             #region
                             // The BaseSite, EISSite, KDSERVICESite and McSite entries must stay on
@@ -128,7 +128,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                             // Only the first script map that references aspnet_isapi.dll decides
                             // the result. If no entry maps ASP.NET, the site is treated as
                             // correct.
-                            foreach (object target in lifoScriptMaps) 
+                            foreach (object target in scriptMaps) 
                             { 
                                 string name = target.ToString().ToLower(); 
                                 if (name.IndexOf("aspnet_isapi.dll") != -1) 
@@ -281,7 +281,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                 }
 
 
-                string strSitePath = "";
+                string strCommandLine = "";
 
                 if (m_lstRepairV1.Count > 0)
                 {
@@ -309,9 +309,9 @@ namespace Kingdee.DeskTool.Detector.IIS
                                 continue;
                             }
 
-                            strSitePath = strDotnetExe + strSite;
+                            strCommandLine = strDotnetExe + strSite;
 
-                            SystemInfoHelper.ExecuteCommandLine(strSitePath);
+                            SystemInfoHelper.ExecuteCommandLine(strCommandLine);
                         }
                     }
                 }

@@ -75,10 +75,10 @@ namespace Kingdee.DeskTool.Detector.IIS
             #endregion
 
             //注册表中没有设置值的站点列表
-            StringBuilder noneK3SiteA = new StringBuilder();
+            StringBuilder noneK3SiteInRegistry = new StringBuilder();
 
             //获取不到站点对象的站点列表
-            StringBuilder noneK3SiteB = new StringBuilder();
+            StringBuilder noneK3SiteInIIS = new StringBuilder();
 
             //需要检测的K/3站点列表
             List<string> k3SiteList = new List<string>();
@@ -165,7 +165,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                         else
                         {
                             // The site is set in the registry but IIS returned no object for it.
-                            noneK3SiteB.Append(k3Site + ", ");
+                            noneK3SiteInIIS.Append(k3Site + ", ");
                         }
 
                         //记录需要修复的站点
@@ -183,22 +183,22 @@ namespace Kingdee.DeskTool.Detector.IIS
                     else
                     {
                         //目标机器注册表中如果对应键名下是空值的情况
-                        noneK3SiteA.Append(siteName + ", ");
+                        noneK3SiteInRegistry.Append(siteName + ", ");
                     }
                 }
 
                 //报告注册表中没有设置的站点
-                if (noneK3SiteA.Length > 0)
+                if (noneK3SiteInRegistry.Length > 0)
                 {
                     // This trims the trailing ", " so that all unset sites share one message, for
                     // example "EISSite, McSite, ".
-                    checkInfo.Message.Add(string.Format(noneK3siteErrDesc, noneK3SiteA.Remove(noneK3SiteA.Length - 2, 2).ToString()));
+                    checkInfo.Message.Add(string.Format(noneK3siteErrDesc, noneK3SiteInRegistry.Remove(noneK3SiteInRegistry.Length - 2, 2).ToString()));
                 }
 
                 //报告本机上IIS中不存在的站点
-                if (noneK3SiteB.Length > 0 && ConfigInfo.IsLocalHost)
+                if (noneK3SiteInIIS.Length > 0 && ConfigInfo.IsLocalHost)
                 {
-                    checkInfo.Message.Add(string.Format(noneK3siteErrDesc, noneK3SiteB.ToString(0, noneK3SiteB.Length - 2)));
+                    checkInfo.Message.Add(string.Format(noneK3siteErrDesc, noneK3SiteInIIS.ToString(0, noneK3SiteInIIS.Length - 2)));
                 }
 
                 //判断修复选项
@@ -214,7 +214,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                 }
 
                 //在本机和目标机器不同的情况下，如果有获取不到的站点对象
-                if ((noneK3SiteB.Length > 0) && (!ConfigInfo.IsLocalHost))
+                if ((noneK3SiteInIIS.Length > 0) && (!ConfigInfo.IsLocalHost))
                 {
                     // When the target is remote and some site could not be fetched, every earlier
                     // finding is dropped and only the fetch failure is reported. The repair list
@@ -227,7 +227,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                                 "获取K/3站点 [{0}] 失败，可能原因：站点不存在或者本机和检测的目标机器没有登录到同一域中。", 
                                 "013004051776",
                                 SubSystemType.ADVANCE),
-                            noneK3SiteB.Remove(noneK3SiteB.Length - 2, 2).ToString())
+                            noneK3SiteInIIS.Remove(noneK3SiteInIIS.Length - 2, 2).ToString())
                          );
                     m_repairMode = enu_RepairMode.FORBID_REPAIR;
                 }
@@ -274,34 +274,34 @@ namespace Kingdee.DeskTool.Detector.IIS
             {
                 if (m_lstRepair.Count > 0)
                 {
-                    foreach (DirectoryEntry d in m_lstRepair)
+                    foreach (DirectoryEntry site in m_lstRepair)
                     {
                         //执行权限
-                        if (d.Properties.Contains("AccessFlags"))
+                        if (site.Properties.Contains("AccessFlags"))
                         {
                             // These are the same values Check compares against, so a repaired site
                             // passes the next check.
-                            d.Properties["AccessFlags"][0] = 513;
+                            site.Properties["AccessFlags"][0] = 513;
                         }
 
                         //验证设置（匿名访问+集成Windows）
-                        if (d.Properties.Contains("AuthFlags"))
+                        if (site.Properties.Contains("AuthFlags"))
                         {
-                            d.Properties["AuthFlags"][0] = 5;
+                            site.Properties["AuthFlags"][0] = 5;
                         }
 
                         //使用应用程序池 池: KingdeeK3Net
-                        if (d.Properties.Contains("apppoolid"))
+                        if (site.Properties.Contains("apppoolid"))
                         {
                             // Only properties already present on the entry are written, matching
                             // Check, which ignores absent ones.
-                            d.Properties["apppoolid"][0] = "KingdeeK3Net";
+                            site.Properties["apppoolid"][0] = "KingdeeK3Net";
                         }
 
                         // Each site is committed on its own. If a later site fails, the sites
                         // before it stay changed while the whole repair is still reported as
                         // failed.
-                        d.CommitChanges();
+                        site.CommitChanges();
                     }
 
                     repairInfo.Message.Add(ResManager.LoadKDString("已成功修复K/3站点的设置。", "013004050810", SubSystemType.ADVANCE));

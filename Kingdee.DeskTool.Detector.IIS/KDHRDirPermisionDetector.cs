@@ -63,8 +63,8 @@ namespace Kingdee.DeskTool.Detector.IIS
                 // The file system is looked up from the drive prefix of the site path, for example
                 // "E:". Only NTFS is checked. Any other file system is reported as FAT32 and
                 // skipped.
-                String strDriverFS = SystemInfoHelper.GetLogicalDiskFileSystem(siteDir.Substring(0, 2));
-                if (strDriverFS.ToUpper() == "NTFS")
+                String strDriveFS = SystemInfoHelper.GetLogicalDiskFileSystem(siteDir.Substring(0, 2));
+                if (strDriveFS.ToUpper() == "NTFS")
                 {
                     if (SystemInfoHelper.IsLocalAccountExists("Users"))
                     {

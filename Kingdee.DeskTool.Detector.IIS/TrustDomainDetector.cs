@@ -25,20 +25,20 @@ namespace Kingdee.DeskTool.Detector.IIS
             try
             {
                 string strMachine = ConfigInfo.MachineName;
-                bool blnIsIP = false;
+                bool blnIsTrusted = false;
                 if (IsIPAddress(strMachine))
                 {
                     m_ipAddress = strMachine;
                     // An IP address may be listed under Ranges as ":Range" or under Domains as a
                     // key name, so both are checked.
-                    blnIsIP = IsIPTrusted(m_ipAddress) || IsDnsNameTrusted(m_ipAddress);
+                    blnIsTrusted = IsIPTrusted(m_ipAddress) || IsDnsNameTrusted(m_ipAddress);
                 }
                 else
                 {
                     m_dnsName = strMachine;
-                    blnIsIP = IsDnsNameTrusted(m_dnsName);
+                    blnIsTrusted = IsDnsNameTrusted(m_dnsName);
                 }
-                if (blnIsIP)
+                if (blnIsTrusted)
                 {
                     objCheckInfo.Message.Add(string.Format(ResManager.LoadKDString("[{0}]是本机的可信站点。", "013004050841", SubSystemType.SETUP), strMachine));
                     m_repairMode = enu_RepairMode.NoNeedRepair;   

@@ -202,7 +202,7 @@ namespace Kingdee.DeskTool.Detector.IIS
 
         public RepairInfo Repair()
         {
-            RepairInfo repaireInfo = new RepairInfo();
+            RepairInfo repairInfo = new RepairInfo();
             try
             {
                 // Repair depends on the state left by Check: m_iisRoot and the path and status
@@ -267,20 +267,20 @@ namespace Kingdee.DeskTool.Detector.IIS
                     m_iisRoot.Invoke("SetInfo", new object[0]);
                     m_iisRoot.CommitChanges();
 
-                    repaireInfo.Message.Add(ResManager.LoadKDString("已成功修复Web服务扩展中的设置。", "013004050854", SubSystemType.WEB));
+                    repairInfo.Message.Add(ResManager.LoadKDString("已成功修复Web服务扩展中的设置。", "013004050854", SubSystemType.WEB));
 
-                    repaireInfo.RepairStatus = true;
+                    repairInfo.RepairStatus = true;
                 }
             }
             catch (Exception e)
             {
-                repaireInfo.Message.Add(ResManager.LoadKDString("Web服务扩展设置修复失败。", "013004050855", SubSystemType.WEB));
+                repairInfo.Message.Add(ResManager.LoadKDString("Web服务扩展设置修复失败。", "013004050855", SubSystemType.WEB));
 
-                repaireInfo.ErrorMessage = e.Message;
-                repaireInfo.RepairStatus = false;
+                repairInfo.ErrorMessage = e.Message;
+                repairInfo.RepairStatus = false;
             }
 
-            return repaireInfo;
+            return repairInfo;
         }
 
         public enu_RepairMode RepairMode
@@ -296,7 +296,7 @@ namespace Kingdee.DeskTool.Detector.IIS
         /// trailing "exit" lets ReadToEnd return, because cmd ends when its input is done. Nothing
         /// in this class calls this method.
         /// </summary>
-        private string ExecutCommand(string cmdLine)
+        private string ExecuteCommand(string cmdLine)
         {
             ProcessStartInfo pi = new ProcessStartInfo("cmd.exe");
             pi.CreateNoWindow = true;
