@@ -58,7 +58,7 @@ namespace Kingdee.DeskTool.Detector.System
                     "设置完成后重启数据库服务器后生效。{2}注：如果是64-bit系统不需要设置。", "013002051551", SubSystemType.FORM).Replace("\\\\", "\\");
                 string warnMsg2 = K3ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB，已开启了 {2}。", "013002051552", SubSystemType.FORM); 
 
-                string operatingSystemText = "";
+                string bootSwitch = "";
                 //判断是否已开启/3GB、/PAE或没有开启 
 
                 DataTable dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, xpMsVerSql).Tables[0];
@@ -88,16 +88,16 @@ namespace Kingdee.DeskTool.Detector.System
                     }
                     // Whole GB, rounded down: 3584 MB gives 3 and selects /3GB, 4096 MB gives 4
                     // and selects /PAE, 2560 MB gives 2 and gets no switch.
-                    int memorySize = physicalMemory / 1024;
-                    if (arch == "32-bit" && memorySize >= 3)
+                    int memoryGB = physicalMemory / 1024;
+                    if (arch == "32-bit" && memoryGB >= 3)
                     {
-                        if (memorySize >= 3 && memorySize < 4)
+                        if (memoryGB >= 3 && memoryGB < 4)
                         {
-                            operatingSystemText = "/3GB";
+                            bootSwitch = "/3GB";
                         }
-                        else if(memorySize >= 4)
+                        else if(memoryGB >= 4)
                         {
-                            operatingSystemText = "/PAE";
+                            bootSwitch = "/PAE";
                         }
 
                         //目前只知道操作系统架构、内存大小、是否需要开启/3GB和/PAE
@@ -119,8 +119,8 @@ namespace Kingdee.DeskTool.Detector.System
                         {
                             // xp_fixeddrives lists one drive letter per row. Only single-letter
                             // names are accepted before being put into a path.
-                            DataTable dt1 = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, "exec master..xp_fixeddrives").Tables[0];
-                            foreach (DataRow dr in dt1.Rows)
+                            DataTable driveDt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, "exec master..xp_fixeddrives").Tables[0];
+                            foreach (DataRow dr in driveDt.Rows)
                             {
                                 string drive = dr[0].ToString();
                                 if (drive.Length == 1 && char.IsLetter(drive[0]) && IsFileExists(drive + ":\\boot.ini"))
@@ -144,16 +144,16 @@ namespace Kingdee.DeskTool.Detector.System
                                 {
                                     // Upper-casing lets the section header and the switch text
                                     // match regardless of their case in the file.
-                                    string temp = dr["output"].ToString().ToUpper();
+                                    string rowContent = dr["output"].ToString().ToUpper();
                                     // Only entries after the [operating systems] header are
                                     // inspected, so partition lines in the [boot loader] section
                                     // are ignored. The header must match exactly after
                                     // upper-casing.
-                                    if (!findStart && temp== "[OPERATING SYSTEMS]")
+                                    if (!findStart && rowContent== "[OPERATING SYSTEMS]")
                                     {
                                         findStart = true;
                                     }
-                                    else if (findStart && temp.Contains("PARTITION") && !temp.Contains(operatingSystemText))
+                                    else if (findStart && rowContent.Contains("PARTITION") && !rowContent.Contains(bootSwitch))
                                     {
                                         checkInfo.Message.Add(string.Format(warnMsg1, arch, physicalMemory, Environment.NewLine,
                                             "multi(0)disk(0)rdisk(0)partition(1)\\WINDOWS=\"Windows Server 2003, Standard\" /PAE"));
@@ -166,7 +166,7 @@ namespace Kingdee.DeskTool.Detector.System
                                 // the switch is reported as enabled.
                                 if (checkInfo.Message.Count == 0)
                                 {
-                                    checkInfo.Message.Add(string.Format(warnMsg2, arch, physicalMemory, operatingSystemText));
+                                    checkInfo.Message.Add(string.Format(warnMsg2, arch, physicalMemory, bootSwitch));
                                     m_repairMode = enu_RepairMode.None;
                                 }
                             }
@@ -255,14 +255,14 @@ namespace Kingdee.DeskTool.Detector.System
         private bool IsFileExists(string filePath)
         {
             bool result = false;
-            global::System.Data.SqlClient.SqlDataReader dr = null;
+            global::System.Data.SqlClient.SqlDataReader reader = null;
             try
             {
                 // The command echoes "true" only when the file exists. Otherwise it returns no
                 // matching row and the result stays false.
                 string strSql = "exec master..xp_cmdshell N'if exist " + filePath + " @echo true'";
-                dr = SqlHelper.ExecuteReader(ConfigInfo.ConnectString, CommandType.Text, strSql);
-                if (dr.Read() && dr.GetValue(0).ToString() == "true")
+                reader = SqlHelper.ExecuteReader(ConfigInfo.ConnectString, CommandType.Text, strSql);
+                if (reader.Read() && reader.GetValue(0).ToString() == "true")
                 {
                     result = true;
                 }
@@ -275,9 +275,9 @@ namespace Kingdee.DeskTool.Detector.System
             finally
             {
                 // The reader is closed in every path so its connection is not left open.
-                if (dr != null && !dr.IsClosed)
+                if (reader != null && !reader.IsClosed)
                 {
-                    dr.Close();
+                    reader.Close();
                 }
             }
             return result;
