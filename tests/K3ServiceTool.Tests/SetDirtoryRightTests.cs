@@ -10,7 +10,7 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void SetDirtoryRightGivesEveryoneFullControlOfItsNtfsFolderOnce()
         {
-            string app = CopyBuildOutput("008_SetDirtoryRight");
+            string app = CopyBuildOutput("SetDirtoryRight");
             string program = Path.Combine(app, "SetDirtoryRight.exe");
             string folder = "<Win32_LogicalFileSecuritySetting Path='" + app + "'><Ace Name='Administrators' Domain='BUILTIN' SID='01020000000000052000000020020000' AccessMask='2032127' AceFlags='3' AceType='0' /></Win32_LogicalFileSecuritySetting>";
             Machine("<Wmi><Win32_LogicalDisk Name='" + app.Substring(0, 1) + ":' FileSystem='FAT32' />" + folder + "</Wmi>");
