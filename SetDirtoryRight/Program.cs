@@ -57,7 +57,7 @@ namespace SetDirtoryRight
         public static bool FindTrustee(string filePath, string userName)
         {
             //文件描述符中的保护信息
-            ArrayList keys = new ArrayList();
+            ArrayList trustees = new ArrayList();
 
             ///创建管理路径
             ManagementPath path = new ManagementPath();
@@ -65,26 +65,26 @@ namespace SetDirtoryRight
             path.NamespacePath = @"root\cimv2";
             path.RelativePath = "Win32_LogicalFileSecuritySetting.Path='" + filePath.Replace("'", "\\'") + "'";
 
-            ManagementObject share = new ManagementObject(path);
+            ManagementObject securitySetting = new ManagementObject(path);
             //用于保存方法的输出参数
-            ManagementBaseObject outParams = share.InvokeMethod("GetSecurityDescriptor", null, null);
+            ManagementBaseObject outParams = securitySetting.InvokeMethod("GetSecurityDescriptor", null, null);
 
             // 检查返回值
             if ((uint)(outParams.Properties["ReturnValue"].Value) != 0)
                 throw new Exception("获取文件描述符失败");
 
-            //获取文件描述符存储保护参数的Descripot对象
-            ManagementBaseObject Descriptor = (ManagementBaseObject)(outParams.Properties["Descriptor"].Value);
+            //获取文件描述符存储保护参数的Descriptor对象
+            ManagementBaseObject descriptor = (ManagementBaseObject)(outParams.Properties["Descriptor"].Value);
             //获取Descriptor的保护列表
-            ManagementBaseObject[] dacl = (ManagementBaseObject[])(Descriptor.Properties["Dacl"].Value);
+            ManagementBaseObject[] dacl = (ManagementBaseObject[])(descriptor.Properties["Dacl"].Value);
 
             for (int j = 0; j < dacl.Length; j++)
             {
                 //只有允许（AceType为0）且包含完全控制权限的项才算数
                 if (Convert.ToUInt32(dacl[j].Properties["AceType"].Value) == 0 && (Convert.ToUInt32(dacl[j].Properties["AccessMask"].Value) & 2032127) == 2032127)
-                    keys.Add(((ManagementBaseObject)dacl[j].Properties["Trustee"].Value).Properties["Name"].Value);          
+                    trustees.Add(((ManagementBaseObject)dacl[j].Properties["Trustee"].Value).Properties["Name"].Value);          
             }
-            if (keys.Contains(userName))
+            if (trustees.Contains(userName))
             {
                 return true;
             }
@@ -100,15 +100,15 @@ namespace SetDirtoryRight
         {
             //声明参数
             int cchSid = 28;
-            byte[] sid = new byte[28];
+            byte[] sid = new byte[cchSid];
             StringBuilder referencedDomainName = new StringBuilder(255);
             int cchReferencedDomainName = 255;
             int peUse = 255;
 
             //获取sid值,SID用于标识 Windows 2000 中的一个账户或另一类安全主体。
-            bool down = LookupAccountName(null, userName, sid, ref cchSid, referencedDomainName, ref cchReferencedDomainName, ref peUse);
+            bool found = LookupAccountName(null, userName, sid, ref cchSid, referencedDomainName, ref cchReferencedDomainName, ref peUse);
 
-            if(!down){
+            if(!found){
                 return;
             }
             //LookupAccountName返回SID的实际长度，Trustee只带这些字节
@@ -120,18 +120,18 @@ namespace SetDirtoryRight
             path.NamespacePath = @"root\cimv2";
             path.RelativePath = "Win32_LogicalFileSecuritySetting.Path='" + filePath.Replace("'", "\\'") + "'";
 
-            ManagementObject share = new ManagementObject(path);
+            ManagementObject securitySetting = new ManagementObject(path);
 
             //用于保存方法的输出参数
-            ManagementBaseObject outParams = share.InvokeMethod("GetSecurityDescriptor", null, null);
+            ManagementBaseObject outParams = securitySetting.InvokeMethod("GetSecurityDescriptor", null, null);
             // 检查返回值
             if ((uint)(outParams.Properties["ReturnValue"].Value) != 0)
                 throw new Exception("获取文件描述符失败");
 
             //获取文件描述符存储保护参数的Descriptor对象
-            ManagementBaseObject Descriptor = (ManagementBaseObject)(outParams.Properties["Descriptor"].Value);
+            ManagementBaseObject descriptor = (ManagementBaseObject)(outParams.Properties["Descriptor"].Value);
             //获取Descriptor的保护列表
-            ManagementBaseObject[] dacl = (ManagementBaseObject[])(Descriptor.Properties["Dacl"].Value);
+            ManagementBaseObject[] dacl = (ManagementBaseObject[])(descriptor.Properties["Dacl"].Value);
 
             ManagementBaseObject everyone = (ManagementBaseObject)dacl[0].Clone();
 
@@ -149,23 +149,23 @@ namespace SetDirtoryRight
 
 
             ///将文件夹原有权限拷贝至新数组，保留原有权限
-            ManagementBaseObject[] dacls = new ManagementBaseObject[dacl.Length + 1];
+            ManagementBaseObject[] newDacl = new ManagementBaseObject[dacl.Length + 1];
 
 
             for (int i = 0; i < dacl.Length; i++)
             {
-                dacls[i] = dacl[i];
+                newDacl[i] = dacl[i];
             }
 
-            dacls[dacl.Length] = everyone;
+            newDacl[dacl.Length] = everyone;
 
-            Descriptor.Properties["Dacl"].Value = dacls;
+            descriptor.Properties["Dacl"].Value = newDacl;
 
             ///设置文件的访问列表
-            share.Scope.Options.EnablePrivileges = true;
-            ManagementBaseObject inParams = share.GetMethodParameters("SetSecurityDescriptor");
-            inParams["Descriptor"] = Descriptor;
-            outParams = share.InvokeMethod("SetSecurityDescriptor", inParams, null);
+            securitySetting.Scope.Options.EnablePrivileges = true;
+            ManagementBaseObject inParams = securitySetting.GetMethodParameters("SetSecurityDescriptor");
+            inParams["Descriptor"] = descriptor;
+            outParams = securitySetting.InvokeMethod("SetSecurityDescriptor", inParams, null);
             // 检查返回值
             if ((uint)(outParams.Properties["ReturnValue"].Value) != 0)
                 throw new Exception("设置文件描述符失败");
