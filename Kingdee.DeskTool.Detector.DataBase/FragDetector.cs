@@ -36,7 +36,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 string error = ResManager.LoadKDString("数据库 [{0}] 目前扫描密度低于80%的表占{1}%，建议重建索引。", "013003051680", Kingdee.K3.SubSystemType.BOS);
                 string tip = ResManager.LoadKDString("数据库 [{0}] 扫描密度低于80%的表没有超过30%，不需要重建索引。", "013003051681", Kingdee.K3.SubSystemType.BOS);
 
-                System.Text.StringBuilder enabledDB = new System.Text.StringBuilder();
+                System.Text.StringBuilder noRebuildDB = new System.Text.StringBuilder();
 
                 // FragDataBases is a ", "-separated list. An empty list means every user database
                 // is checked.
@@ -139,7 +139,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                             }
                             else
                             {
-                                enabledDB.Append(dbName + ", ");
+                                noRebuildDB.Append(dbName + ", ");
                             }
                         }
                         if (sqlconn.State != System.Data.ConnectionState.Closed)
@@ -149,9 +149,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
                     }
                 }
 
-                if (enabledDB.Length > 0)
+                if (noRebuildDB.Length > 0)
                 {
-                    checkInfo.Message.Add(string.Format(tip, enabledDB.Remove(enabledDB.Length - 2, 2)));
+                    checkInfo.Message.Add(string.Format(tip, noRebuildDB.Remove(noRebuildDB.Length - 2, 2)));
                 }
 
                 if (m_lstRepair.Count > 0)
