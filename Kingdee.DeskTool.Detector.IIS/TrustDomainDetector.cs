@@ -186,8 +186,9 @@ namespace Kingdee.DeskTool.Detector.IIS
                         }
                     }
                     objSubKey.Close();
+                    objSubKey = null;
                 }
-                // The subkey that ended the loop with break is still open.
+                // Only a subkey that ended the loop with break is still open.
                 if (objSubKey != null)
                 {
                     objSubKey.Close();
