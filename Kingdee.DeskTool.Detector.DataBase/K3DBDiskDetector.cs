@@ -68,7 +68,9 @@ namespace Kingdee.DeskTool.Detector.DataBase
                         // previous database's figure.
                         dbSize = 0;
                         valueDisk = 0;
-                        rows = dtDBSize.Select("name = '" + dbName + "'");
+                        // Single quotes are doubled because the name sits inside a quoted
+                        // filter value.
+                        rows = dtDBSize.Select("name = '" + dbName.Replace("'", "''") + "'");
 
                         if (rows.Length > 0)
                         {

@@ -38,7 +38,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     // The first four characters of ProductVersion pick the major version, e.g.
-                    // "10.50.1600" gives "10.0". This throws if the string is shorter than four
+                    // "10.00.1600" gives "10.0". This throws if the string is shorter than four
                     // characters.
                     string version = dt.Rows[0]["ProductVersion"].ToString().Substring(0, 4);
 

@@ -193,9 +193,9 @@ namespace K3ServiceTool.Tests
         [Fact]
         public void K3DBDiskDetectorReportsDatabaseAndDiskSizes()
         {
-            StartServer(Version2005 + Databases);
+            StartServer(Version2005 + Databases + "<Database Name=\"AIS'2012\" Drive='C' SizeMB='256' />");
 
-            Assert.Equal("数据库[AIS2010]所占空间为1.00 GB，所在磁盘剩余空间为50.00 GB。\n数据库[AIS2011]所占空间为512.00 MB，所在磁盘剩余空间为50.00 GB。",
+            Assert.Equal("数据库[AIS2010]所占空间为1.00 GB，所在磁盘剩余空间为50.00 GB。\n数据库[AIS2011]所占空间为512.00 MB，所在磁盘剩余空间为50.00 GB。\n数据库[AIS'2012]所占空间为256.00 MB，所在磁盘剩余空间为1.46 GB。",
                 Messages(Detector("DataBase.K3DBDiskDetector").Check()));
         }
 
