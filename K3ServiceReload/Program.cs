@@ -27,8 +27,8 @@ namespace K3ServiceReload
             try
             {
                 //获取临时升级文件版本
-                string tmpupdateXml = tempUpdatePath + "\\UpdateList.xml";
-                XmlFiles tempXmlFiles = new XmlFiles(tmpupdateXml);
+                string tempUpdateXml = tempUpdatePath + "\\UpdateList.xml";
+                XmlFiles tempXmlFiles = new XmlFiles(tempUpdateXml);
                 SysVersion = tempXmlFiles.GetNodeValue("//SysVersion");
                 Thread.Sleep(100);
                 CopyFile(tempUpdatePath, AppDomain.CurrentDomain.BaseDirectory);
@@ -86,14 +86,14 @@ namespace K3ServiceReload
         {
             if (!File.Exists(path))
             {
-                string[] urlNew = path.Split('\\');
-                string fileNewPath = string.Empty;
-                for (int i = 0; i < urlNew.Length - 1; i++)
+                string[] paths = path.Split('\\');
+                string dir = string.Empty;
+                for (int i = 0; i < paths.Length - 1; i++)
                 {
-                    fileNewPath += urlNew[i].Trim() + "\\";
-                    if (!Directory.Exists(fileNewPath))
+                    dir += paths[i].Trim() + "\\";
+                    if (!Directory.Exists(dir))
                     {
-                        Directory.CreateDirectory(fileNewPath);
+                        Directory.CreateDirectory(dir);
                     }
                 }
             }
@@ -111,14 +111,14 @@ namespace K3ServiceReload
             string[] fileNames = Directory.GetFiles(sourcePath);  //获得需要复制的文件
             for (int i = 0; i < fileNames.Length; i++)
             {
-                string[] s = fileNames[i].Split('\\', '/');
-                File.Copy(fileNames[i], objPath + "\\" + s[s.Length - 1], true);
+                string[] paths = fileNames[i].Split('\\', '/');
+                File.Copy(fileNames[i], objPath + "\\" + paths[paths.Length - 1], true);
             }
             string[] subFolderNames = Directory.GetDirectories(sourcePath); //获得子文件名，准备递归调用
             for (int i = 0; i < subFolderNames.Length; i++)
             {
-                string[] s = subFolderNames[i].Split('\\', '/');
-                CopyFile(subFolderNames[i], objPath + "\\" + s[s.Length - 1]);
+                string[] paths = subFolderNames[i].Split('\\', '/');
+                CopyFile(subFolderNames[i], objPath + "\\" + paths[paths.Length - 1]);
             }
         }
         public static void KillProcess(string processName)

@@ -13,10 +13,10 @@ namespace K3ServiceReload.PublicClass
             {
                 if (sMsg != "")
                 {
-                    string path = type + DateTime.Now.ToString("yyyyMM") + ".log";
+                    string fileName = type + DateTime.Now.ToString("yyyyMM") + ".log";
                     sMsg = DateTime.Now.ToString() + sMsg;
 
-                    FileInfo finfo = new FileInfo(Path.Combine(LogPath, path));
+                    FileInfo finfo = new FileInfo(Path.Combine(LogPath, fileName));
                     if (!finfo.Exists)//判断如果文件不存时，则建立此文件
                     {
                         lock (finfo)

@@ -19,19 +19,15 @@ namespace K3ServiceReload.PublicClass
 
         public XmlNode FindNode(string xPath)
         {
-            XmlNode xNode = SelectSingleNode(xPath);
-            return xNode;
+            return SelectSingleNode(xPath);
         }
         public string GetNodeValue(string xPath)
         {
-            XmlNode xNode = SelectSingleNode(xPath);
-            return xNode.InnerText;
+            return SelectSingleNode(xPath).InnerText;
         }
         public XmlNodeList GetNodeList(string xPath)
         {
-            XmlNodeList xNodeList = SelectSingleNode(xPath).ChildNodes;
-
-            return xNodeList;
+            return SelectSingleNode(xPath).ChildNodes;
         }
     }
 }
