@@ -84,8 +84,7 @@ namespace Kingdee.DeskTool.Detector.Common
             string json = GetMsgByHttp(API_URL);
             if (!string.IsNullOrEmpty(json))
             {
-                IpInfor ipInfor = ConvertJsonToObject(json);
-                return ipInfor;
+                return ConvertJsonToObject(json);
             }
             return null;
         }
@@ -137,8 +136,7 @@ namespace Kingdee.DeskTool.Detector.Common
             {
                 try
                 {
-                    IpInfor ipResult = Newtonsoft.Json.JsonConvert.DeserializeObject<IpInfor>(js.Substring(index + 1).Replace(';', ' '));
-                    return ipResult;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<IpInfor>(js.Substring(index + 1).Replace(';', ' '));
                 }
                 catch (Exception)
                 {

@@ -15,13 +15,13 @@ namespace Kingdee.DeskTool.Detector.Common
             // is not created.
             if (!File.Exists(path))
             {
-                string[] strs = path.Split('\\', '/');
+                string[] paths = path.Split('\\', '/');
                 string dir = string.Empty;
                 // Builds each parent one at a time. For "C:\a\b\f.txt" it creates "C:\", "C:\a\"
                 // and "C:\a\b\".
-                for (int i = 0; i < strs.Length - 1; i++)
+                for (int i = 0; i < paths.Length - 1; i++)
                 {
-                    dir += strs[i].Trim() + "\\";
+                    dir += paths[i].Trim() + "\\";
                     if (!Directory.Exists(dir))
                     {
                         Directory.CreateDirectory(dir);
@@ -43,18 +43,18 @@ namespace Kingdee.DeskTool.Detector.Common
                 Directory.CreateDirectory(objPath);
             }
             string[] strFiles = Directory.GetFiles(sourcePath);
-            foreach (string str in strFiles)
+            foreach (string file in strFiles)
             {
                 // The file name is the last part after the last separator, \ or /.
-                string[] paths = str.Split('\\', '/');
-                File.Copy(str, objPath + "\\" + paths[paths.Length - 1],true);
+                string[] paths = file.Split('\\', '/');
+                File.Copy(file, objPath + "\\" + paths[paths.Length - 1],true);
             }
             string[] strDirs = Directory.GetDirectories(sourcePath);
-            foreach (string str in strDirs)
+            foreach (string dir in strDirs)
             {
-                string[] paths = str.Split('\\', '/');
+                string[] paths = dir.Split('\\', '/');
                 // Recurses into each subfolder, so deep trees are limited by stack depth.
-                CopyFile(str, objPath + "\\" + paths[paths.Length - 1]);
+                CopyFile(dir, objPath + "\\" + paths[paths.Length - 1]);
             }
         }
     }

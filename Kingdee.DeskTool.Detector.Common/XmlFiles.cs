@@ -46,8 +46,7 @@ namespace Kingdee.DeskTool.Detector.Common
         /// <returns></returns>
         public XmlNode FindNode(string xPath)
         {
-            XmlNode node= SelectSingleNode(xPath);
-            return node;
+            return SelectSingleNode(xPath);
         }
 
         /// <summary>
@@ -57,8 +56,7 @@ namespace Kingdee.DeskTool.Detector.Common
         /// <returns></returns>
         public string GetNodeValue(string xPath)
         {
-            XmlNode node = SelectSingleNode(xPath);
-            return node.InnerText;
+            return SelectSingleNode(xPath).InnerText;
         }
 
         /// <summary>
@@ -68,8 +66,7 @@ namespace Kingdee.DeskTool.Detector.Common
         /// <returns></returns>
         public XmlNodeList GetNodeList(string xPath)
         {
-            XmlNodeList nodeList = SelectSingleNode(xPath).ChildNodes;
-            return nodeList;
+            return SelectSingleNode(xPath).ChildNodes;
         }
 
 
