@@ -157,7 +157,7 @@ namespace Kingdee.DeskTool.Detector.Common
             }
             else 
             { 
-RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMachine, localKeyStr, kName, value, Microsoft.Win32.RegistryValueKind.DWord);
+                RegistryHelper.SetRemoteRegistryValue(Microsoft.Win32.RegistryHive.LocalMachine, localKeyStr, kName, value, Microsoft.Win32.RegistryValueKind.DWord);
             }
             
         }
@@ -439,7 +439,8 @@ RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMac
 
                     int Authentication = GetInt(app.get_Value("Authentication"));
                     int ImpersonationLevel = GetInt(app.get_Value("ImpersonationLevel"));
-                    if (Authentication == 2 && ImpersonationLevel == 2)
+                    if (Authentication == (int)COMAdmin.COMAdminAuthenticationLevelOptions.COMAdminAuthenticationLevelConnect
+                        && ImpersonationLevel == (int)COMAdmin.COMAdminImpersonationLevelOptions.COMAdminImpersonationIdentify)
                     {
                         // Add throws on a duplicate name, so two apps with the same name would
                         // abort the scan.
@@ -476,7 +477,8 @@ RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMac
 
                         int Authentication = GetInt(app.get_Value("Authentication"));
                         int ImpersonationLevel = GetInt(app.get_Value("ImpersonationLevel"));
-                        if (Authentication != 2 || ImpersonationLevel != 2)
+                        if (Authentication != (int)COMAdmin.COMAdminAuthenticationLevelOptions.COMAdminAuthenticationLevelConnect
+                            || ImpersonationLevel != (int)COMAdmin.COMAdminImpersonationLevelOptions.COMAdminImpersonationIdentify)
                         {
                             app.set_Value("Authentication", COMAdmin.COMAdminAuthenticationLevelOptions.COMAdminAuthenticationLevelConnect);
                             app.set_Value("ImpersonationLevel", COMAdmin.COMAdminImpersonationLevelOptions.COMAdminImpersonationIdentify);
@@ -513,7 +515,7 @@ RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMac
                 {
 
                     int AccessChecksLevel = GetInt(app.get_Value("AccessChecksLevel"));
-                    if (AccessChecksLevel == 0)
+                    if (AccessChecksLevel == (int)COMAdmin.COMAdminAccessChecksLevelOptions.COMAdminAccessChecksApplicationLevel)
                     {
                         result.Add(app.Name as string, true);
                     }
@@ -547,7 +549,7 @@ RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMac
                     {
 
                         int AccessChecksLevel = GetInt(app.get_Value("AccessChecksLevel"));
-                        if (AccessChecksLevel != 0)
+                        if (AccessChecksLevel != (int)COMAdmin.COMAdminAccessChecksLevelOptions.COMAdminAccessChecksApplicationLevel)
                         {
                             app.set_Value("AccessChecksLevel", COMAdmin.COMAdminAccessChecksLevelOptions.COMAdminAccessChecksApplicationLevel);
                             appCollection.SaveChanges();
@@ -659,10 +661,10 @@ RegistryHelper.SetRemoteRegistryValue     (Microsoft.Win32.RegistryHive.LocalMac
             //0：library  1:server
             if (Activation == 1)
             {
-                string tmp = app.Name as string;
+                string appName = app.Name as string;
 
-                if (tmp.StartsWith("ebo", StringComparison.CurrentCultureIgnoreCase) ||
-                    tmp.StartsWith("kd", StringComparison.CurrentCultureIgnoreCase))
+                if (appName.StartsWith("ebo", StringComparison.CurrentCultureIgnoreCase) ||
+                    appName.StartsWith("kd", StringComparison.CurrentCultureIgnoreCase))
                 {
                     result = true;
                 }
