@@ -64,15 +64,15 @@ namespace Kingdee.DeskTool.Detector.Complus
                 }
                 checkInfo.CheckStatus = true;
             }
-            catch (Exception ef)
+            catch (Exception ex)
             {
-                if (ef.InnerException != null)
+                if (ex.InnerException != null)
                 {
-                    checkInfo.ErrorMessage = ef.InnerException.Message;
+                    checkInfo.ErrorMessage = ex.InnerException.Message;
                 }
                 else
                 {
-                    checkInfo.ErrorMessage = ef.Message;
+                    checkInfo.ErrorMessage = ex.Message;
                 }
                 checkInfo.Message.Add(ResManager.LoadKDString("检测COM安全中[访问权限]与[启动和激活权限]的权限列表失败。", "013001050880", SubSystemType.GJ));
                 checkInfo.CheckStatus = false;
@@ -94,10 +94,10 @@ namespace Kingdee.DeskTool.Detector.Complus
                 ComplusHelper.SetEveryoneRight();
                 repairInfo.Message.Add(ResManager.LoadKDString( "已将Everyone成功加入COM安全中[访问权限]与[启动和激活权限]的权限列表。", "013001050881", SubSystemType.GJ));
             }
-            catch (Exception ef)
+            catch (Exception ex)
             {
                 repairInfo.Message.Add(ResManager.LoadKDString( "未能将Everyone加入COM安全中[访问权限]与[启动和激活权限]的权限列表。", "013001050882", SubSystemType.GJ));
-                repairInfo.ErrorMessage = ef.Message;
+                repairInfo.ErrorMessage = ex.Message;
                 repairInfo.RepairStatus = false;
             }
             return repairInfo;

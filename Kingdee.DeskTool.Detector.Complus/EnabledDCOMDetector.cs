@@ -66,15 +66,15 @@ namespace Kingdee.DeskTool.Detector.Complus
                 }
                 checkInfo.CheckStatus = true;
             }
-            catch (Exception ef)
+            catch (Exception ex)
             {
-                if (ef.InnerException != null)
+                if (ex.InnerException != null)
                 {
-                    checkInfo.ErrorMessage = ef.InnerException.Message;
+                    checkInfo.ErrorMessage = ex.InnerException.Message;
                 }
                 else
                 {
-                    checkInfo.ErrorMessage = ef.Message;
+                    checkInfo.ErrorMessage = ex.Message;
                 }
                 checkInfo.Message.Add(ResManager.LoadKDString("检测DCOM配置失败。", "013001050885", SubSystemType.GJ));
                 checkInfo.CheckStatus = false;
@@ -96,12 +96,12 @@ namespace Kingdee.DeskTool.Detector.Complus
                 ComplusHelper.EnableDCOM(true);
                 repairInfo.Message.Add(ResManager.LoadKDString( "DCOM配置中[在此计算机上启用分布式COM]已成功启用。", "013001050886", SubSystemType.GJ));
             }
-            catch (Exception ef)
+            catch (Exception ex)
             {
                 repairInfo.Message.Add(ResManager.LoadKDString("DCOM配置中[在此计算机上启用分布式COM]启用失败。", "013001050887", SubSystemType.GJ));
                 // Only the outer exception message is kept here, unlike Check, which prefers the
                 // inner exception's message.
-                repairInfo.ErrorMessage = ef.Message;
+                repairInfo.ErrorMessage = ex.Message;
                 repairInfo.RepairStatus = false;
             }
             return repairInfo;

@@ -53,17 +53,17 @@ namespace Kingdee.DeskTool.Detector.Complus
                 // the check threw.
                 checkInfo.CheckStatus = true;
             }
-            catch (Exception ef)
+            catch (Exception ex)
             {
                 // When an inner exception exists, its message is reported in place of the outer
                 // message. Wrapper exceptions from the helper then show the underlying cause.
-                if (ef.InnerException != null)
+                if (ex.InnerException != null)
                 {
-                    checkInfo.ErrorMessage = ef.InnerException.Message;
+                    checkInfo.ErrorMessage = ex.InnerException.Message;
                 }
                 else
                 {
-                    checkInfo.ErrorMessage = ef.Message;
+                    checkInfo.ErrorMessage = ex.Message;
                 }
                 checkInfo.Message.Add(ResManager.LoadKDString("检测共享设置失败。", "013001051548", SubSystemType.GJ));
                 checkInfo.CheckStatus = false;

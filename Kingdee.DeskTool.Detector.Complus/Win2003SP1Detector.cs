@@ -66,15 +66,15 @@ namespace Kingdee.DeskTool.Detector.Complus
                 }
                 checkInfo.CheckStatus = true;
             }
-            catch (Exception ef)
+            catch (Exception ex)
             {
-                if (ef.InnerException != null)
+                if (ex.InnerException != null)
                 {
-                    checkInfo.ErrorMessage = ef.InnerException.Message;
+                    checkInfo.ErrorMessage = ex.InnerException.Message;
                 }
                 else
                 {
-                    checkInfo.ErrorMessage = ef.Message;
+                    checkInfo.ErrorMessage = ex.Message;
                 }
                 checkInfo.Message.Add(ResManager.LoadKDString("检测操作系统失败。", "013001050865", SubSystemType.GJ));
                 checkInfo.CheckStatus = false;
