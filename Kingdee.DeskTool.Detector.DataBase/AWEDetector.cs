@@ -54,9 +54,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 string checkResultBootIniAWE = ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB。{2}请检查BOOT.INI文件（通常路径为c:\\boot.ini）中的配置，内存大于等于3GB小于4GB时，增加/3GB参数，内存大于等于4GB时，增加/PAE参数。{2}示例：{3}，设置完成后重启数据库服务器后生效。{2}注：如果是64-bit系统不需要设置。{4}", "013002051551", SubSystemType.SYS, new object[0]).Replace(@"\\", @"\");
 
                 string bootSwitch = "";
-                DataTable dataTable = null;
-
-				dataTable = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, sqlMsVer).Tables[0];
+                DataTable dataTable = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, sqlMsVer).Tables[0];
                 if (dataTable != null && dataTable.Rows.Count > 0)
                 {
                     long memory = 0;

@@ -130,11 +130,11 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 {
                     string strSql = "ALTER DATABASE [{0}] SET AUTO_UPDATE_STATISTICS ON";
 
-                    foreach (string str in m_lstRepair)
+                    foreach (string dbName in m_lstRepair)
                     {
                         // A ']' is doubled because the name sits inside [..]. The first failing
                         // database stops the loop, and earlier changes stay in place.
-                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, System.Data.CommandType.Text, string.Format(strSql, str.Replace("]", "]]")));
+                        SqlHelper.ExecuteNonQuery(ConfigInfo.ConnectString, System.Data.CommandType.Text, string.Format(strSql, dbName.Replace("]", "]]")));
                     }
 
                     repairInfo.Message.Add(ResManager.LoadKDString("已启用数据库的自动更新统计信息属性。", "013003051525", Kingdee.K3.SubSystemType.BOS));

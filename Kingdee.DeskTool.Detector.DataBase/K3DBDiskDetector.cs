@@ -30,17 +30,17 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                 string tip = ResManager.LoadKDString("数据库[{0}]所占空间为{1}，所在磁盘剩余空间为{2}。", "013003050859", Kingdee.K3.SubSystemType.BOS);
 
-                string strSql = @"select name, substring(filename, 1, 1) as drive
+                string dbSql = @"select name, substring(filename, 1, 1) as drive
                     from sysdatabases
                     where name not in('master', 'model', 'msdb', 'pubs', 'northwind', 'tempdb')";
 
                 // sp_helpdb returns db_size as text such as "123.45 MB", which is parsed below.
-                string sql = "sp_helpdb";
+                string dbSizeSql = "sp_helpdb";
                 string diskSql = "xp_fixeddrives";
 
-                System.Data.DataTable dtDB = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql).Tables[0];
+                System.Data.DataTable dtDB = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, dbSql).Tables[0];
 
-                System.Data.DataTable dtDBSize = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
+                System.Data.DataTable dtDBSize = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, dbSizeSql).Tables[0];
 
                 System.Data.DataTable dtDisk = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, diskSql).Tables[0];
 

@@ -28,20 +28,20 @@ namespace Kingdee.DeskTool.Detector.DataBase
                 }
 
                 // xp_msver returns its value in the Internal_Value column, which is read below.
-                string strSql = @"exec master..xp_msver N'ProcessorCount'";
+                string processorSql = @"exec master..xp_msver N'ProcessorCount'";
 
                 m_advancedShown = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, "exec sp_configure N'show advanced options'").Tables[0].Rows[0]["run_value"].ToString() == "1";
 
                 // 'max degree of parallelism' is an advanced option, so it is shown, read, then
                 // hidden again unless it was shown before. The first result set is the
                 // sp_configure output read below.
-                string sql = @"exec sp_configure 'show advanced options', 1 
+                string parallelismSql = @"exec sp_configure 'show advanced options', 1 
                     reconfigure
                     exec sp_configure N'max degree of parallelism'" + (m_advancedShown ? "" : @"
                     exec sp_configure 'show advanced options', 0 
                     reconfigure");
 
-                System.Data.DataTable dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql).Tables[0];
+                System.Data.DataTable dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, processorSql).Tables[0];
 
                 if (dt != null && dt.Rows.Count > 0)
                 {
@@ -49,7 +49,7 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                     if (processorCount > 1)
                     {
-                        dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
+                        dt = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, parallelismSql).Tables[0];
 
                         if (dt.Rows.Count > 0)
                         {

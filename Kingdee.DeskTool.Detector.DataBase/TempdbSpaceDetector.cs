@@ -30,19 +30,19 @@ namespace Kingdee.DeskTool.Detector.DataBase
 
                 // Takes only the first character of the file path as the drive letter, so a UNC or
                 // mount-point path yields a letter that matches no drive.
-                string strSql = @"select name, substring(filename, 1, 1) as drive
+                string tempdbSql = @"select name, substring(filename, 1, 1) as drive
                     from sysdatabases
                     where name = 'tempdb'";
 
                 // xp_fixeddrives returns one row per drive with the free space in MB in the second
                 // column.
-                string sql = "exec xp_fixeddrives";
+                string diskSql = "exec xp_fixeddrives";
 
-                System.Data.DataTable dtTempdb = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, strSql).Tables[0];
+                System.Data.DataTable dtTempdb = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, tempdbSql).Tables[0];
 
                 if (dtTempdb.Rows.Count > 0)
                 {
-                    System.Data.DataTable dtDisk = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, sql).Tables[0];
+                    System.Data.DataTable dtDisk = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, System.Data.CommandType.Text, diskSql).Tables[0];
 
                     if (dtDisk.Rows.Count > 0)
                     {
