@@ -57,11 +57,11 @@ namespace Kingdee.DeskTool.Detector.IIS
             #region 多语言提示下的固定文本定义
 
             //K/3站点[执行权限]的错误描述（固定文本中的站点名称用{0}代替）
-            string webAuthFlagsErrDesc
+            string webAccessFlagsErrDesc
                 = ResManager.LoadKDString("[{0}]站点的[执行权限]没有设置为[纯脚本]。", "013004050805", SubSystemType.ADVANCE);
 
             //K/3站点[身份验证]的错误描述（固定文本中的站点名称用{0}代替）
-            string webAccessFlagsErrDesc
+            string webAuthFlagsErrDesc
                 = ResManager.LoadKDString("[{0}]站点的身份验证没有[启用匿名访问]或没有[集成Windows身份验证]。", "013004050806", SubSystemType.ADVANCE);
 
             //K/3站点[应用程序池]的错误描述（固定文本中的站点名称用{0}代替）
@@ -142,7 +142,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                             && (properties["AccessFlags"][0].ToString() != "513"))
                             {
                                 isError = true;
-                                checkInfo.Message.Add(string.Format(webAuthFlagsErrDesc, k3Site));
+                                checkInfo.Message.Add(string.Format(webAccessFlagsErrDesc, k3Site));
                             }
 
                             //匿名访问和集成验证都没启用
@@ -151,7 +151,7 @@ namespace Kingdee.DeskTool.Detector.IIS
                             && (properties["AuthFlags"][0].ToString() != "5"))
                             {
                                 isError = true;
-                                checkInfo.Message.Add(string.Format(webAccessFlagsErrDesc, k3Site));
+                                checkInfo.Message.Add(string.Format(webAuthFlagsErrDesc, k3Site));
                             }
                             //应用程序池没设为KingdeeK3Net
                             if (

@@ -150,9 +150,7 @@ namespace Kingdee.DeskTool.Detector.IIS
         private bool IsIPAddress(string ipAddress)
         {
             Regex objRegex = new Regex(@"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$", RegexOptions.IgnoreCase);   
-            Match objMatch = objRegex .Match(ipAddress);   
-
-            return objMatch.Success;
+            return objRegex.Match(ipAddress).Success;
         }
 
         private bool IsIPTrusted(String ipAddress)

@@ -69,8 +69,8 @@ namespace Kingdee.DeskTool.Detector.IIS
                 m_strAspNetStatusV1 = "";
                 m_strAspNetPathV2 = "";
                 m_strAspNetStatusV2 = "";
-                System.Text.StringBuilder strNotExist = new System.Text.StringBuilder();
-                System.Text.StringBuilder strNotEnable = new System.Text.StringBuilder();
+                System.Text.StringBuilder sbNotExist = new System.Text.StringBuilder();
+                System.Text.StringBuilder sbNotEnable = new System.Text.StringBuilder();
 
                 m_iisRoot = IISHelper.GetIISRootFolder();
 
@@ -126,41 +126,41 @@ namespace Kingdee.DeskTool.Detector.IIS
                     // enabled.
                     if (m_strAspStatus.Length == 0)
                     {
-                        strNotExist.Append("Active Server Pages, ");
+                        sbNotExist.Append("Active Server Pages, ");
                     }
                     else if (m_strAspStatus == "0")
                     {
-                        strNotEnable.Append("Active Server Pages, ");
+                        sbNotEnable.Append("Active Server Pages, ");
                     }
 
                     if (m_strAspNetStatusV1.Length == 0)
                     {
-                        strNotExist.Append("ASP.NET v1.1.4322, ");
+                        sbNotExist.Append("ASP.NET v1.1.4322, ");
                     }
                     else if (m_strAspNetStatusV1 == "0")
                     {
-                        strNotEnable.Append("ASP.NET v1.1.4322, ");
+                        sbNotEnable.Append("ASP.NET v1.1.4322, ");
                     }
 
                     if (m_strAspNetStatusV2.Length == 0)
                     {
-                        strNotExist.Append("ASP.NET v2.0.50727, ");
+                        sbNotExist.Append("ASP.NET v2.0.50727, ");
                     }
                     else if (m_strAspNetStatusV2 == "0")
                     {
-                        strNotEnable.Append("ASP.NET v2.0.50727, ");
+                        sbNotEnable.Append("ASP.NET v2.0.50727, ");
                     }
 
-                    if (strNotExist.Length > 0)
+                    if (sbNotExist.Length > 0)
                     {
                         // Every appended name ends with ", ", so removing the last two characters
                         // drops the trailing separator. For example "ASP.NET v1.1.4322, ASP.NET
                         // v2.0.50727, " becomes "ASP.NET v1.1.4322, ASP.NET v2.0.50727".
-                        checkInfo.Message.Add(String.Format(strNeedAdd, strNotExist.Remove(strNotExist.Length - 2, 2).ToString()));
+                        checkInfo.Message.Add(String.Format(strNeedAdd, sbNotExist.Remove(sbNotExist.Length - 2, 2).ToString()));
                     }
-                    if (strNotEnable.Length > 0)
+                    if (sbNotEnable.Length > 0)
                     {
-                        checkInfo.Message.Add(String.Format(strNeedEnable, strNotEnable.Remove(strNotEnable.Length - 2, 2).ToString()));
+                        checkInfo.Message.Add(String.Format(strNeedEnable, sbNotEnable.Remove(sbNotEnable.Length - 2, 2).ToString()));
                     }
 
                     if (checkInfo.Message.Count > 0)
