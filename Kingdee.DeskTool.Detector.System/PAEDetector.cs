@@ -53,10 +53,10 @@ namespace Kingdee.DeskTool.Detector.System
                 string normalMsg = K3ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB，不需要开启/3GB和/PAE。", "013002051550", SubSystemType.FORM); 
                 // The resource text stores the boot.ini path with doubled backslashes, so they are
                 // collapsed to single ones before formatting.
-                string warnMsg1 = K3ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB。{2}请检查BOOT.INI文件（通常路径为c:\\boot.ini）" +
+                string bootIniMsg = K3ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB。{2}请检查BOOT.INI文件（通常路径为c:\\boot.ini）" +
                     "中的配置，内存大于等于3GB小于4GB时，增加/3GB参数，内存大于等于4GB时，增加/PAE参数。{2}示例：{3}，" +
                     "设置完成后重启数据库服务器后生效。{2}注：如果是64-bit系统不需要设置。", "013002051551", SubSystemType.FORM).Replace("\\\\", "\\");
-                string warnMsg2 = K3ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB，已开启了 {2}。", "013002051552", SubSystemType.FORM); 
+                string switchOnMsg = K3ResManager.LoadKDString("SQL Server的操作系统架构为{0}，内存大小为{1}MB，已开启了 {2}。", "013002051552", SubSystemType.FORM); 
 
                 string bootSwitch = "";
                 //判断是否已开启/3GB、/PAE或没有开启 
@@ -135,12 +135,12 @@ namespace Kingdee.DeskTool.Detector.System
                         if (readSql.Length > 0)
                         {
 
-                            DataTable dtPartition = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, readSql).Tables[0];
+                            DataTable dtBootIni = SqlHelper.ExecuteDataset(ConfigInfo.ConnectString, CommandType.Text, readSql).Tables[0];
                             
-                            if (dtPartition != null && dtPartition.Rows.Count > 0)
+                            if (dtBootIni != null && dtBootIni.Rows.Count > 0)
                             {
                                 bool findStart = false;
-                                foreach (DataRow dr in dtPartition.Rows)
+                                foreach (DataRow dr in dtBootIni.Rows)
                                 {
                                     // Upper-casing lets the section header and the switch text
                                     // match regardless of their case in the file.
@@ -155,7 +155,7 @@ namespace Kingdee.DeskTool.Detector.System
                                     }
                                     else if (findStart && rowContent.Contains("PARTITION") && !rowContent.Contains(bootSwitch))
                                     {
-                                        checkInfo.Message.Add(string.Format(warnMsg1, arch, physicalMemory, Environment.NewLine,
+                                        checkInfo.Message.Add(string.Format(bootIniMsg, arch, physicalMemory, Environment.NewLine,
                                             "multi(0)disk(0)rdisk(0)partition(1)\\WINDOWS=\"Windows Server 2003, Standard\" /PAE"));
                                         m_repairMode = enu_RepairMode.Manual;
                                         break;
@@ -166,7 +166,7 @@ namespace Kingdee.DeskTool.Detector.System
                                 // the switch is reported as enabled.
                                 if (checkInfo.Message.Count == 0)
                                 {
-                                    checkInfo.Message.Add(string.Format(warnMsg2, arch, physicalMemory, bootSwitch));
+                                    checkInfo.Message.Add(string.Format(switchOnMsg, arch, physicalMemory, bootSwitch));
                                     m_repairMode = enu_RepairMode.None;
                                 }
                             }
