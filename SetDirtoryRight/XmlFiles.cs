@@ -33,22 +33,15 @@ namespace SetDirtoryRight
 
         public XmlNode FindNode(string xPath)
         {
-            XmlNode node;
-            node = SelectSingleNode(xPath);
-            return node;
+            return SelectSingleNode(xPath);
         }
         public string GetNodeValue(string xPath)
         {
-            XmlNode node;
-            node = SelectSingleNode(xPath);
-            return node.InnerText;
+            return SelectSingleNode(xPath).InnerText;
         }
         public XmlNodeList GetNodeList(string xPath)
         {
-            XmlNodeList nodelist;
-            XmlNode node = SelectSingleNode(xPath);
-            nodelist = node.ChildNodes;
-            return nodelist;
+            return SelectSingleNode(xPath).ChildNodes;
         }
     }
 }
